@@ -1,0 +1,38 @@
+using System;
+using System.Linq;
+using System.Windows.Markup;
+using SectorRotationApp.Shared.Models;
+
+namespace SectorRotationApp.Code
+{
+    public class EnumBindingSourceExtension : MarkupExtension
+    {
+        private Type _enumType;
+        public Type EnumType
+        {
+            get { return this._enumType; }
+            set
+            {
+                // Only a different type replaces the stored one.
+                if (value != this._enumType)
+                {
+                    this._enumType = value;
+                }
+            }
+        }
+
+        public EnumBindingSourceExtension() { }
+
+        public EnumBindingSourceExtension(Type enumType)
+        {
+            this.EnumType = enumType;
+        }
+        public override object ProvideValue(IServiceProvider serviceProvider)
+        {
+
+            // The list always comes from BbgAssetClass whatever EnumType is set to; the names are
+            // returned as an array for binding.
+            return Enumeration.GetAll<BbgAssetClass>().Select(K => K.Name).ToArray(); ;
+        }
+    }
+}
