@@ -111,7 +111,7 @@ namespace Talrotrolp.TerminalApiEx
             var bridgedAsyncResult = new AsyncResultBridge<Interop.TerminalState>(
                 result =>
                     {
-                        TerminalState state2 = ((AsyncResultBridge<Interop.TerminalState>)result).End().State;
+                        TerminalState state2 = (TerminalState)((AsyncResultBridge<Interop.TerminalState>)result).End().State;
                         finalAsyncResult.Complete(state2);
                     }, state);
 
@@ -135,7 +135,7 @@ namespace Talrotrolp.TerminalApiEx
             var bridgedAsyncResult = new AsyncResultBridge<Interop.UserState>(
                 result =>
                     {
-                        UserState userState2 = ((AsyncResultBridge<Interop.UserState>)result).End().State;
+                        UserState userState2 = (UserState)((AsyncResultBridge<Interop.UserState>)result).End().State;
                         finalAsyncResult.Complete(userState2);
                     }, state);
 
