@@ -10,9 +10,6 @@ namespace SectorRotationApp.Shared
         public static List<PeriodSettings> PeriodEnum { get; private set; }
         public static bool DefaultTradeStyle { private get; set; }
 
-        private static readonly IEnumerable<BbgAssetClass> AllAssetClasses;
-        private static readonly Dictionary<string, string> AssetClassMappings;
-
         private static TimeSpan _tzOffset;
         public static TimeSpan tzOffset
         {

@@ -5,7 +5,6 @@ using System.ComponentModel;
 using System.Globalization;
 using System.Linq;
 using System.Windows;
-using SectorRotationApp.Shared.ViewModels;
 
 namespace SectorRotationApp.Shared.Models
 {

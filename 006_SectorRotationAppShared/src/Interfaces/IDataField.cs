@@ -1,0 +1,8 @@
+namespace SectorRotationApp.Interfaces
+{
+    public interface IDataField
+    {
+        string Name { get; }
+        object Value { get; set; }
+    }
+}

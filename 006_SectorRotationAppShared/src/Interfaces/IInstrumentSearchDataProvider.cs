@@ -1,0 +1,9 @@
+using System;
+
+namespace SectorRotationApp.Interfaces
+{
+    public interface IInstrumentSearchDataProvider : IDisposable
+    {
+        ISearchRequestResult Search(string SearchString);
+    }
+}

@@ -1,0 +1,11 @@
+using System.Collections.Generic;
+
+namespace SectorRotationApp.Interfaces
+{
+    public interface IMarketDataSubscription
+    {
+        ITicker Ticker { get; }
+        bool? IsLeftGrid { get; }
+        IList<IDataField> DataFields { get; }
+    }
+}

@@ -1,0 +1,16 @@
+using System.Collections.Generic;
+
+namespace SectorRotationApp.Interfaces
+{
+    public interface ISearchDataProvider
+    {
+        SrchResult DoSearch(string searchTerm);
+        SrchResult SearchByKey(object Key);
+    }
+
+    public class SrchResult
+    {
+        public string SearchTerm { get; set; }
+        public Dictionary<object, string> Results { get; set; }
+    }
+}

@@ -1,0 +1,6 @@
+namespace SectorRotationApp.Interfaces
+{
+    public interface ISubscriptionDataProvider
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace SectorRotationApp.Interfaces
+{
+    public interface ITicker
+    {
+        string Ticker { get; }
+    }
+}
