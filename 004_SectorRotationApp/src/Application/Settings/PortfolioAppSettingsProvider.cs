@@ -8,7 +8,6 @@ namespace SectorRotationApp.Application.Settings
     using System.Linq;
     using System.Text;
 
-    using Microsoft.Practices.ServiceLocation;
 
     using SectorRotationApp.Interfaces;
 

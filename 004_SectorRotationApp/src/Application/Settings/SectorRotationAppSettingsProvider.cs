@@ -1,6 +1,5 @@
 namespace SectorRotationApp.Application.Settings
 {
-    using Microsoft.Practices.ServiceLocation;
 
     using SectorRotationApp.Interfaces;
 

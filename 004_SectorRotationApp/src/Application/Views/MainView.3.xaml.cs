@@ -448,6 +448,7 @@ namespace SectorRotationApp.Application.Views {
             LateRender += MainView_LateRender;
             SettingsProviderLocator.RegisterProvider(new WindowSettingsProvider());
             SettingsProviderLocator.RegisterProvider(new SectorRotationAppSettingsProvider());
+            SettingsProviderLocator.RegisterProvider(new SetupSettingsProvider());
             _viewModel.IsLeftGrid = true;
             errorlock = new Object();
             _viewModel.IsTickerFirst = false;
