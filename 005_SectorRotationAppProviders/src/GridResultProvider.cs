@@ -3,7 +3,7 @@ using SectorRotationApp.Providers.Calculation;
 using SectorRotationApp.Shared;
 using SectorRotationApp.Shared.Code;
 using SectorRotationApp.Shared.Models;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -765,7 +765,7 @@ namespace SectorRotationApp.Providers
                                         basketPrices[basketTempIndex, 2] = basketPrices[i, 2] / basket.BSKT_MULT_FACTOR / ccyClose / benchClose;
                                         basketPrices[basketTempIndex, 3] = basketPrices[i, 3] / basket.BSKT_MULT_FACTOR / ccyClose / benchClose;
                                         basketPrices[basketTempIndex, 4] = basketPrices[i, 4] / basket.BSKT_MULT_FACTOR / ccyClose / benchClose;
-                                        basket.CalculationMethod = RProCalcType.CalcType.BasketVsBMLocalCurr;
+                                        basket.CalculationMethod = BelreLiaCalcType.CalcType.MULTI_CURRENCY;
                                     }
                                     else if (benchLength > 0 && benchCCYBasketLength == 0 && CCYBasketLength == 0)
                                     {
@@ -812,7 +812,7 @@ namespace SectorRotationApp.Providers
                                             basketPrices[basketTempIndex, 4] = basketPrices[i, 4] / basketPrices0AfterChecks / benchPrices0AfterChecks;
                                         }
 
-                                        basket.CalculationMethod = RProCalcType.CalcType.BasketVsBenchmark;
+                                        basket.CalculationMethod = BelreLiaCalcType.CalcType.NO_CURRENCY;
                                     }
                                     else if (benchLength > 0 && benchCCYBasketLength == 0 && CCYBasketLength > 0)
                                     {
@@ -825,7 +825,7 @@ namespace SectorRotationApp.Providers
                                         basketPrices[basketTempIndex, 2] = basketPrices[i, 2] / basket.BSKT_MULT_FACTOR / ccyClose / benchClose;
                                         basketPrices[basketTempIndex, 3] = basketPrices[i, 3] / basket.BSKT_MULT_FACTOR / ccyClose / benchClose;
                                         basketPrices[basketTempIndex, 4] = basketPrices[i, 4] / basket.BSKT_MULT_FACTOR / ccyClose / benchClose;
-                                        basket.CalculationMethod = RProCalcType.CalcType.CalcTypeP1;
+                                        basket.CalculationMethod = BelreLiaCalcType.CalcType.SINGLE_CURRENCY;
                                     }
                                     else if (benchLength > 0 && benchCCYBasketLength > 0 && CCYBasketLength == 0)
                                     {
@@ -836,7 +836,7 @@ namespace SectorRotationApp.Providers
                                         basketPrices[basketTempIndex, 2] = basketPrices[i, 2] / basket.BSKT_MULT_FACTOR / benchClose;
                                         basketPrices[basketTempIndex, 3] = basketPrices[i, 3] / basket.BSKT_MULT_FACTOR / benchClose;
                                         basketPrices[basketTempIndex, 4] = basketPrices[i, 4] / basket.BSKT_MULT_FACTOR / benchClose;
-                                        basket.CalculationMethod = RProCalcType.CalcType.BasketVsBenchmarkInBenchmarkCurrency;
+                                        basket.CalculationMethod = BelreLiaCalcType.CalcType.BENCH_CURRENCY;
                                     }
 
                                     // The date moves with the converted row, so dates and prices
@@ -1002,7 +1002,7 @@ namespace SectorRotationApp.Providers
                                     {
                                         basketPrices[currentPos, hk] = basketPrices[i, hk];
                                     }
-                                    basket.CalculationMethod = RProCalcType.CalcType.AbsolutePerformance;
+                                    basket.CalculationMethod = BelreLiaCalcType.CalcType.ABSOLUTE_NO_CURRENCY;
                                 }
                                 else
                                 {
@@ -1090,7 +1090,7 @@ namespace SectorRotationApp.Providers
                                         basketPrices[currentPos, 4] = basketPrices[i, 4] / basket.BSKT_MULT_FACTOR / currPrice;
 
                                         prevCcy = matchIndex;
-                                        basket.CalculationMethod = RProCalcType.CalcType.BasketInLocalCurrency;
+                                        basket.CalculationMethod = BelreLiaCalcType.CalcType.ABSOLUTE_CURRENCY;
                                         basketDates[currentPos] = basketDates[i];
                                         currentPos++;
                                     }
@@ -1105,7 +1105,7 @@ namespace SectorRotationApp.Providers
                                         basketPrices[currentPos, 2] = basketPrices[i, 2] / basket.BSKT_MULT_FACTOR / prevCcyClose;
                                         basketPrices[currentPos, 3] = basketPrices[i, 3] / basket.BSKT_MULT_FACTOR / prevCcyClose;
                                         basketPrices[currentPos, 4] = basketPrices[i, 4] / basket.BSKT_MULT_FACTOR / prevCcyClose;
-                                        basket.CalculationMethod = RProCalcType.CalcType.BasketInLocalCurrency;
+                                        basket.CalculationMethod = BelreLiaCalcType.CalcType.ABSOLUTE_CURRENCY;
                                         basketDates[currentPos] = basketDates[i];
                                         currentPos++;
                                     }

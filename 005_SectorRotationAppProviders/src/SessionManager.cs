@@ -424,7 +424,9 @@ namespace SectorRotationApp.Providers
         /// </summary>
         private void CheckAllServicesReady()
         {
-            if (IsSessionActive && _serviceStatuses.Count > 0)
+            // Once ready, nothing more is done: a ready callback that opens a service comes back
+            // here and would otherwise run the callbacks again without end.
+            if (IsSessionActive && !_isReady && _serviceStatuses.Count > 0)
             {
                 // Every tracked service must be open, including ones added with
                 // AddRequiredService.

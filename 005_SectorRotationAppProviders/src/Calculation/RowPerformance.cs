@@ -1147,8 +1147,8 @@ namespace SectorRotationApp.Providers.Calculation
                             sharesAffordable = (long)(earlierDatum.TotalValue / element.TradePrice);
                         }
 
-                        holdingForPeriod = (long)(sharesAffordable * marketPower);
-                        cashBalance -= (holdingForPeriod - initialHolding) * element.TradePrice;
+                        holdingForPeriod = (long)(sharesAffordable * element.PositionSize);
+                        cashBalance -= (holdingForPeriod - earlierDatum.Holding) * element.TradePrice;
                     }
 
                     element.Cash = cashBalance;
