@@ -81,12 +81,22 @@ namespace Talrotrolp.Blpapi
             return Convert.ToString(GetElement(name)._values[0], CultureInfo.InvariantCulture);
         }
 
-        internal bool HasElement(string name)
+        public double GetElementAsFloat64(Name name)
+        {
+            return Convert.ToDouble(GetElement(name)._values[0], CultureInfo.InvariantCulture);
+        }
+
+        public DateTime GetElementAsDatetime(Name name)
+        {
+            return Convert.ToDateTime(GetElement(name)._values[0], CultureInfo.InvariantCulture);
+        }
+
+        public bool HasElement(string name)
         {
             return _elements.Exists(e => e._name == name);
         }
 
-        internal Element GetElement(Name name)
+        public Element GetElement(Name name)
         {
             var element = _elements.Find(e => e._name == name.ToString());
             if (element == null)

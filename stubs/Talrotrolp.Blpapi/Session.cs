@@ -7,6 +7,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Threading;
 using System.Threading.Tasks;
 
 namespace Talrotrolp.Blpapi
@@ -61,6 +62,19 @@ namespace Talrotrolp.Blpapi
         {
             Values[name.ToString()] = value;
         }
+
+        /// <summary>
+        /// Adds a value to an array element, such as securities or fields.
+        /// </summary>
+        public void Append(Name name, string value)
+        {
+            object values;
+            if (!Values.TryGetValue(name.ToString(), out values))
+            {
+                Values[name.ToString()] = values = new List<string>();
+            }
+            ((List<string>)values).Add(value);
+        }
     }
 
     public class Subscription
@@ -92,6 +106,11 @@ namespace Talrotrolp.Blpapi
         [ThreadStatic]
         private static Session _dispatching;
 
+        /// <summary>
+        /// How often subscriptions look for newer values in the data folder.
+        /// </summary>
+        private const int PollMilliseconds = 1000;
+
         private readonly SessionOptions _options;
         private readonly Action<Event, Session> _handler;
         private readonly Dictionary<string, Service> _services = new Dictionary<string, Service>();
@@ -99,6 +118,9 @@ namespace Talrotrolp.Blpapi
         private Task _tail = Task.CompletedTask;
         private DataService _data;
         private bool _stopped;
+        private readonly Dictionary<Subscription, string> _subscriptions = new Dictionary<Subscription, string>();
+        private readonly object _pollLock = new object();
+        private Timer _poll;
 
         public Session(SessionOptions options, Action<Event, Session> handler)
         {
@@ -127,6 +149,7 @@ namespace Talrotrolp.Blpapi
         {
             _stopped = true;
             _data = null;
+            _poll?.Dispose();
         }
 
         public bool OpenService(string serviceName)
@@ -162,6 +185,76 @@ namespace Talrotrolp.Blpapi
                 throw new InvalidOperationException("The session is not started");
             }
             Post(_data.Answer(request, correlationId), false);
+        }
+
+        /// <summary>
+        /// Each subscription gets the newest values the folder holds for its fields at once, and
+        /// again whenever they change; an unknown security gets SubscriptionFailure.
+        /// </summary>
+        public void Subscribe(IList<Subscription> subscriptions)
+        {
+            if (_data == null)
+            {
+                throw new InvalidOperationException("The session is not started");
+            }
+            lock (_lock)
+            {
+                foreach (var subscription in subscriptions)
+                {
+                    _subscriptions[subscription] = null;
+                }
+                if (_poll == null)
+                {
+                    _poll = new Timer(_ => Poll(), null, PollMilliseconds, PollMilliseconds);
+                }
+            }
+            Poll();
+        }
+
+        public void Unsubscribe(IList<Subscription> subscriptions)
+        {
+            lock (_lock)
+            {
+                foreach (var subscription in subscriptions)
+                {
+                    _subscriptions.Remove(subscription);
+                }
+            }
+        }
+
+        private void Poll()
+        {
+            lock (_pollLock)
+            {
+                List<KeyValuePair<Subscription, string>> current;
+                lock (_lock)
+                {
+                    current = new List<KeyValuePair<Subscription, string>>(_subscriptions);
+                }
+                var data = _data;
+                if (data == null)
+                {
+                    return;
+                }
+                foreach (var subscription in current)
+                {
+                    string state;
+                    var message = data.MarketData(subscription.Key, out state);
+                    if (state == subscription.Value)
+                    {
+                        continue;
+                    }
+                    lock (_lock)
+                    {
+                        if (!_subscriptions.ContainsKey(subscription.Key))
+                        {
+                            continue;
+                        }
+                        _subscriptions[subscription.Key] = state;
+                    }
+                    Post(message, false);
+                }
+            }
         }
 
         private void Post(Message message, bool wait)
