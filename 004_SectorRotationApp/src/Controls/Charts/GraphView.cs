@@ -238,7 +238,7 @@ namespace SectorRotationApp.Controls.Charts
             {
                 var bar = bars[i];
                 double middle = i * BarWidth + BarWidth / 2;
-                canvas.Children.Add(new Line { X1 = middle, X2 = middle, Y1 = Y(Math.Max(bar.High, bar.Close)), Y2 = Y(bar.Low), Stroke = Brushes.Gray });
+                canvas.Children.Add(new Line { X1 = middle, X2 = middle, Y1 = Y(Math.Max(bar.High, Math.Max(OpenOf(bar), bar.Close))), Y2 = Y(Math.Min(bar.Low, Math.Min(OpenOf(bar), bar.Close))), Stroke = Brushes.Gray });
 
                 double bodyTop = Y(Math.Max(OpenOf(bar), bar.Close));
                 var body = new Rectangle
