@@ -10,7 +10,7 @@ namespace SectorRotationApp.Shared.Code
         /// Polls on a pool thread until the getter returns false or timeout polls have passed; the
         /// task completes either way and does not report which.
         /// </summary>
-        public Task WaitForVariableAsync(Func<bool> variableGetter, int timeout)
+        public Task WaitForVariableAsync(Func<bool> variableGetter, double timeout)
         {
             return Task.Factory.StartNew(() =>
             {

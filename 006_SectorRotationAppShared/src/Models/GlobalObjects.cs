@@ -473,10 +473,86 @@ namespace SectorRotationApp.Shared.Models
             }
         }
 
+        /// <summary>
+        /// A new reversal candle: a solid bar whose direction differs from the previous bar's,
+        /// triggered up (green) or down (red).
+        /// </summary>
+        public bool IsGreenTriggered
+        {
+            get { return IsReversalCandle() && IsGain; }
+        }
+
+        public bool IsRedTriggered
+        {
+            get { return IsReversalCandle() && !IsGain; }
+        }
+
+        private bool IsReversalCandle()
+        {
+            return PreviousBarExists && !IsGrey && (PreviousBarIsGrey ? PreviousBarIsGreyGain : PreviousBarIsGain) != IsGain;
+        }
+
+        /// <summary>
+        /// Distance to the reversal trigger in algo sizes, or the plain distance without a size;
+        /// the reversal sort puts the nearest first.
+        /// </summary>
+        public double RRS
+        {
+            get { return AlgoSize == 0 ? Math.Abs(ToTriggerPct) : Math.Abs(ToTriggerPct / AlgoSize); }
+        }
+
+        public DateTime Date
+        {
+            get { return ElementDate; }
+        }
+
+        public Contract Contract
+        {
+            get { return new Contract { AlgoSize = AlgoSize, AbsPivotValue = Math.Abs(PivotScore) }; }
+        }
+
+        // 245 is the palest colour the converters draw: no trend strength either way.
+        private const int NoStrengthColour = 245;
+        // Pivot scores from 55 carry the strong and extreme labels.
+        private const double AlivePivotScore = 55;
+
+        public static bool IsWhite(HeatMapElement he) => he.BackColour >= NoStrengthColour;
+
+        public static bool IsSearchable(HeatMapElement he) => !IsWhite(he);
+
+        public static bool IsNoChange(HeatMapElement he) => !he.IsGrey && IsWhite(he);
+
+        public static bool IsBullish(HeatMapElement he) => !he.IsGrey && he.IsGain && !IsWhite(he);
+
+        public static bool IsBearish(HeatMapElement he) => !he.IsGrey && !he.IsGain && !IsWhite(he);
+
+        public static bool IsGreyBull(HeatMapElement he) => he.IsGrey && he.IsGreyGain;
+
+        public static bool IsGreyBear(HeatMapElement he) => he.IsGrey && !he.IsGreyGain;
+
+        /// <summary>
+        /// Direction up, a grey bar taking its grey direction; IsGreyRed is direction down.
+        /// </summary>
+        public static bool IsGreyGreen(HeatMapElement he) => he.IsGrey ? he.IsGreyGain : he.IsGain;
+
+        public static bool IsGreyRed(HeatMapElement he) => !IsGreyGreen(he);
+
+        public static bool IsAlive(HeatMapElement he) => !he.IsGrey && he.PivotScore >= AlivePivotScore;
+
         protected override void OnPropertyChanged(string property)
         {
             base.OnPropertyChanged(property);
         }
+    }
+
+    /// <summary>
+    /// The sizes an element's position is ranked by.
+    /// </summary>
+    public class Contract
+    {
+        public double AlgoSize { get; set; }
+
+        public double AbsPivotValue { get; set; }
     }
 
     public class LineBreakRow

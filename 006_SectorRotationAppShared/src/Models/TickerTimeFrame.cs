@@ -38,7 +38,7 @@ namespace SectorRotationApp.Shared.Models
             Setup = setup ?? string.Empty;
         }
 
-        public TickerTimeFrame(string ticker, string pair, int timeFrame, string setup, bool? isCalculated, bool? iscalculatedShort) : this(ticker, pair, timeFrame, setup)
+        public TickerTimeFrame(string ticker, string pair, int timeFrame, string setup, bool? isCalculated, bool? iscalculatedShort = null) : this(ticker, pair, timeFrame, setup)
         {
             // A null argument leaves the flag at its default, false.
             if (isCalculated.HasValue) IsCalculated = isCalculated.Value;

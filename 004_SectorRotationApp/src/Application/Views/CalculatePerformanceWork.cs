@@ -31,7 +31,7 @@ namespace SectorRotationApp.Application.Views
         {
             // The provider is resolved from the service locator on every call, so the container
             // must have IGridResultProvider registered before this work is queued.
-            var gridResultProvider = (IGridResultProvider)Microsoft.Practices.ServiceLocation.ServiceLocator.Current.GetInstance(typeof(IGridResultProvider));
+            var gridResultProvider = (IGridResultProvider)CommonServiceLocator.ServiceLocator.Current.GetInstance(typeof(IGridResultProvider));
             // The provider receives the elements oldest first, ordered by ElementDate; the sort is
             // in place, so the caller's list is reordered too.
             stockElements.Sort((x, y) => x.ElementDate.CompareTo(y.ElementDate));

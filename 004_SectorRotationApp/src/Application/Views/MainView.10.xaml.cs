@@ -209,7 +209,7 @@ namespace SectorRotationApp.Application.Views
 							Trace.WriteLine($"Performance Called {isPerformanceLongCompleted} Short {isPerformanceShortCompleted} Annualised {isPerformanceShortCompleted}");
 
 							_viewModel.Calculating = "Calculating...";
-							if (_viewModel.tmpHeatMapElements != null && _viewModel.tmpHeatMapElements.Count() > 0)
+							if (_viewModel.tempHeatMapElements != null && _viewModel.tempHeatMapElements.Count() > 0)
 							{
 								_viewModel.baskets = _viewModel.TempBaskets;
 								_viewModel.BenchmarkBasket = _viewModel.tempBenchBaskets;

@@ -10,7 +10,7 @@ using System.Linq;
 using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
-using Microsoft.Practices.Unity;
+using Unity;
 using Talrotrolp.TerminalApiEx;
 using System.Diagnostics;
 using SectorRotationApp.Application.Settings;

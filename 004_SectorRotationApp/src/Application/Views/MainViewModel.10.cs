@@ -13,12 +13,8 @@ using SectorRotationApp.Interfaces;
 using SectorRotationApp.Shared.Code;
 using SectorRotationApp.Shared.Models;
 using SectorRotationApp.Providers;
-using SectorRotationApp.Providers.Facades;
-using SectorRotationApp.Shared.ViewModels;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using SectorRotationApp.Application.Settings;
-using SettingsProvider = SectorRotationApp.Application.Settings.SettingsProvider<SectorRotationApp.Application.Settings.GridLayoutSettings>;
-using SectorRotationApp.Shared.ViewModels.BasketAdding;
 
 namespace SectorRotationApp.Application.Views
 {

@@ -1,12 +1,5 @@
-using SectorRotationApp.Application.Controllers.Query;
-using SectorRotationApp.Application.Shared;
 using SectorRotationApp.Application.Views;
-using SectorRotationApp.Controls.DynamicGrid.Suspend;
-using SectorRotationApp.Interfaces.Factories;
-using SectorRotationApp.Interfaces.Services;
-using SectorRotationApp.Shared.Events;
 using SectorRotationApp.Shared.Models;
-using SectorRotationApp.Shared.Query;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -17,28 +10,16 @@ using System.Threading;
 using System.Windows;
 using System.Windows.Threading;
 using Talrotrolp.TerminalApiEx;
-using Microsoft.Practices.ServiceLocation;
-using Microsoft.Practices.Unity;
-using SectorRotationApp.Application.Controllers;
-using SectorRotationApp.Application.Providers;
-using SectorRotationApp.Controls.AutoComp.Models;
-using SectorRotationApp.Shared.Data;
+using CommonServiceLocator;
+using Unity;
 using System.Timers;
 using System.Windows.Controls;
 using MessageBox = System.Windows.MessageBox;
-using SectorRotationApp.Application.Data;
-using SQLiteHelper = SectorRotationApp.Application.Data.SQLiteHelper;
-using SectorRotationApp.Application.Shared.Utility;
-using SectorRotationApp.Shared.Utility.Extensions;
-using SectorRotationApp.Application.Behaviours;
-using SectorRotationApp.Application.Services;
 using System.Xml.Serialization;
 using Microsoft.VisualBasic.FileIO;
-using LiveCharts.Wpf;
 using System.Windows.Documents;
 using System.Windows.Xps.Packaging;
 using System.Windows.Xps;
-using WpfGrid = SectorRotationApp.Controls.DynamicGrid.DynamicGrid;
 
 namespace SectorRotationApp.Application.Views
 {

@@ -5,7 +5,7 @@ using System.Diagnostics;
 using System.Linq;
 using System.Threading;
 using System.Windows.Threading;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using SectorRotationApp.Interfaces;
 using SectorRotationApp.Shared.Code;
 using SectorRotationApp.Shared.Models;

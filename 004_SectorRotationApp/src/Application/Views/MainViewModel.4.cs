@@ -236,7 +236,7 @@ namespace SectorRotationApp.Application.Views
                             row++;
                             hme.Row = row;
                         }
-                        var hmeEles = RealTimeElements.Where(he => HeatMapElement.IsGrey(he));
+                        var hmeEles = RealTimeElements.Where(he => he.IsGrey);
                         hmeEles = hmeEles.Where(he => HeatMapElement.IsGreyBear(he)).OrderBy(ele => ele.RRS).Concat(hmeEles.Where(he => HeatMapElement.IsGreyBull(he)).OrderBy(ele => ele.RRS));
                         // row advances for every grey row, even one already placed, so gaps can
                         // appear in the numbering. Only rows not yet placed take the new value.
@@ -274,7 +274,7 @@ namespace SectorRotationApp.Application.Views
                         // Rows that are neither grey-green nor grey-red fall out here and are only
                         // recovered by the restore step below.
                         var algoGridSource = myhmes.Where(re => HeatMapElement.IsAlive(re));
-                        var greyGreenSource = myhmes.Where(re => !HeatMapElement.IsAlive(re) && !HeatMapElement.IsGrey(re) && !HeatMapElement.IsWhite(re));
+                        var greyGreenSource = myhmes.Where(re => !HeatMapElement.IsAlive(re) && !re.IsGrey && !HeatMapElement.IsWhite(re));
 
                         var greyGreenGrid = greyGreenSource.Where(isGreyGreen).OrderByDescending(gg => gg.Contract.AlgoSize)
                             .Concat(greyGreenSource.Where(isGreyRed).OrderByDescending(gg => gg.Contract.AlgoSize));
@@ -283,7 +283,7 @@ namespace SectorRotationApp.Application.Views
                             .Concat(algoGridSource.Where(isGreyRed).OrderByDescending(gg => gg.Contract.AbsPivotValue));
 
 
-                        var algoGreyElementsInput = myhmes.Where(re => HeatMapElement.IsGrey(re)).ToList();
+                        var algoGreyElementsInput = myhmes.Where(re => re.IsGrey).ToList();
                         var algoWhiteElements = myhmes.Where(re => HeatMapElement.IsWhite(re));
 
                         var algoSortDebugOutput = (sortParams != null && sortParams.DebugMtfSort) || Debugger.IsAttached;

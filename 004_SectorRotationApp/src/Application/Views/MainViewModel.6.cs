@@ -1,4 +1,4 @@
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using SectorRotationApp.Application.Desktop;
 using SectorRotationApp.Interfaces;
 using SectorRotationApp.Shared;

@@ -10,17 +10,9 @@ using System.Threading;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Threading;
-using SectorRotationApp.Application.Code.Extensions;
-using SectorRotationApp.Infrastructure.Code;
-using SectorRotationApp.Infrastructure.Code.Logger;
-using SectorRotationApp.Infrastructure.Interfaces.Base;
-using SectorRotationApp.Infrastructure.Models;
 using SectorRotationApp.Interfaces;
 using SectorRotationApp.Providers;
-using SectorRotationApp.Providers.BbProvider;
-using SectorRotationApp.Providers.Infrastructure.ProviderFactory;
 using SectorRotationApp.Shared.Code;
-using SectorRotationApp.Shared.Events;
 using SectorRotationApp.Shared.Models;
 using PropertyChangedEventHandler = System.ComponentModel.PropertyChangedEventHandler;
 

@@ -5,7 +5,7 @@ using System.Threading;
 using System.Runtime.CompilerServices;
 using System.ComponentModel;
 
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 
 using SectorRotationApp.Shared.Models;
 

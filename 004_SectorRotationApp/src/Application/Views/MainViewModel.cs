@@ -1,4 +1,4 @@
-using Microsoft.Practices.Unity;
+using Unity;
 using SectorRotationApp.Providers;
 using SectorRotationApp.Shared;
 using SectorRotationApp.Shared.Models;

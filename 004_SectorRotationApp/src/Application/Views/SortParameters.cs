@@ -29,5 +29,11 @@ namespace SectorRotationApp.Application.Views
         public bool DebugMtfSort { get; set; }
 
         public IEnumerable<string> DebugMtfTickers { get; set; }
+
+        /// <summary>
+        /// With a sort date, the strength sort ranks only rows triggered at that date, not every
+        /// row with a colour there.
+        /// </summary>
+        public bool StrengthModeStrictTrigger { get; set; }
     }
 }
