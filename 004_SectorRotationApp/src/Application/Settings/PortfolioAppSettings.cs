@@ -101,12 +101,11 @@ namespace SectorRotationApp.Application.Settings
 
         /// <summary>
         /// Field format is "Name:value" separated by ';', so values must not contain ';'.
-        /// PortfolioTickerPairs is not written here, although FromString reads it.
         /// </summary>
         public override string ToString()
         {
             return
-                $"PortfolioIds:{PortfolioIds};PortfolioBenchmarks:{PortfolioBenchmarks};PortfolioNames:{PortfolioNames};PortfolioCount:{PortfolioCount};PortfolioTickers:{PortfolioTickers};PortfolioTickerNames:{PortfolioTickerNames};PortfolioGroup:{PortfolioGroup};IsDefaultId:{IsDefaultId};PortfolioCurrencies:{PortfolioCurrencies};PortfolioIsDailies:{PortfolioIsDailies};PortfolioIsRelatives:{PortfolioIsRelatives};PortfolioSorts:{PortfolioSorts};PortfolioIsAutoUpdateables:{PortfolioIsAutoUpdateables}";
+                $"PortfolioIds:{PortfolioIds};PortfolioBenchmarks:{PortfolioBenchmarks};PortfolioNames:{PortfolioNames};PortfolioCount:{PortfolioCount};PortfolioTickers:{PortfolioTickers};PortfolioTickerNames:{PortfolioTickerNames};PortfolioGroup:{PortfolioGroup};IsDefaultId:{IsDefaultId};PortfolioCurrencies:{PortfolioCurrencies};PortfolioIsDailies:{PortfolioIsDailies};PortfolioIsRelatives:{PortfolioIsRelatives};PortfolioSorts:{PortfolioSorts};PortfolioIsAutoUpdateables:{PortfolioIsAutoUpdateables};PortfolioTickerPairs:{PortfolioTickerPairs}";
         }
 
         /// <summary>
