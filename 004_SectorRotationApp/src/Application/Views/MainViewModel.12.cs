@@ -50,7 +50,7 @@ namespace SectorRotationApp.Application.Views
         private int importedListCount;
         private DateTime lastListImported;
         private const int IMPORT_QUIET_MS = 2000;
-        private const int IMPORT_TIMEOUT_MS = 60000;
+        private const int IMPORT_TIMEOUT_MS = 20000;
 
         private const string PORTFOLIO_SEPARATOR = "|~|^|";
 
@@ -419,11 +419,18 @@ namespace SectorRotationApp.Application.Views
             }
         }
 
+        /// <summary>
+        /// Queued behind the portfolios the import adds, which the bound list takes on the
+        /// dispatcher.
+        /// </summary>
         private void EndImport()
         {
-            Groups = portfolios?.Where(k => !string.IsNullOrWhiteSpace(k.Group)).Select(k => k.Group).Distinct().ToList();
-            PortfolioDownloadEnded?.Invoke("Import", EventArgs.Empty);
-            SavePortfoliosNow?.Invoke("Import", EventArgs.Empty);
+            _dispatcher.BeginInvoke(new Action(() =>
+            {
+                Groups = portfolios?.Where(k => !string.IsNullOrWhiteSpace(k.Group)).Select(k => k.Group).Distinct().ToList();
+                PortfolioDownloadEnded?.Invoke("Import", EventArgs.Empty);
+                SavePortfoliosNow?.Invoke("Import", EventArgs.Empty);
+            }));
         }
 
         /// <summary>
@@ -463,7 +470,8 @@ namespace SectorRotationApp.Application.Views
                         IsAutoUpdatable = true,
                         Tickers = tickers
                     };
-                    AddPortfolio(portfolio);
+                    var imported = portfolio;
+                    _dispatcher.BeginInvoke(new Action(() => AddPortfolio(imported)));
                 }
                 lastPortfolioImported = portfolio;
                 importedListCount++;
