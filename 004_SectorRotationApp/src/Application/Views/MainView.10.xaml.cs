@@ -1,13 +1,9 @@
-using Microsoft.Practices.Unity;
+using Unity;
 using SectorRotationApp.AutoComp;
 using SectorRotationApp.Code;
 using SectorRotationApp.Controls.DynamicGrid;
-using SectorRotationApp.DynamicDataDisplay.Charts;
 using SectorRotationApp.DynamicDataDisplay.DataSources;
-using SectorRotationApp.DynamicDataDisplay.Navigation;
 using SectorRotationApp.Interfaces;
-using SectorRotationApp.Interfaces.WindowManagerInterface;
-using SectorRotationApp.Shared.Base;
 using SectorRotationApp.Shared.Models;
 using System;
 using System.Collections.Concurrent;
@@ -328,7 +324,6 @@ namespace SectorRotationApp.Application.Views
 		}
 
 		#region Panel Picker events and code
-		private Point _startPoint;
 		private void lvTabPortfolios_SelectionChanged(object sender, SelectionChangedEventArgs e)
 		{
 			if ((!_viewModel.IsWorking) && (IsViewInitialized))
@@ -455,7 +450,7 @@ namespace SectorRotationApp.Application.Views
 		}
 		private void Hyperlink_RequestNavigate(object sender, RequestNavigateEventArgs e)
 		{
-			Process.Start(new ProcessStartInfo(e.Uri.AbsoluteUri));
+			Process.Start(new ProcessStartInfo(e.Uri.AbsoluteUri) { UseShellExecute = true });
 			e.Handled = true;
 		}
 

@@ -1,9 +1,7 @@
 using Talrotrolp.TerminalApiEx;
-using Microsoft.Practices.Unity;
+using Unity;
 using Microsoft.Windows.Controls;
-using SectorRotationApp.Core;
 using SectorRotationApp.DynamicDataDisplay.DataSources;
-using SectorRotationApp.Services.Resolver;
 using SectorRotationApp.Shared.Models;
 using System;
 using System.Collections.Generic;

@@ -58,7 +58,8 @@ namespace SectorRotationApp.Application.Views
       NewGridFromData,
       ShowUpdateResults,
       EndSortMTF,
-      EndGetMembers
+      EndGetMembers,
+      Render
     }
 
     #endregion

@@ -18,21 +18,15 @@ namespace SectorRotationApp.Application.Views
     using global::SectorRotationApp.Controls;
     using global::SectorRotationApp.Controls.Charts;
     using global::SectorRotationApp.Controls.DynamicGrid;
-    using global::SectorRotationApp.Helpers;
     using global::SectorRotationApp.Interfaces;
     using global::SectorRotationApp.Shared;
-    using global::SectorRotationApp.Shared.Commands;
     using global::SectorRotationApp.Shared.Models;
-    using global::SectorRotationApp.ViewModels;
-    using Microsoft.Practices.Unity;
+    using Unity;
     using Microsoft.Windows.Controls;
     using SectorRotationApp.DynamicDataDisplay.DataSources;
 
-    using SectorRotationApp.AutoComp.Templates.VisualAssist;
 
-    using SectorRotationApp.Shared.Helpers;
 
-    using Settings = SectorRotationApp.Shared.Properties.Settings;
 
     using Application = System.Windows.Application;
 
@@ -54,7 +48,6 @@ namespace SectorRotationApp.Application.Views
 
     using VerticalAlignment = System.Windows.VerticalAlignment;
 
-using StringExtensions = SectorRotationApp.Shared.Helpers.StringExtensions;
 #endregion
     /// <inheritdoc cref="System.Windows.Controls.UserControl" />
     /// <summary>
@@ -265,129 +258,5 @@ using StringExtensions = SectorRotationApp.Shared.Helpers.StringExtensions;
         /// </summary>
         private const string PERF_STRING = "MEAN PERFORMANCE";
 #endregion
-
-        #region +Named Elements
-
-        /// <summary>
-        /// Internal fields for the named elements of the view. SectorTorriZa is typed as
-        /// MainView, so it refers to a MainView instance rather than a child control.
-        /// </summary>
-        internal MainView SectorTorriZa;
-        internal ProgressAnimation progAnimation;
-        internal Grid grdMain;
-        internal StackPanel buttons;
-        internal Button btnTestSettings;
-        internal StackPanel leftButton;
-        internal Button ToggleSettings;
-        internal TextBlock txtToggle;
-        internal Button ImportPortfolios;
-        internal Button RestoreLocalPortfolios;
-        internal System.Windows.Controls.Primitives.ToggleButton btnHelp;
-        internal Button btnSettings;
-        internal TextBlock txtSettings;
-        internal StackPanel titles;
-        internal TextBlock txtMainGrid;
-        internal TextBlock txtTopChart;
-        internal Button ToggleChartLeft;
-        internal Grid grdSliders;
-        internal DockPanel dkTickers;
-        internal CheckBox chkTicker;
-        internal DockPanel PxOrVolume;
-        internal CheckBox chkVolume;
-        internal DockPanel ChartOrMTF;
-        internal CheckBox chkChartMTF;
-        internal DockPanel dkAbsRel;
-        internal CheckBox chkRelative;
-        internal DockPanel dkSort;
-        internal DockPanel dkTimeFrame;
-        internal Slider cmbPeriod;
-        internal Grid MainHeatMap;
-        internal Border grdTopChart;
-        internal GraphView myTopChart;
-        internal Label lblLeftId;
-        internal Border brdGrids;
-        internal ScrollViewer scrollGrid;
-        internal DynamicGridSampleControl gridHeatMap;
-        internal Grid BottomSection;
-        internal Grid Titles;
-        internal Grid ChartAndMtfTitles;
-        internal TextBlock txtMultiGrid;
-        internal TextBlock txtRightChart;
-        internal Border brdBottomChart;
-        internal Border grdBottomChart;
-        internal GraphView myBottomChart;
-        internal Border brdMultiTimeFrame;
-        internal ScrollViewer scrollGridMultiPeriod;
-        internal DynamicGridMultiTimeFrame gridHeatMapMultiPeriod;
-        internal Border brdTalrotroChart;
-        internal ContentPresenter EmbedRegion;
-        internal Button ToggleChartBottom;
-        internal Button ToggleGridMulti;
-        internal Grid grdDefaults;
-        internal StackPanel CustomFunctions;
-        internal StackPanel DefaultCurrency;
-        internal ComboBox cmbDefaultCurrency;
-        internal Slider cmbDefaultPeriod;
-        internal StackPanel NumberOfReversals;
-        internal IntegerUpDown showTopN;
-        /// <summary>
-        /// The new modifier hides the inherited Control.FontSize dependency property. Code that
-        /// accesses FontSize through this class gets the StackPanel, not the font size.
-        /// </summary>
-        internal new StackPanel FontSize;
-        internal IntegerUpDown mmtmFont;
-        internal StackPanel NamesOrTickers;
-        internal StackPanel LiquidityUSD;
-        internal StackPanel ShowNumbers;
-        internal StackPanel ShowLevels;
-        internal StackPanel ShowMomentumOnChart;
-        internal StackPanel ShowPriceLine;
-        internal StackPanel EnableDiagnosticsLogging;
-        internal StackPanel IndividualInstrumentCalculationRow;
-        internal StackPanel ShowMTFRow;
-        internal StackPanel sInvestorTrader;
-        internal StackPanel OneMin;
-        internal StackPanel resetSetups;
-        internal TextBlock txtresetSetups;
-        internal Button btnResetSetups;
-        internal StackPanel ShowRestoreButtonSetting;
-        internal Button btnImportDefault;
-        internal Grid grdSettings;
-        internal TabControl tabPortfolio;
-        internal ListBox lvTabPortfolios;
-        internal Border btnAddPortfolio;
-        internal ListBox lbCurrentPortfolioItems;
-        internal TextBox txtPortfolio;
-        internal TextBoxAutoComplete txtSingleSearch;
-        internal TextBoxAutoComplete txtSearchBench;
-        internal ComboBox cmbBaseCurrency;
-        internal Grid StatusRow;
-        internal ChildWindow SettingsWindow;
-        internal ComboBox cmbAssetClass;
-        internal ComboBox cmbIsRelative;
-        internal ComboBoxItem cbi1;
-        internal ComboBoxItem cbi2;
-        internal ChildWindow PerformanceWindow;
-        internal ChildWindow MonthlyPerformanceWindow;
-        internal TextBlock txtPerfTitle;
-        internal TextBlock txtProxy;
-        internal ContentControl ccOverallPerformance;
-        internal ContentControl ccOverallPerformanceShort;
-        internal ContentControl ccAnnualPerformance;
-        internal ChildWindow TestResultsWindow;
-        internal ChildWindow cwGroupDelete;
-        internal ListBox lbGroups;
-        internal Button btnCancelGroupDelete;
-        internal ChildWindow cwTestSettings;
-        internal ChildWindow cwPortfolioImport;
-        internal ListBox lbListSources;
-        internal TextBox txtImportFilter;
-        internal Grid rowUuIdFilter;
-        internal Button btnYes;
-        internal Button btnNo;
-        internal ChildWindow cwHelpScreen;
-        internal Button btnHelpMode;
-
-        #endregion
     }
 }

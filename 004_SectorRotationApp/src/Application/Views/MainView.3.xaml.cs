@@ -13,27 +13,20 @@ using System.Windows.Markup;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using Talrotrolp.TerminalApiEx;
-using Microsoft.Practices.ServiceLocation;
-using Microsoft.Practices.Unity;
+using CommonServiceLocator;
+using Unity;
+using Unity.Injection;
+using Unity.Lifetime;
 using SectorRotationApp.Application.Desktop;
 using SectorRotationApp.Application.Settings;
 using SectorRotationApp.AutoComp;
-using SectorRotationApp.Commands;
 using SectorRotationApp.Controls.DynamicGrid;
 using SectorRotationApp.DynamicDataDisplay;
-using SectorRotationApp.DynamicDataDisplay.PointMarkers;
-using SectorRotationApp.DynamicDataDisplay.ViewportRestrictions;
 using SectorRotationApp.Interfaces;
 using SectorRotationApp.Providers;
 using SectorRotationApp.Providers.MarketData;
 using SectorRotationApp.Shared;
-using SectorRotationApp.Shared.Aggregate;
-using SectorRotationApp.Shared.Arguments;
-using SectorRotationApp.Shared.Events;
-using SectorRotationApp.Shared.Exceptions;
-using SectorRotationApp.Shared.Helpers;
 using SectorRotationApp.Shared.Models;
-using SectorRotationApp.Shared.XDate;
 
 namespace SectorRotationApp.Application.Views {
     /// <summary>
@@ -373,7 +366,7 @@ namespace SectorRotationApp.Application.Views {
             container.RegisterType<IInstrumentSearchDataProvider, InstrumentSearchDataProvider>(new ContainerControlledLifetimeManager());
             // The factory fixes which constructor is used, and the shared SessionManager and
             // search providers are passed in.
-            container.RegisterType<ISearchProvider, SearchProvider>(
+            container.RegisterType<ISearchProvider>(
 
                  new ContainerControlledLifetimeManager(),
                  new InjectionFactory(c => new SearchProvider(

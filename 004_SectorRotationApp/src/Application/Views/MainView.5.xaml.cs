@@ -1,4 +1,4 @@
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using SectorRotationApp.Interfaces;
 using SectorRotationApp.Shared.Code;
 using SectorRotationApp.Shared.Models;

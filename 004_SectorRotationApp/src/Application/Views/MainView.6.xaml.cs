@@ -1,7 +1,3 @@
-using LiveCharts;
-using LiveCharts.Wpf;
-using LiveCharts.Helpers;
-using LiveCharts.Geared;
 using System;
 using System.Diagnostics;
 using System.Diagnostics.CodeAnalysis;
@@ -11,16 +7,13 @@ using System.Windows;
 using System.Windows.Media;
 using System.Windows.Controls;
 using System.Windows.Threading;
-using SectorRotationApp.Application.ViewModel;
 using SectorRotationApp.Application.Desktop;
 using SectorRotationApp.Shared.Models;
 using Color = System.Drawing.Color;
-using LiveCharts.Defaults;
 using System.Dynamic;
-using static SectorRotationApp.Shared.Models.Constituent;
 using System.Windows.Documents;
 using Talrotrolp.TerminalApiEx;
-using Microsoft.Practices.Unity;
+using Unity;
 using SectorRotationApp.Providers;
 using System.Collections.ObjectModel;
 
@@ -171,7 +164,7 @@ namespace SectorRotationApp.Application.Views
             Hyperlink h = (Hyperlink)sender;
             if (!String.IsNullOrEmpty(h.CommandParameter.ToString()))
             {
-                var ret = BlpTerminal.RunFunction("FIFW VOD", "1", h.CommandParameter.ToString());
+                BlpTerminal.RunFunction("FIFW VOD", "1", h.CommandParameter.ToString());
             }
         }
         public void docLnk_Click(object sender, RoutedEventArgs e)
@@ -179,7 +172,7 @@ namespace SectorRotationApp.Application.Views
             Hyperlink h = (Hyperlink)sender;
             if (!String.IsNullOrEmpty(h.CommandParameter.ToString()))
             {
-                var ret = BlpTerminal.RunFunction("FIFW IDOC", "1", h.CommandParameter.ToString());
+                BlpTerminal.RunFunction("FIFW IDOC", "1", h.CommandParameter.ToString());
             }
         }
         private void StartCharting(string Source)

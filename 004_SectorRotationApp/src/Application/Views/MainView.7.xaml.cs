@@ -1,8 +1,6 @@
 namespace SectorRotationApp.Application.Views
 {
     using SectorRotationApp.DynamicDataDisplay.DataSources;
-    using Providers.HeatMapElementProvider;
-    using Providers.Macro;
     using SectorRotationApp.AutoComp;
     using System;
     using System.Collections.Generic;
@@ -13,9 +11,6 @@ namespace SectorRotationApp.Application.Views
     using System.Windows.Controls;
     using Shared.Code;
     using Shared.Models;
-    using Interfaces.Shared;
-    using static Shared.Code.PriceHelper;
-    using SectorRotationApp.Shared.ViewModels;
     using SectorRotationApp.Shared;
 
     /// <summary>

@@ -16,8 +16,6 @@ using System.Windows.Shapes;
 using System.Net.Mail;
 
 using SectorRotationApp.Shared.Models;
-using Line = SectorRotationApp.Shared.Models.Line;
-using SectorRotationApp.Shared.ViewModels;
 using SectorRotationApp.AutoComp;
 using SectorRotationApp.Controls.DynamicGrid;
 using SectorRotationApp.Interfaces;

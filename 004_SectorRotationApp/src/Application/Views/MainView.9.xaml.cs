@@ -1,18 +1,9 @@
 #region .NET libs
 
-using Microsoft.Practices.ServiceLocation;
-using Microsoft.Practices.Unity;
-using SectorRotationApp.Application.Controllers;
-using SectorRotationApp.Application.ViewModels;
-using SectorRotationApp.DataProvider.Managers.BbgApi;
-using SectorRotationApp.Interfaces.Services;
+using CommonServiceLocator;
+using Unity;
 using SectorRotationApp.Shared.Code;
-using SectorRotationApp.Shared.Core.Primitives;
-using SectorRotationApp.Shared.Core.Software;
-using SectorRotationApp.Shared.Core.ViewModels;
-using SectorRotationApp.Shared.Helpers.Helpers;
 using SectorRotationApp.Shared.Models;
-using SectorRotationApp.Utils;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

@@ -39,6 +39,27 @@ namespace SectorRotationApp.Application.Views
             lbCurrentPortfolioItems.Items.Refresh();
         }
 
+        /// <summary>
+        /// The security picked in the search box joins the portfolio being edited, and is saved
+        /// at once as a removal is.
+        /// </summary>
+        private void txtSingleSearch_ItemSelected(object sender, RoutedEventArgs e)
+        {
+            if (_viewModel.LeftPortfolio == null || string.IsNullOrEmpty(txtSingleSearch.SelectedValue))
+            {
+                return;
+            }
+            if (_viewModel.LeftPortfolio.Tickers == null)
+            {
+                _viewModel.LeftPortfolio.Tickers = new System.Collections.ObjectModel.ObservableCollection<NamedValuePair>();
+            }
+            _viewModel.LeftPortfolio.AddTicker(new NamedValuePair { Ticker = txtSingleSearch.SelectedValue, ShortName = txtSingleSearch.SelectedDescription }, true);
+            _viewModel.portfolioHasChanged = true;
+
+            OnSavePortfoliosNow("Add Portfolio Item", new System.EventArgs());
+            lbCurrentPortfolioItems.Items.Refresh();
+        }
+
         private void DeleteBenchmark(object sender, RoutedEventArgs e)
         {
             var curItem = ((Portfolio)((ListBoxItem)lvTabPortfolios.ContainerFromElement((Button)sender)).Content);
