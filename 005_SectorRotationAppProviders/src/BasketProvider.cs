@@ -133,7 +133,6 @@ namespace SectorRotationApp.Providers
                         {
                             basket.isAllCalled[filledPeriod] = true;
                         }
-                        Interlocked.Increment(ref basket._callsCompleted);
                     }
                 }
                 // As for the relative time frames, the filled count is taken once both fetches

@@ -156,7 +156,12 @@ namespace Talrotrolp.Blpapi
                 var fieldExceptions = new Element("fieldExceptions");
                 foreach (var field in fields)
                 {
-                    if (values.ContainsKey(field))
+                    string list = Path.Combine(SecurityFolder(security), field + ".txt");
+                    if (File.Exists(list))
+                    {
+                        fieldData.Add(WeightList(field, list));
+                    }
+                    else if (values.ContainsKey(field))
                     {
                         fieldData.Add(new Element(field, values[field]));
                     }
@@ -169,6 +174,20 @@ namespace Talrotrolp.Blpapi
                 securityData.AppendValue(data.Add(fieldData).Add(fieldExceptions));
             }
             return new Message("ReferenceDataResponse", correlationId, securityData);
+        }
+
+        /// <summary>
+        /// A list field, such as an index's members: an array of {security, weight}, one per line
+        /// of its file.
+        /// </summary>
+        private static Element WeightList(string field, string path)
+        {
+            var list = new Element(field);
+            foreach (var member in ReadPairs(path))
+            {
+                list.AppendValue(new Element(field).Add(new Element("security", member.Key)).Add(new Element("weight", member.Value)));
+            }
+            return list;
         }
 
         /// <summary>

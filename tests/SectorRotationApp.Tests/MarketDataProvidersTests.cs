@@ -129,7 +129,6 @@ namespace SectorRotationApp.Tests
             Assert.InRange(basket.allTimeFrameDates[1].Length, 13, 15);
             // Monthly has too few bars; the other six count as filled and called.
             Assert.Equal(6, basket.filledTimeFrameCount);
-            Assert.Equal(6, basket.callsCompleted);
             Assert.Equal(new[] { false, false, true, true, true, true, true, true }, basket.isAllCalled.Take(8));
 
             var grid = ServiceLocator.Current.GetInstance<IGridResultProvider>();

@@ -517,7 +517,7 @@ namespace SectorRotationApp.Providers.Calculation
         /// fraction of that level, and sets the reversal flags. Nothing is done when ReversalPrice
         /// is 0, or when no last price, adjusted or relative, nor Close is available.
         /// </summary>
-        private static void CalcTriggerPct(HeatMapElement ElementToUpdate)
+        public static void CalcTriggerPct(HeatMapElement ElementToUpdate)
         {
             double triggerPC = 0;
 

@@ -7,6 +7,7 @@ using System.Threading;
 using Talrotrolp.Blpapi;
 using SectorRotationApp.Interfaces;
 using SectorRotationApp.Shared;
+using SectorRotationApp.Shared.Models;
 
 namespace SectorRotationApp.Providers.MarketData
 {
@@ -36,6 +37,17 @@ namespace SectorRotationApp.Providers.MarketData
         private static readonly Name BAR_TICK_DATA = new Name("barTickData");
         private static readonly Name DATE = new Name("date");
         private static readonly Name TIME = new Name("time");
+        private static readonly Name WEIGHT = new Name("weight");
+
+        /// <summary>
+        /// Fields whose value is a list of securities with weights: an index's members and its
+        /// groups.
+        /// </summary>
+        private static readonly Dictionary<string, ReferenceType.refType> weightFields = new Dictionary<string, ReferenceType.refType>
+        {
+            { "INDX_MWEIGHT", ReferenceType.refType.members },
+            { "INDX_GWEIGHT", ReferenceType.refType.sectors }
+        };
 
         private static readonly List<string> historyFields = new List<string> { "PX_LAST", "OPEN", "HIGH", "LOW", "VOLUME" };
         private static readonly List<string> barFields = new List<string> { "close", "open", "high", "low", "volume" };
@@ -179,8 +191,14 @@ namespace SectorRotationApp.Providers.MarketData
                             continue;
                         }
                         var fieldData = data.GetElement(FIELD_DATA);
-                        foreach (var field in results.First(r => r.Ticker == ticker).DataFields.Where(f => fieldData.HasElement(f.Name)))
+                        var result = results.First(r => r.Ticker == ticker);
+                        foreach (var field in result.DataFields.Where(f => fieldData.HasElement(f.Name)))
                         {
+                            if (weightFields.ContainsKey(field.Name))
+                            {
+                                SetWeights(result, fieldData.GetElement(new Name(field.Name)), weightFields[field.Name]);
+                                continue;
+                            }
                             field.Value = Value(fieldData.GetElementAsString(new Name(field.Name)));
                         }
                         var fieldExceptions = data.GetElement(FIELD_EXCEPTIONS);
@@ -197,6 +215,22 @@ namespace SectorRotationApp.Providers.MarketData
                     // The waiting caller is released even when the answer could not be read.
                     Monitor.Pulse(results);
                 }
+            }
+        }
+
+        /// <summary>
+        /// The securities of a list field and their weights, in the list's order.
+        /// </summary>
+        private static void SetWeights(IReferenceDataSyncResult result, Element list, ReferenceType.refType type)
+        {
+            result.ReferenceDataDtype = type;
+            result.Tickers = new List<StaticData>();
+            result.Weights = new List<double>();
+            for (int i = 0; i < list.NumValues; i++)
+            {
+                var member = list.GetValueAsElement(i);
+                result.Tickers.Add(new StaticData { Ticker = member.GetElementAsString(SECURITY) });
+                result.Weights.Add(member.GetElementAsFloat64(WEIGHT));
             }
         }
 

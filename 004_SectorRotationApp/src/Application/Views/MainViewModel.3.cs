@@ -399,6 +399,7 @@ namespace SectorRotationApp.Application.Views
                 (basket._callsCompleted, basket._isAllCalculated) = (0, 0);
                 // There are 11 slots, indexed by period number, which covers periods 1 to 10.
                 basket.isAllCalled = new bool[11];
+                basket.isLocalAllCalled = new bool[11];
                 basket.isRelative = leftPortfolio.IsRelative || !String.IsNullOrEmpty(basket.Pair);
                 if (basket.isRelative)
                 {

@@ -396,9 +396,8 @@ namespace SectorRotationApp.Application.Views
                     hme.Row = row1;
                     if (sortParams != null && sortParams.InitialRealTimeElements != null)
                     {
-                        // Matching uses pair OR ticker, so one initial element can be added under
-                        // several sorted rows and take the last row number assigned.
-                        foreach (var rt in sortParams.InitialRealTimeElements.Where(e => (e.Pair == hme.Pair || e.Ticker == hme.Ticker)).OrderBy(e => e.Row).ToList())
+                        // The initial elements of the row's ticker and pair take its row number.
+                        foreach (var rt in sortParams.InitialRealTimeElements.Where(e => (e.Pair == hme.Pair && e.Ticker == hme.Ticker)).OrderBy(e => e.Row).ToList())
                         {
                             rt.Row = row1;
                             rtElements.Add(rt);
@@ -410,7 +409,7 @@ namespace SectorRotationApp.Application.Views
                     }
 
                     // Expand sector elements into full grid rows using the full elements list.
-                    foreach (var element in gridElementList.Where(e => (e.Pair == hme.Pair || e.Ticker == hme.Ticker)).OrderBy(e => e.Row).ToList())
+                    foreach (var element in gridElementList.Where(e => (e.Pair == hme.Pair && e.Ticker == hme.Ticker)).OrderBy(e => e.Row).ToList())
                     {
                         element.Row = row1;
                         elements.Add(element);
@@ -437,7 +436,7 @@ namespace SectorRotationApp.Application.Views
                         rtElements.Add(hme);
 
                         // Expand sector elements into full grid rows using the full elements list.
-                        var MyElms = gridElementList.Where(e => (e.Pair == hme.Pair || e.Ticker == hme.Ticker)).OrderByDescending(e => e.Date).Take(BlankElementAlgoSize).OrderBy(e => e.Date).ToList();
+                        var MyElms = gridElementList.Where(e => (e.Pair == hme.Pair && e.Ticker == hme.Ticker)).OrderByDescending(e => e.Date).Take(BlankElementAlgoSize).OrderBy(e => e.Date).ToList();
                         Gap = 0;
                         // The +1 makes the blank count come out right. For example, 60 history
                         // cells gives elecount 61 and difference 39. Columns 0 to 39 become 40
