@@ -136,8 +136,8 @@ namespace Talrotrolp.Blpapi
         }
 
         /// <summary>
-        /// The requested fields of each security from its newest values; a field it does not hold
-        /// comes back in fieldExceptions.
+        /// The requested fields of each security from its newest values, a list field from its
+        /// file; a field it does not hold comes back in fieldExceptions.
         /// </summary>
         private Message ReferenceData(Request request, CorrelationID correlationId)
         {

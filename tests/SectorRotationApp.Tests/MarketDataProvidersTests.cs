@@ -44,23 +44,30 @@ namespace SectorRotationApp.Tests
             File.WriteAllText(Path.Combine(_folder, "lists", "PORTFOLIO", "Tech.txt"), "AAA US Equity\t10\nBBB US Equity\n");
             Environment.SetEnvironmentVariable("TALROTRO_DATA_DIR", _folder);
 
-            // The registrations of MainView.InitializeViewModel. Unity 5 refuses an InjectionFactory
-            // beside a mapped type, so the search provider is registered without SearchProvider as
-            // the type argument, as MainView must register it too.
-            _container.RegisterType<SessionManager>(new ContainerControlledLifetimeManager());
-            _container.RegisterType<IBasketProvider, BasketProvider>(new ContainerControlledLifetimeManager());
-            _container.RegisterType<IMarketDataProvider, MarketDataProvider>(new ContainerControlledLifetimeManager());
-            _container.RegisterType<ISubscriptionDataProvider, SubscriptionDataProvider>(new ContainerControlledLifetimeManager());
-            _container.RegisterType<IListSearchDataProvider, ListSearchDataProvider>(new ContainerControlledLifetimeManager());
-            _container.RegisterType<IInstrumentSearchDataProvider, InstrumentSearchDataProvider>(new ContainerControlledLifetimeManager());
-            _container.RegisterType<ISearchProvider>(new ContainerControlledLifetimeManager(),
-                new InjectionFactory(c => new SearchProvider(c.Resolve<SessionManager>(), c.Resolve<IInstrumentSearchDataProvider>(), c.Resolve<IListSearchDataProvider>())));
-            _container.RegisterType<IGridResultProvider, GridResultProvider>(new ContainerControlledLifetimeManager());
-            var locator = new UnityServiceLocator(_container);
-            ServiceLocator.SetLocatorProvider(() => locator);
-
+            RegisterProviders(_container);
             _provider = ServiceLocator.Current.GetInstance<IBasketProvider>();
-            var session = _container.Resolve<SessionManager>();
+        }
+
+        /// <summary>
+        /// The registrations of MainView.InitializeViewModel, the service locator pointed at them
+        /// and the session started. Unity 5 refuses an InjectionFactory beside a mapped type, so
+        /// the search provider is registered without SearchProvider as the type argument, as
+        /// MainView must register it too.
+        /// </summary>
+        internal static void RegisterProviders(UnityContainer container)
+        {
+            container.RegisterType<SessionManager>(new ContainerControlledLifetimeManager());
+            container.RegisterType<IBasketProvider, BasketProvider>(new ContainerControlledLifetimeManager());
+            container.RegisterType<IMarketDataProvider, MarketDataProvider>(new ContainerControlledLifetimeManager());
+            container.RegisterType<ISubscriptionDataProvider, SubscriptionDataProvider>(new ContainerControlledLifetimeManager());
+            container.RegisterType<IListSearchDataProvider, ListSearchDataProvider>(new ContainerControlledLifetimeManager());
+            container.RegisterType<IInstrumentSearchDataProvider, InstrumentSearchDataProvider>(new ContainerControlledLifetimeManager());
+            container.RegisterType<ISearchProvider>(new ContainerControlledLifetimeManager(),
+                new InjectionFactory(c => new SearchProvider(c.Resolve<SessionManager>(), c.Resolve<IInstrumentSearchDataProvider>(), c.Resolve<IListSearchDataProvider>())));
+            container.RegisterType<IGridResultProvider, GridResultProvider>(new ContainerControlledLifetimeManager());
+            var locator = new UnityServiceLocator(container);
+            ServiceLocator.SetLocatorProvider(() => locator);
+            var session = container.Resolve<SessionManager>();
             session.Initialize();
             session.ApplyPendingUpdates();
         }

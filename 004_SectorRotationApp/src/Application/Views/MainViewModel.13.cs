@@ -274,7 +274,7 @@ namespace SectorRotationApp.Application.Views
         {
             lock (timerLock)
             {
-                if (timerCreated)
+                if (timerCreated || started)
                 {
                     return;
                 }
@@ -355,6 +355,12 @@ namespace SectorRotationApp.Application.Views
             TempBaskets = baskets;
             tempBenchBaskets = BenchmarkBasket;
             tempPortfolio = LeftPortfolio;
+            if (tempPortfolio != null)
+            {
+                // The view calculates from a copy of it from now on (a change of mode), which
+                // must count as the left grid's.
+                tempPortfolio.IsLeftPortfolio = CalculationPortfolio.IsLeftPortfolio;
+            }
             tempCurrencyBaskets = CurrencyBaskets;
             if (rows.Count > 0 && (selectedBasket == null || !baskets.Contains(selectedBasket)))
             {

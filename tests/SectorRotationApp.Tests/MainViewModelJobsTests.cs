@@ -1,0 +1,253 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using System.Threading;
+using CommonServiceLocator;
+using SectorRotationApp.Application.Views;
+using SectorRotationApp.BelreLiaCalcType;
+using SectorRotationApp.Interfaces;
+using SectorRotationApp.Shared;
+using SectorRotationApp.Shared.Models;
+using Unity;
+using Xunit;
+
+namespace SectorRotationApp.Tests
+{
+    /// <summary>
+    /// The view model's grid, sort, real-time and drill-down jobs and the view's search box, with
+    /// the providers registered as MainView registers them over a data folder each test writes:
+    /// 400 daily bars of two stocks and an index up to the start of yesterday (UTC). The view model
+    /// is made without its constructor, which takes a WPF Dispatcher.
+    /// </summary>
+    public class MainViewModelJobsTests : IDisposable
+    {
+        private const BindingFlags Flags = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance;
+        private static readonly DateTime End = DateTime.UtcNow.Date.AddDays(-1);
+        private readonly string _folder = Path.Combine(Path.GetTempPath(), "torriza-jobs-" + Guid.NewGuid().ToString("N"));
+        private readonly string _previous = Environment.GetEnvironmentVariable("TALROTRO_DATA_DIR");
+        private readonly UnityContainer _container = new UnityContainer();
+        private readonly List<MainViewModel> _viewModels = new List<MainViewModel>();
+
+        public MainViewModelJobsTests()
+        {
+            var securities = new[] { "AAA US Equity", "BBB US Equity", "SPX Index" };
+            for (int s = 0; s < securities.Length; s++)
+            {
+                string folder = Directory.CreateDirectory(Path.Combine(_folder, "securities", securities[s])).FullName;
+                File.WriteAllLines(Path.Combine(folder, "daily.csv"), Enumerable.Range(0, 400).Select(i =>
+                {
+                    double close = 100 + 10 * Math.Sin((i + 5 * s) / 12.0) + i * 0.02;
+                    return string.Format(CultureInfo.InvariantCulture, "{0:yyyy-MM-dd},{1},{2},{3},{4},1000", End.AddDays(i - 399), close - 0.5, close + 1, close - 1, close);
+                }));
+            }
+            File.WriteAllText(Path.Combine(_folder, "securities", "AAA US Equity", "fields.txt"), "NAME\tAlpha Inc\n");
+            File.WriteAllText(Path.Combine(_folder, "securities.txt"), "AAA US Equity\tAlpha Inc\nBBB US Equity\tBeta Corp\n");
+            Environment.SetEnvironmentVariable("TALROTRO_DATA_DIR", _folder);
+
+            MarketDataProvidersTests.RegisterProviders(_container);
+        }
+
+        public void Dispose()
+        {
+            foreach (var viewModel in _viewModels)
+            {
+                viewModel.bgTokenSource.Cancel();
+                ((System.Timers.Timer)Field("timer").GetValue(viewModel))?.Dispose();
+            }
+            _container.Dispose();
+            Environment.SetEnvironmentVariable("TALROTRO_DATA_DIR", _previous);
+            Directory.Delete(_folder, true);
+        }
+
+        private static FieldInfo Field(string name)
+        {
+            return typeof(MainViewModel).GetField(name, Flags);
+        }
+
+        private static object Call(MainViewModel viewModel, string method, params object[] args)
+        {
+            return typeof(MainViewModel).GetMethod(method, Flags).Invoke(viewModel, args);
+        }
+
+        /// <summary>
+        /// What the constructor and the field initialisers give these jobs.
+        /// </summary>
+        private MainViewModel NewViewModel()
+        {
+            var viewModel = (MainViewModel)RuntimeHelpers.GetUninitializedObject(typeof(MainViewModel));
+            foreach (var name in new[] { "thisLock", "gridLock", "mtfLock", "timerLock", "_timerLock", "checkStatusLock", "_calculationLock", "_calculationQueue",
+                "_memoryMonitor", "bgTokenSource", "realTimeHeatMapElements", "visibleHeatMapElements", "_tempHeatMapElements", "_allRealtimeHeatMapElements", "_baseCurrencies" })
+            {
+                Field(name).SetValue(viewModel, Activator.CreateInstance(Field(name).FieldType, true));
+            }
+            Field("_semaphoreBasket").SetValue(viewModel, new SemaphoreSlim(4, 4));
+            MainViewModel.PeriodEnum = GlobalPeriodSettings.PeriodEnum;
+            viewModel.AssignPeriods();
+            _viewModels.Add(viewModel);
+            return viewModel;
+        }
+
+        private static HeatMapElement Element(string ticker, bool isGain, double pivotScore, int daysBack)
+        {
+            return new HeatMapElement { Ticker = ticker, Pair = "", IsGain = isGain, PivotScore = pivotScore, AlgoSize = 1, BackColour = 100, ElementDate = End.AddDays(-daysBack) };
+        }
+
+        /// <summary>
+        /// GetTalrotroStaticData fetches the baskets' fields and prices, the callbacks send each
+        /// basket's periods to GridResultProvider. Resultprovider_GridResultDataUpdate, which stores
+        /// the results, posts its progress to the WPF dispatcher and so cannot run here (nor can
+        /// FinaliseGrid, which posts WorkEnded): the results are stored as it stores a first
+        /// result, and the grid is built by FinaliseGrid's BuildGrid.
+        /// </summary>
+        [Fact]
+        public void LoadPath_FromBasketsThroughTheProvidersToAFinishedGrid()
+        {
+            var viewModel = NewViewModel();
+            viewModel.LeftPortfolio = viewModel.CalculationPortfolio = new Portfolio { Id = "P", TimePeriod = 3 };
+            var aaa = new Basket { Ticker = "AAA US Equity", RpBasketType = BasketType.portfolio };
+            var bbb = new Basket { Ticker = "BBB US Equity", RpBasketType = BasketType.portfolio };
+            viewModel.baskets = new List<Basket> { aaa, bbb };
+            var results = new ConcurrentQueue<IGridRequestResult>();
+            var grid = ServiceLocator.Current.GetInstance<IGridResultProvider>();
+            grid.GridResultDataUpdate += results.Enqueue;
+            grid.ScrubbedResultCall += (s, e) => { };
+
+            Call(viewModel, "GetTalrotroStaticData");
+
+            // Weekly and daily have enough bars; monthly and the intraday periods (no bars) not.
+            Assert.True(SpinWait.SpinUntil(() => results.Count >= 4, 30000));
+            Assert.Equal(new[] { "AAA US EQUITY 2", "AAA US EQUITY 3", "BBB US EQUITY 2", "BBB US EQUITY 3" }, results.Select(r => r.Ticker + " " + r.TimePeriod).OrderBy(k => k));
+            Assert.Equal(new[] { false, true, true, false }, new[] { 1, 2, 3, 4 }.Select(p => aaa.hasSufficientBasketData[p]));
+            Assert.Equal("Alpha Inc", aaa.Name);
+            foreach (var result in results)
+            {
+                var key = new TickerTimeFrame(result.Ticker, result.Pair, result.TimePeriod);
+                viewModel.tempHeatMapElements[key] = new ConcurrentStack<HeatMapElement>(result.GridCalcResults);
+                viewModel.AllRealtimeHeatMapElements[key] = result.GridCalcResults.Last();
+            }
+
+            Assert.True((bool)Call(viewModel, "BuildGrid"));
+
+            Assert.Equal(new[] { "AAA US EQUITY 1", "BBB US EQUITY 2" }, viewModel.RealTimeHeatMapElements.Select(k => k.Ticker + " " + k.Row));
+            Assert.Equal(results.Where(r => r.TimePeriod == 3).Sum(r => r.GridCalcResults.Count), viewModel.VisibleHeatMapElements.Count);
+            Assert.All(viewModel.VisibleHeatMapElements, k => Assert.Equal(3, k.timePeriod));
+            Assert.All(viewModel.VisibleHeatMapElements, k => Assert.Equal(k.Ticker == aaa.Ticker ? 1 : 2, k.Row));
+            Assert.Same(aaa, viewModel.SelectedBasket);
+        }
+
+        [Theory]
+        [InlineData(MainViewModel.SortEnum.Name, "AAA,BBB,CCC")]
+        [InlineData(MainViewModel.SortEnum.Strength, "CCC,AAA,BBB")]
+        public void SortHeatMap_OrdersTheRowsAndTheirCellsByThePortfoliosSort(MainViewModel.SortEnum sort, string order)
+        {
+            var viewModel = NewViewModel();
+            viewModel.LeftPortfolio = new Portfolio { Sort = (int)sort };
+            viewModel.RealTimeHeatMapElements = new List<HeatMapElement> { Element("CCC", true, 60, 0), Element("AAA", true, 30, 0), Element("BBB", false, 40, 0) };
+            viewModel.VisibleHeatMapElements = viewModel.RealTimeHeatMapElements.SelectMany(k => new[] { Element(k.Ticker, !k.IsGain, 10, 1), k }).ToList();
+            var request = new SortParameters { IsleftGrid = true, SortType = sortType.UpdateAll };
+            object started = null;
+            object ended = null;
+            using (var done = new ManualResetEventSlim())
+            {
+                viewModel.StartSort += (s, e) => started = s;
+                viewModel.EndSort += (s, e) => { ended = s; done.Set(); };
+
+                viewModel.SortHeatMap(request, "Test");
+
+                Assert.True(done.Wait(10000));
+            }
+            Assert.Same(request, started);
+            Assert.Same(request, ended);
+            Assert.Equal(order, string.Join(",", viewModel.RealTimeHeatMapElements.Select(k => k.Ticker)));
+            Assert.Equal(new[] { 1, 2, 3 }, viewModel.RealTimeHeatMapElements.Select(k => k.Row));
+            Assert.Equal(6, viewModel.VisibleHeatMapElements.Count);
+            Assert.All(viewModel.VisibleHeatMapElements, k => Assert.Equal(viewModel.RealTimeHeatMapElements.Single(r => r.Ticker == k.Ticker).Row, k.Row));
+        }
+
+        /// <summary>
+        /// The merge itself is in Resultprovider_GridResultDataUpdate, which cannot run here: it
+        /// finds the stored bar (the ticker's case may differ) and replaces it only when
+        /// IsMaterialBarChange says so.
+        /// </summary>
+        [Fact]
+        public void RealtimeMerge_ReplacesAChangedBarAndKeepsAnUnchangedOne()
+        {
+            var viewModel = NewViewModel();
+            var stored = Element("AAA US Equity", true, 30, 0);
+            stored.Open = 1;
+            stored.Close = 2;
+            var key = new TickerTimeFrame(stored.Ticker, "", 3);
+            viewModel.tempHeatMapElements[key] = new ConcurrentStack<HeatMapElement>(new[] { stored });
+            viewModel.AllRealtimeHeatMapElements[key] = stored;
+            var changed = stored.ShallowCopy();
+            changed.Close = 2.5;
+
+            var args = new object[] { "aaa us equity", "", 3, null };
+            Assert.True((bool)Call(viewModel, "TryGetExistingRealtimeElement", args));
+            Assert.Same(stored, args[3]);
+            Assert.False((bool)Call(viewModel, "IsMaterialBarChange", stored, stored.ShallowCopy(), 3));
+            Assert.True((bool)Call(viewModel, "IsMaterialBarChange", stored, changed, 3));
+            Assert.True((bool)Call(viewModel, "IsMaterialBarChange", null, changed, 3));
+        }
+
+        [Fact]
+        public void LiveBenchmarkPrice_GivesTheRelativeRowsTheirRelativePrice()
+        {
+            var viewModel = NewViewModel();
+            var element = new HeatMapElement { Ticker = "AAA US Equity", isRelative = true, CalculationMethod = CalcType.NO_CURRENCY };
+            element.PX_LAST = 50;
+            viewModel.AllRealtimeHeatMapElements[new TickerTimeFrame(element.Ticker, "", 3)] = element;
+            var benchmark = new Basket { Ticker = "SPX Index", RpBasketType = BasketType.benchmark, BSKT_MULT_FACTOR = 2 };
+            viewModel.BenchmarkBasket = benchmark;
+            var provider = ServiceLocator.Current.GetInstance<IBasketProvider>();
+            provider.TalrotroDataUpdate += (Action<IMarketDataSubscription>)Delegate.CreateDelegate(typeof(Action<IMarketDataSubscription>), viewModel, "provider_TalrotroDataUpdate");
+
+            // A filled basket is subscribed to its live fields, which come at once.
+            provider.PopulateMarketData(benchmark, 3, b => { });
+
+            Assert.True(SpinWait.SpinUntil(() => element.PX_LAST_RELATIVE != 0, 10000));
+            Assert.Equal(50 / (benchmark.PX_LAST / 2), element.PX_LAST_RELATIVE, 9);
+        }
+
+        [Theory]
+        [InlineData("GetStockConstituents", "INDX_MWEIGHT", "SPX Index Members")]
+        [InlineData("GetSectorConstituents", "INDX_GWEIGHT", "SPX Index Sectors")]
+        public void Constituents_OfAnIndexBecomeAPortfolioHeaviestFirst(string job, string field, string name)
+        {
+            File.WriteAllText(Path.Combine(_folder, "securities", "SPX Index", field + ".txt"), "AAA US Equity\t2.5\nBBB US Equity\t7.5\n");
+            var viewModel = NewViewModel();
+            viewModel.LeftPortfolio = new Portfolio { Group = "Tab", TimePeriod = 3 };
+            object shown = null;
+            object ended = null;
+            viewModel.ShowPortfoliosNow += (s, e) => shown = s;
+            viewModel.EndGetMembers += (s, e) => ended = s;
+
+            typeof(MainViewModel).GetMethod(job).Invoke(viewModel, new object[] { "SPX Index" });
+
+            var portfolio = Assert.Single(viewModel.Portfolios);
+            Assert.Same(portfolio, shown);
+            Assert.Equal("SPX Index", ended);
+            Assert.Equal(new[] { name, "SPX Index", "Tab" }, new[] { portfolio.Name, portfolio.Benchmark, portfolio.Group });
+            Assert.Equal(new[] { "BBB US EQUITY", "AAA US EQUITY" }, portfolio.Tickers.Select(k => k.Ticker));
+        }
+
+        /// <summary>
+        /// TextBoxAutoComplete's default provider, which reaches the search through the service
+        /// locator as the view does.
+        /// </summary>
+        [Fact]
+        public void SearchBoxProvider_FindsSecuritiesWithTheirDescriptions()
+        {
+            var search = new MyDataProviderEng();
+
+            Assert.Equal(new Dictionary<object, string> { { "AAA US EQUITY", "ALPHA INC" } }, search.DoSearch("alpha").Results);
+            Assert.Equal(2, search.DoSearch("us equity").Results.Count);
+            Assert.Equal(new Dictionary<object, string> { { "BBB US EQUITY", "BETA CORP" } }, search.SearchByKey("BBB US EQUITY").Results);
+        }
+    }
+}
