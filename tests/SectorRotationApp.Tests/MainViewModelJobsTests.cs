@@ -35,13 +35,12 @@ namespace SectorRotationApp.Tests
 
         public MainViewModelJobsTests()
         {
-            var securities = new[] { "AAA US Equity", "BBB US Equity", "SPX Index" };
-            for (int s = 0; s < securities.Length; s++)
+            foreach (var security in new[] { "AAA US Equity", "BBB US Equity", "SPX Index" })
             {
-                string folder = Directory.CreateDirectory(Path.Combine(_folder, "securities", securities[s])).FullName;
+                string folder = Directory.CreateDirectory(Path.Combine(_folder, "securities", security)).FullName;
                 File.WriteAllLines(Path.Combine(folder, "daily.csv"), Enumerable.Range(0, 400).Select(i =>
                 {
-                    double close = 100 + 10 * Math.Sin((i + 5 * s) / 12.0) + i * 0.02;
+                    double close = 100 + 10 * Math.Sin(i / 12.0) + i * 0.02;
                     return string.Format(CultureInfo.InvariantCulture, "{0:yyyy-MM-dd},{1},{2},{3},{4},1000", End.AddDays(i - 399), close - 0.5, close + 1, close - 1, close);
                 }));
             }
@@ -138,6 +137,25 @@ namespace SectorRotationApp.Tests
             Assert.All(viewModel.VisibleHeatMapElements, k => Assert.Equal(3, k.timePeriod));
             Assert.All(viewModel.VisibleHeatMapElements, k => Assert.Equal(k.Ticker == aaa.Ticker ? 1 : 2, k.Row));
             Assert.Same(aaa, viewModel.SelectedBasket);
+
+            // FinaliseGrid's statistics of a full load: each stored period through GridResultProvider
+            // into perfCounters, each basket counted once, then LongStatsComplete. One period at a
+            // time: RowPerformance reads and writes the newest elements of the other periods.
+            viewModel.SetInitialSetups(true);
+            viewModel.perfCounters = new ConcurrentDictionary<TickerTimeFrame, PerformanceStatistics>();
+            object statsEnded = null;
+            viewModel.LongStatsComplete += (s, e) => statsEnded = s;
+            int longResults = 0;
+            grid.PerformanceLongUpdate += (Action<IGridRequestResult>)Delegate.CreateDelegate(typeof(Action<IGridRequestResult>), viewModel, "Resultprovider_PerformanceLongUpdate");
+            grid.PerformanceLongUpdate += r => Interlocked.Increment(ref longResults);
+            foreach (var key in viewModel.tempHeatMapElements.Select(k => k.Key).ToList())
+            {
+                int before = longResults;
+                Call(viewModel, "ProcessWorkItems", key.Ticker == aaa.Ticker ? aaa : bbb, key);
+                Assert.True(SpinWait.SpinUntil(() => longResults > before, 10000));
+            }
+            Assert.Equal("Completed", statsEnded);
+            Assert.Equal(new[] { "AAA US EQUITY", "BBB US EQUITY" }, viewModel.perfCounters.Select(k => k.Key.Ticker).Distinct().OrderBy(k => k));
         }
 
         [Theory]

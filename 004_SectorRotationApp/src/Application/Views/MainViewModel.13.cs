@@ -158,7 +158,8 @@ namespace SectorRotationApp.Application.Views
                     {
                         int p = pb.periodNumber;
                         basket.hasSufficientBasketData[p] = HasBars(basket, p);
-                        basket.hasSufficientCurrencyData[p] = CheckCurrencyDataAvailability(basket, pb);
+                        // With no crosses the currency flag stays as the request set it.
+                        basket.hasSufficientCurrencyData[p] = CurrencyBaskets == null ? basket.hasSufficientCurrencyData[p] : CheckCurrencyDataAvailability(basket, pb);
                         basket.hasSufficientBenchData[p] = !basket.isRelative || HasBars(bench, p);
                         basket.hasSufficientBenchCcyData[p] = CheckBenchmarkCurrencyDataAvailability(basket, pb);
                         if (basket.hasSufficientBasketData[p] && basket.hasSufficientCurrencyData[p] && basket.hasSufficientBenchData[p] && basket.hasSufficientBenchCcyData[p]
@@ -664,7 +665,6 @@ namespace SectorRotationApp.Application.Views
 
         private void SortingWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            isManualSort = false;
             EndSort?.Invoke(e.Result, EventArgs.Empty);
             SortParameters pending;
             lock (thisLock)
