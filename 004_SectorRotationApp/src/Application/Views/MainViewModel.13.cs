@@ -49,7 +49,7 @@ namespace SectorRotationApp.Application.Views
             Interlocked.Exchange(ref _completionCount, 0);
             Interlocked.Exchange(ref _gridCountReference, 0);
             Interlocked.Exchange(ref _outstandingRequests, 0);
-            Interlocked.Exchange(ref _basketCount, baskets.Count(k => k.RpBasketType == BasketType.Numerator && !string.IsNullOrEmpty(k.Ticker)));
+            ResetBasketCount();
             tempHeatMapElements = new ConcurrentDictionary<TickerTimeFrame, ConcurrentStack<HeatMapElement>>();
             AllRealtimeHeatMapElements = new ConcurrentDictionary<TickerTimeFrame, HeatMapElement>();
             var staticBaskets = BenchmarkBasket == null ? baskets.ToList() : baskets.Concat(new[] { BenchmarkBasket }).ToList();
@@ -58,6 +58,14 @@ namespace SectorRotationApp.Application.Views
                 ServiceLocator.Current.GetInstance<IBasketProvider>().PopulateReferenceData(staticBaskets, staticFields);
                 PopulateTalrotroPriceData(state);
             }), bgTokenSource.Token);
+        }
+
+        /// <summary>
+        /// Every run expects each numerator; those without data are taken out of it again.
+        /// </summary>
+        private void ResetBasketCount()
+        {
+            Interlocked.Exchange(ref _basketCount, baskets.Count(k => k.RpBasketType == BasketType.Numerator && !string.IsNullOrEmpty(k.Ticker)));
         }
 
         private static void RunLogged(string name, Action work)
@@ -389,6 +397,7 @@ namespace SectorRotationApp.Application.Views
         {
             Interlocked.Exchange(ref _completionCount, 0);
             Interlocked.Exchange(ref _outstandingRequests, 0);
+            ResetBasketCount();
             ThreadPool.QueueUserWorkItem(state => RunLogged("PopulateTalrotroDataLatest", PopulateTalrotroDataLatest), bgTokenSource.Token);
         }
 

@@ -348,6 +348,7 @@ namespace SectorRotationApp.Application.Views
             // Otherwise results left over from the earlier mode could finish the new run early.
             isPerformanceCompleted = isPerformanceShortCompleted = started = timerCreated = false;
             (_completedPerformanceCountShort, _completedPerformanceCount, _gridCountReference, _completionCount, _outstandingCalcCalls) = (0, 0, 0, 0, 0);
+            ResetBasketCount();
             ResetDisplayTimeFrameTracking();
             perfCounters = new ConcurrentDictionary<TickerTimeFrame, PerformanceStatistics>();
             perfCountersShort = new ConcurrentDictionary<TickerTimeFrame, PerformanceStatistics>();
