@@ -348,6 +348,7 @@ namespace SectorRotationApp.Application.Views
             // Otherwise results left over from the earlier mode could finish the new run early.
             isPerformanceCompleted = isPerformanceShortCompleted = started = timerCreated = false;
             (_completedPerformanceCountShort, _completedPerformanceCount, _gridCountReference, _completionCount, _outstandingCalcCalls) = (0, 0, 0, 0, 0);
+            ResetBasketCount();
             ResetDisplayTimeFrameTracking();
             perfCounters = new ConcurrentDictionary<TickerTimeFrame, PerformanceStatistics>();
             perfCountersShort = new ConcurrentDictionary<TickerTimeFrame, PerformanceStatistics>();
@@ -399,6 +400,7 @@ namespace SectorRotationApp.Application.Views
                 (basket._callsCompleted, basket._isAllCalculated) = (0, 0);
                 // There are 11 slots, indexed by period number, which covers periods 1 to 10.
                 basket.isAllCalled = new bool[11];
+                basket.isLocalAllCalled = new bool[11];
                 basket.isRelative = leftPortfolio.IsRelative || !String.IsNullOrEmpty(basket.Pair);
                 if (basket.isRelative)
                 {
