@@ -334,7 +334,13 @@ namespace SectorRotationApp.Application.Views
         {
             var sources = result.Sources.Where(k => !ListTypes.ExcludedListName.ContainsKey(k.SourceId ?? string.Empty)).OrderBy(k => k.SortPos).ToList();
             ListTypes.AddNewListTypes(sources);
-            _UuIds = sources.Where(k => k.UuIds != null).SelectMany(k => k.UuIds).GroupBy(k => k.Key).ToDictionary(k => k.Key, k => k.Sum(l => l.Value));
+            var uuIds = new Dictionary<string, int> { { ALL_UUIDS_STRING, 0 } };
+            foreach (var uuId in sources.Where(k => k.UuIds != null).SelectMany(k => k.UuIds))
+            {
+                uuIds[uuId.Key] = (uuIds.TryGetValue(uuId.Key, out int count) ? count : 0) + uuId.Value;
+                uuIds[ALL_UUIDS_STRING] += uuId.Value;
+            }
+            UuIds = uuIds;
             SourceList = sources;
         }
 
@@ -1050,6 +1056,21 @@ namespace SectorRotationApp.Application.Views
                 OnPropertyChanged("SourceList");
             }
         }
+
+        public Dictionary<string, int> UuIds
+        {
+            get { return _UuIds; }
+            set
+            {
+                _UuIds = value;
+                OnPropertyChanged("UuIds");
+            }
+        }
+
+        /// <summary>
+        /// Volume bars instead of price bars for the next load's calculations.
+        /// </summary>
+        public bool IsVolume { get; set; }
 
         public KeyValuePair<string, int> UuIdFilter
         {

@@ -200,7 +200,7 @@ namespace SectorRotationApp.Application.Views
                         benchCcyBasketMultiplier = benchCcy?.BSKT_MULT_FACTOR ?? 1,
                         benchInstrumentMultiplier = bench?.BSKT_MULT_FACTOR ?? 1,
                         timerStarted = timerStarted,
-                        isVolume = false,
+                        isVolume = IsVolume,
                         calculateStats = true
                     });
                 }
