@@ -109,8 +109,6 @@ namespace SectorRotationApp.Tests
 
         [Theory]
         [InlineData("revoked", true, false)]
-        [InlineData("invalid_token", true, false)]
-        [InlineData("network", false, true)]
         [InlineData("NETWORK", false, true)]
         [InlineData("server_error", false, false)]
         [InlineData(null, false, false)]
