@@ -11,13 +11,17 @@ namespace SectorRotationApp.Tests
 {
     // Registration is process-wide, so one fixture makes a call before registering, then registers
     // this signed assembly with the terminal stand-in, whose function log goes to a temp folder.
+    // BlpApi's own error log lands under the temp path, so that is pointed at the folder too.
     public class TerminalApiExFixture : IDisposable
     {
         public readonly string Folder = Path.Combine(Path.GetTempPath(), "TerminalApiExTests-" + Guid.NewGuid());
         public readonly Exception CallBeforeRegistration;
+        private readonly string _oldTemp = Environment.GetEnvironmentVariable("TMPDIR");
 
         public TerminalApiExFixture()
         {
+            Directory.CreateDirectory(Folder);
+            Environment.SetEnvironmentVariable("TMPDIR", Folder);
             Environment.SetEnvironmentVariable("TALROTRO_TERMINAL_LOG", LogPath);
             try
             {
@@ -34,6 +38,8 @@ namespace SectorRotationApp.Tests
 
         public void Dispose()
         {
+            Environment.SetEnvironmentVariable("TMPDIR", _oldTemp);
+            Environment.SetEnvironmentVariable("TALROTRO_TERMINAL_LOG", null);
             if (Directory.Exists(Folder))
                 Directory.Delete(Folder, true);
         }
