@@ -30,7 +30,6 @@ namespace SectorRotationApp.Application.Views
 
         public static List<PeriodSettings> PeriodEnum { get; set; }
 
-        // Slot n holds period number n; slot 0 stays empty.
         private PeriodBase[] pBase;
 
         private List<HeatMapElement> realTimeHeatMapElementsBeforeUpdate;
@@ -113,15 +112,9 @@ namespace SectorRotationApp.Application.Views
             SettingsProviderLocator.RegisterProvider(new PortfolioAppSettingsProvider());
         }
 
-        /// <summary>Indexes the periods by their number.</summary>
         public void AssignPeriods()
         {
-            var periods = new PeriodBase[PeriodEnum.Max(k => k.periodNumber) + 1];
-            foreach (var period in PeriodEnum)
-            {
-                periods[period.periodNumber] = period;
-            }
-            pBase = periods;
+            pBase = PeriodEnum.ToArray<PeriodBase>();
         }
 
         /// <summary>
