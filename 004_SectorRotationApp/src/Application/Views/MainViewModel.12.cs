@@ -356,7 +356,8 @@ namespace SectorRotationApp.Application.Views
                         int before = importedListCount;
                         lastListImported = DateTime.UtcNow;
                         listProvider.SearchSourceResult(source.SourceId, true);
-                        WaitForImportedLists(() => importedListCount > before);
+                        // A source's lists come one by one: it is done when none has come for a while.
+                        WaitForImportedLists(() => importedListCount > before && (DateTime.UtcNow - lastListImported).TotalMilliseconds > IMPORT_QUIET_MS);
                     }
                 }
                 catch (Exception ex)
@@ -379,7 +380,6 @@ namespace SectorRotationApp.Application.Views
                 var listProvider = SubscribeListData();
                 var autoPortfolios = (portfolios ?? new ObservableCollection<Portfolio>()).Where(k => k.IsAutoUpdatable).ToList();
                 int expected = importedListCount + autoPortfolios.Count;
-                lastListImported = DateTime.UtcNow;
                 foreach (var portfolio in autoPortfolios)
                 {
                     listProvider.SearchCatalogResult(portfolio.Id, portfolio.Name);
@@ -406,13 +406,12 @@ namespace SectorRotationApp.Application.Views
         }
 
         /// <summary>
-        /// Waits until done holds and no list has come for a while, or the import times out.
+        /// Waits until done holds or the import times out.
         /// </summary>
         private void WaitForImportedLists(Func<bool> done)
         {
             var started = Stopwatch.StartNew();
-            while (started.ElapsedMilliseconds < IMPORT_TIMEOUT_MS
-                   && !(done() && (DateTime.UtcNow - lastListImported).TotalMilliseconds > IMPORT_QUIET_MS))
+            while (started.ElapsedMilliseconds < IMPORT_TIMEOUT_MS && !done())
             {
                 Thread.Sleep(100);
             }
