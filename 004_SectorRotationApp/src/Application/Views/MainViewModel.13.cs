@@ -871,10 +871,7 @@ namespace SectorRotationApp.Application.Views
 
         public static void CalcTriggerPct(HeatMapElement element, string baseCurrency)
         {
-            if (element != null)
-            {
-                RowPerformance.CalcTriggerPct(element);
-            }
+            RowPerformance.CalcTriggerPct(element);
         }
 
         #endregion
