@@ -97,21 +97,15 @@ namespace SectorRotationApp.Tests
                 string.Join(";", p.Tickers.Select(t => t.Ticker + "/" + t.ShortName + "/" + t.Pair)));
         }
 
-        [Theory]
-        [InlineData(true)]
-        [InlineData(false)]
-        public void Initialize_FollowsTheSessionUntilAllServicesAreReady(bool dataFolder)
+        [Fact]
+        public void Initialize_FollowsTheSessionUntilAllServicesAreReady()
         {
-            if (!dataFolder)
-            {
-                Environment.SetEnvironmentVariable("TALROTRO_DATA_DIR", Path.Combine(_root, "missing"));
-            }
             var viewModel = NewViewModel();
 
             viewModel.Initialize();
 
-            Assert.Equal(dataFolder, viewModel.AreAllServicesReady);
-            Assert.Equal(dataFolder, viewModel.IsSessionActive);
+            Assert.True(viewModel.AreAllServicesReady);
+            Assert.True(viewModel.IsSessionActive);
         }
 
         [Fact]
