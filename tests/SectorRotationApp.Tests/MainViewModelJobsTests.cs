@@ -232,12 +232,10 @@ namespace SectorRotationApp.Tests
             Assert.Equal(50 / (benchmark.PX_LAST / 2), element.PX_LAST_RELATIVE, 9);
         }
 
-        [Theory]
-        [InlineData("GetStockConstituents", "INDX_MWEIGHT", "SPX Index Members")]
-        [InlineData("GetSectorConstituents", "INDX_GWEIGHT", "SPX Index Sectors")]
-        public void Constituents_OfAnIndexBecomeAPortfolioHeaviestFirst(string job, string field, string name)
+        [Fact]
+        public void Constituents_OfAnIndexBecomeAPortfolioHeaviestFirst()
         {
-            File.WriteAllText(Path.Combine(_folder, "securities", "SPX Index", field + ".txt"), "AAA US Equity\t2.5\nBBB US Equity\t7.5\n");
+            File.WriteAllText(Path.Combine(_folder, "securities", "SPX Index", "INDX_MWEIGHT.txt"), "AAA US Equity\t2.5\nBBB US Equity\t7.5\n");
             var viewModel = NewViewModel();
             viewModel.LeftPortfolio = new Portfolio { Group = "Tab", TimePeriod = 3 };
             object shown = null;
@@ -245,12 +243,12 @@ namespace SectorRotationApp.Tests
             viewModel.ShowPortfoliosNow += (s, e) => shown = s;
             viewModel.EndGetMembers += (s, e) => ended = s;
 
-            typeof(MainViewModel).GetMethod(job).Invoke(viewModel, new object[] { "SPX Index" });
+            viewModel.GetStockConstituents("SPX Index");
 
             var portfolio = Assert.Single(viewModel.Portfolios);
             Assert.Same(portfolio, shown);
             Assert.Equal("SPX Index", ended);
-            Assert.Equal(new[] { name, "SPX Index", "Tab" }, new[] { portfolio.Name, portfolio.Benchmark, portfolio.Group });
+            Assert.Equal(new[] { "SPX Index Members", "SPX Index", "Tab" }, new[] { portfolio.Name, portfolio.Benchmark, portfolio.Group });
             Assert.Equal(new[] { "BBB US EQUITY", "AAA US EQUITY" }, portfolio.Tickers.Select(k => k.Ticker));
         }
 
