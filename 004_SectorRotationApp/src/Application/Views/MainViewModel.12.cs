@@ -30,7 +30,6 @@ namespace SectorRotationApp.Application.Views
 
         public static List<PeriodSettings> PeriodEnum { get; set; }
 
-        // Slot n holds period number n; slot 0 stays empty.
         private PeriodBase[] pBase;
 
         private List<HeatMapElement> realTimeHeatMapElementsBeforeUpdate;
@@ -113,15 +112,9 @@ namespace SectorRotationApp.Application.Views
             SettingsProviderLocator.RegisterProvider(new PortfolioAppSettingsProvider());
         }
 
-        /// <summary>Indexes the periods by their number.</summary>
         public void AssignPeriods()
         {
-            var periods = new PeriodBase[PeriodEnum.Max(k => k.periodNumber) + 1];
-            foreach (var period in PeriodEnum)
-            {
-                periods[period.periodNumber] = period;
-            }
-            pBase = periods;
+            pBase = PeriodEnum.ToArray<PeriodBase>();
         }
 
         /// <summary>
@@ -363,7 +356,8 @@ namespace SectorRotationApp.Application.Views
                         int before = importedListCount;
                         lastListImported = DateTime.UtcNow;
                         listProvider.SearchSourceResult(source.SourceId, true);
-                        WaitForImportedLists(() => importedListCount > before);
+                        // A source's lists come one by one: it is done when none has come for a while.
+                        WaitForImportedLists(() => importedListCount > before && (DateTime.UtcNow - lastListImported).TotalMilliseconds > IMPORT_QUIET_MS);
                     }
                 }
                 catch (Exception ex)
@@ -386,7 +380,6 @@ namespace SectorRotationApp.Application.Views
                 var listProvider = SubscribeListData();
                 var autoPortfolios = (portfolios ?? new ObservableCollection<Portfolio>()).Where(k => k.IsAutoUpdatable).ToList();
                 int expected = importedListCount + autoPortfolios.Count;
-                lastListImported = DateTime.UtcNow;
                 foreach (var portfolio in autoPortfolios)
                 {
                     listProvider.SearchCatalogResult(portfolio.Id, portfolio.Name);
@@ -413,13 +406,12 @@ namespace SectorRotationApp.Application.Views
         }
 
         /// <summary>
-        /// Waits until done holds and no list has come for a while, or the import times out.
+        /// Waits until done holds or the import times out.
         /// </summary>
         private void WaitForImportedLists(Func<bool> done)
         {
             var started = Stopwatch.StartNew();
-            while (started.ElapsedMilliseconds < IMPORT_TIMEOUT_MS
-                   && !(done() && (DateTime.UtcNow - lastListImported).TotalMilliseconds > IMPORT_QUIET_MS))
+            while (started.ElapsedMilliseconds < IMPORT_TIMEOUT_MS && !done())
             {
                 Thread.Sleep(100);
             }
