@@ -7,8 +7,8 @@ using System.Windows.Controls.Primitives;
 namespace Microsoft.Windows.Controls
 {
     /// <summary>
-    /// Value binds two-way and is kept between Minimum and Maximum; the buttons step it by
-    /// Increment, and an empty or unset value steps from 0.
+    /// Value binds two-way and is kept between Minimum and Maximum; the buttons step it by one,
+    /// and an empty or unset value steps from 0.
     /// </summary>
     [TemplatePart(Name = "PART_Up", Type = typeof(ButtonBase))]
     [TemplatePart(Name = "PART_Down", Type = typeof(ButtonBase))]
@@ -23,9 +23,6 @@ namespace Microsoft.Windows.Controls
 
         public static readonly DependencyProperty MaximumProperty =
             DependencyProperty.Register("Maximum", typeof(int), typeof(IntegerUpDown), new PropertyMetadata(int.MaxValue, OnRangeChanged));
-
-        public static readonly DependencyProperty IncrementProperty =
-            DependencyProperty.Register("Increment", typeof(int), typeof(IntegerUpDown), new PropertyMetadata(1));
 
         static IntegerUpDown()
         {
@@ -50,22 +47,16 @@ namespace Microsoft.Windows.Controls
             set { SetValue(MaximumProperty, value); }
         }
 
-        public int Increment
-        {
-            get { return (int)GetValue(IncrementProperty); }
-            set { SetValue(IncrementProperty, value); }
-        }
-
         public override void OnApplyTemplate()
         {
             base.OnApplyTemplate();
             if (GetTemplateChild("PART_Up") is ButtonBase up)
             {
-                up.Click += (s, e) => Value = (Value ?? 0) + Increment;
+                up.Click += (s, e) => Value = (Value ?? 0) + 1;
             }
             if (GetTemplateChild("PART_Down") is ButtonBase down)
             {
-                down.Click += (s, e) => Value = (Value ?? 0) - Increment;
+                down.Click += (s, e) => Value = (Value ?? 0) - 1;
             }
         }
 
