@@ -10,15 +10,13 @@ using System.Windows.Input;
 namespace SectorRotationApp.AutoComp.Controls
 {
     /// <summary>
-    /// Searches SearchDataProvider as the user types (from two characters, off the UI thread) and
-    /// lists the securities found with their descriptions. Picking one sets SelectedValue to the
+    /// Searches as the user types (from two characters, off the UI thread), through a
+    /// MyDataProviderEng, which asks the ISearchProvider of the service locator, and lists the
+    /// securities found with their descriptions. Picking one sets SelectedValue to the
     /// security and raises ItemSelected.
     /// </summary>
     public partial class TextBoxAutoComplete : UserControl
     {
-        public static readonly DependencyProperty SearchDataProviderProperty =
-            DependencyProperty.Register("SearchDataProvider", typeof(ISearchDataProvider), typeof(TextBoxAutoComplete));
-
         public static readonly DependencyProperty SelectedValueProperty =
             DependencyProperty.Register("SelectedValue", typeof(string), typeof(TextBoxAutoComplete),
             new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault, OnSelectedValueChanged));
@@ -27,6 +25,8 @@ namespace SectorRotationApp.AutoComp.Controls
             EventManager.RegisterRoutedEvent("ItemSelected", RoutingStrategy.Bubble, typeof(RoutedEventHandler), typeof(TextBoxAutoComplete));
 
         private const int MinimumSearchLength = 2;
+
+        private readonly ISearchDataProvider searchDataProvider = new MyDataProviderEng();
 
         private bool isShowingValue;
 
@@ -39,16 +39,6 @@ namespace SectorRotationApp.AutoComp.Controls
         {
             add { AddHandler(ItemSelectedEvent, value); }
             remove { RemoveHandler(ItemSelectedEvent, value); }
-        }
-
-        /// <summary>
-        /// When none is set, the first search makes a MyDataProviderEng, which searches through the
-        /// ISearchProvider of the service locator.
-        /// </summary>
-        public ISearchDataProvider SearchDataProvider
-        {
-            get { return (ISearchDataProvider)GetValue(SearchDataProviderProperty); }
-            set { SetValue(SearchDataProviderProperty, value); }
         }
 
         public string SelectedValue
@@ -71,8 +61,7 @@ namespace SectorRotationApp.AutoComp.Controls
                 popResults.IsOpen = false;
                 return;
             }
-            var provider = SearchDataProvider ?? (SearchDataProvider = new MyDataProviderEng());
-            Task.Run(() => provider.DoSearch(term)).ContinueWith(search =>
+            Task.Run(() => searchDataProvider.DoSearch(term)).ContinueWith(search =>
             {
                 if (search.IsFaulted)
                 {
