@@ -25,14 +25,7 @@ namespace SectorRotationApp.Controls.DynamicGrid
             DependencyProperty.Register("DataItems", typeof(IEnumerable<HeatMapElement>), typeof(ScrollableControl),
             new PropertyMetadata(null, OnLayoutChanged));
 
-        public static readonly DependencyProperty ItemWidthProperty =
-            DependencyProperty.Register("ItemWidth", typeof(double), typeof(ScrollableControl),
-            new PropertyMetadata(30.0, OnLayoutChanged));
-
-        public static readonly DependencyProperty ItemHeightProperty =
-            DependencyProperty.Register("ItemHeight", typeof(double), typeof(ScrollableControl),
-            new PropertyMetadata(20.0, OnLayoutChanged));
-
+        private const double ItemHeight = 20;
         private const double HeaderHeight = 28;
         private const double RowHeaderWidth = 100;
 
@@ -62,16 +55,12 @@ namespace SectorRotationApp.Controls.DynamicGrid
             set { SetValue(DataItemsProperty, value); }
         }
 
+        /// <summary>
+        /// Width of a column, the chart's bar width, so that a scroll of one maps onto the other.
+        /// </summary>
         public double ItemWidth
         {
-            get { return (double)GetValue(ItemWidthProperty); }
-            set { SetValue(ItemWidthProperty, value); }
-        }
-
-        public double ItemHeight
-        {
-            get { return (double)GetValue(ItemHeightProperty); }
-            set { SetValue(ItemHeightProperty, value); }
+            get { return 30; }
         }
 
         public int RowCount { get; private set; }
