@@ -193,9 +193,8 @@ namespace SectorRotationApp.Application.Views
                                 {
 
 
-                                    // This cast assumes the DataContext is a DynamicGridItem. A
-                                    // DynamicGridHeader here throws InvalidCastException, which is
-                                    // caught and traced below.
+                                    // A DynamicGridHeader is a DynamicGridItem; a column header's
+                                    // Content is its date.
                                     if (
                                         (((Controls.DynamicGrid.DynamicGridItem)(grid.DataContext)).Content).GetType()
                                         == typeof(DateTime))
