@@ -15,7 +15,7 @@ namespace SectorRotationApp.Providers
     /// <summary>
     /// Fills baskets with bars for every period, sets their reference fields, keeps them updated
     /// with live fields and raises the timed refresh. Periods 3, 7 and 10 are fetched and the
-    /// periods built from them are filled at the same time.
+    /// periods built from them are filled at the same time (in trader mode period 3 from 7).
     /// </summary>
     public class BasketProvider : IBasketProvider, IDisposable
     {
@@ -126,6 +126,13 @@ namespace SectorRotationApp.Providers
                                 out basket.allTimeFramePrices[builtPeriod], out basket.allTimeFrameDates[builtPeriod]);
                             filled.Add(builtPeriod);
                         }
+                    }
+                    // Trader mode fetches periods 7 and 10 only, so its daily bars are built from
+                    // the hourly ones.
+                    if (period == 7 && basket.isInTraderMode)
+                    {
+                        BuildBars(basket.allTimeFramePrices[7], basket.allTimeFrameDates[7], 3, out basket.allTimeFramePrices[3], out basket.allTimeFrameDates[3]);
+                        filled.Add(3);
                     }
                     foreach (int filledPeriod in filled.Where(p => basket.allTimeFrameDates[p].Length > 36))
                     {

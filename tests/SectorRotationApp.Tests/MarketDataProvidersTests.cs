@@ -154,7 +154,7 @@ namespace SectorRotationApp.Tests
         [Fact]
         public void PopulateMarketData_WithAStartDate_AddsOnlyTheNewerBars()
         {
-            var basket = new Basket { Ticker = "AAA US Equity" };
+            var basket = new Basket { Ticker = "AAA US Equity", isInTraderMode = true };
             Populate(basket, 7);
             var before = basket.allTimeFrameDates[7];
             WriteBars("intraday.csv", End.AddDays(-20), TimeSpan.FromMinutes(30), 960, 4);
@@ -167,6 +167,8 @@ namespace SectorRotationApp.Tests
             Assert.Equal(before, after.Take(before.Length));
             Assert.Equal(Close(963), basket.allTimeFramePrices[7][after.Length - 1, 0]);
             Assert.Equal(61, basket.allTimeFrameDates[4].Length);
+            // Trader mode fetches no daily bars: they are built from the hourly ones.
+            Assert.Equal(21, basket.allTimeFrameDates[3].Length);
         }
 
         [Fact]
