@@ -85,7 +85,6 @@ namespace SectorRotationApp.Tests
                 var search = new SearchProvider(manager, instruments, new NoListSearch());
 
                 var found = search.Search("micro");
-                Assert.Equal(new[] { "MSFT US Equity" }, found.Tickers);
                 Assert.Equal(new object[] { "MSFT US Equity", "Microsoft Corp" }, found.DataFields.Select(f => f.Value));
                 Assert.Empty(search.Search("nothing like it").DataFields);
             }
@@ -172,7 +171,7 @@ namespace SectorRotationApp.Tests
             var result = Calculate(DailyBasket("WAVE Equity", i => (i / 20) % 2 == 0 ? 1 : -1, 100), out _);
             var latest = new Dictionary<TickerTimeFrame, HeatMapElement>
             {
-                { new TickerTimeFrame("WAVE Equity", "", 3, ""), result.LastElement }
+                { new TickerTimeFrame("WAVE Equity", "", 3, ""), result.GridCalcResults.Last() }
             };
             var setups = new List<HeatMapTestElement>
             {

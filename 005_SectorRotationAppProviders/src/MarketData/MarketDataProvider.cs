@@ -43,11 +43,7 @@ namespace SectorRotationApp.Providers.MarketData
         /// Fields whose value is a list of securities with weights: an index's members and its
         /// groups.
         /// </summary>
-        private static readonly Dictionary<string, ReferenceType.refType> weightFields = new Dictionary<string, ReferenceType.refType>
-        {
-            { "INDX_MWEIGHT", ReferenceType.refType.members },
-            { "INDX_GWEIGHT", ReferenceType.refType.sectors }
-        };
+        private static readonly List<string> weightFields = new List<string> { "INDX_MWEIGHT", "INDX_GWEIGHT" };
 
         private static readonly List<string> historyFields = new List<string> { "PX_LAST", "OPEN", "HIGH", "LOW", "VOLUME" };
         private static readonly List<string> barFields = new List<string> { "close", "open", "high", "low", "volume" };
@@ -194,9 +190,9 @@ namespace SectorRotationApp.Providers.MarketData
                         var result = results.First(r => r.Ticker == ticker);
                         foreach (var field in result.DataFields.Where(f => fieldData.HasElement(f.Name)))
                         {
-                            if (weightFields.ContainsKey(field.Name))
+                            if (weightFields.Contains(field.Name))
                             {
-                                SetWeights(result, fieldData.GetElement(new Name(field.Name)), weightFields[field.Name]);
+                                SetWeights(result, fieldData.GetElement(new Name(field.Name)));
                                 continue;
                             }
                             field.Value = Value(fieldData.GetElementAsString(new Name(field.Name)));
@@ -221,9 +217,8 @@ namespace SectorRotationApp.Providers.MarketData
         /// <summary>
         /// The securities of a list field and their weights, in the list's order.
         /// </summary>
-        private static void SetWeights(IReferenceDataSyncResult result, Element list, ReferenceType.refType type)
+        private static void SetWeights(IReferenceDataSyncResult result, Element list)
         {
-            result.ReferenceDataDtype = type;
             result.Tickers = new List<StaticData>();
             result.Weights = new List<double>();
             for (int i = 0; i < list.NumValues; i++)

@@ -1,10 +1,6 @@
-using System;
-using SectorRotationApp.Shared.Models;
-
 namespace SectorRotationApp.Interfaces
 {
     public interface IErrorNotifier
     {
-        event EventHandler<ErrorEventArgs> ErrorOccurred;
     }
 }

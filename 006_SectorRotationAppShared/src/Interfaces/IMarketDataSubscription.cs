@@ -5,7 +5,6 @@ namespace SectorRotationApp.Interfaces
     public interface IMarketDataSubscription
     {
         ITicker Ticker { get; }
-        bool? IsLeftGrid { get; }
         IList<IDataField> DataFields { get; }
     }
 }

@@ -5,12 +5,9 @@ namespace SectorRotationApp.Interfaces
 {
     public interface IMarketDataSyncHistoryResult
     {
-        ITicker Ticker { get; }
-        int TimePeriod { get; set; }
-        IList<IDataField> DataFields { get; }
-        IEnumerable<DateTime> Dates { get; set; }
-        double[,] Prices { get; set; }
-        string ErrorMessage { get; set; }
-        bool isPartial { get; set; }
+        int TimePeriod { get; }
+        IEnumerable<DateTime> Dates { get; }
+        double[,] Prices { get; }
+        string ErrorMessage { get; }
     }
 }

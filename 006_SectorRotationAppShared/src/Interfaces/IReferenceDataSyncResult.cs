@@ -5,10 +5,9 @@ namespace SectorRotationApp.Interfaces
 {
     public interface IReferenceDataSyncResult
     {
-        string Ticker { get; set; }
+        string Ticker { get; }
         IList<IDataField> DataFields { get; }
         List<double> Weights { get; set; }
         List<StaticData> Tickers { get; set; }
-        ReferenceType.refType ReferenceDataDtype { get; set; }
     }
 }

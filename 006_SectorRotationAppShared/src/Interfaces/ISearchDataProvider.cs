@@ -5,7 +5,6 @@ namespace SectorRotationApp.Interfaces
     public interface ISearchDataProvider
     {
         SrchResult DoSearch(string searchTerm);
-        SrchResult SearchByKey(object Key);
     }
 
     public class SrchResult
