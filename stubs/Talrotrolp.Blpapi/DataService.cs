@@ -242,7 +242,7 @@ namespace Talrotrolp.Blpapi
         }
 
         /// <summary>
-        /// The securities of a list with their positions (0 where the list gives none).
+        /// The securities of a list.
         /// </summary>
         private Message ListSecurities(Request request, CorrelationID correlationId)
         {
@@ -255,8 +255,7 @@ namespace Talrotrolp.Blpapi
             var results = new Element("results");
             foreach (var member in ReadPairs(path))
             {
-                results.AppendValue(new Element("results").Add(new Element("security", member.Key))
-                    .Add(new Element("position", member.Value.Length > 0 ? member.Value : "0")));
+                results.AppendValue(new Element("results").Add(new Element("security", member.Key)));
             }
             return new Message("SecuritiesResponse", correlationId, results);
         }

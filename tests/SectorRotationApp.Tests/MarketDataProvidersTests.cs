@@ -41,7 +41,7 @@ namespace SectorRotationApp.Tests
             WriteBars("intraday.csv", End.AddDays(-20), TimeSpan.FromMinutes(30), 0, 960);
             File.WriteAllText(Path.Combine(_folder, "securities", "EURUSD Curncy", "fields.txt"), "QUOTE_FACTOR\t100\n");
             File.WriteAllText(Path.Combine(_folder, "lists", "sources.txt"), "PORTFOLIO\tPortfolios (PRTU)\n");
-            File.WriteAllText(Path.Combine(_folder, "lists", "PORTFOLIO", "Tech.txt"), "AAA US Equity\t10\nBBB US Equity\n");
+            File.WriteAllText(Path.Combine(_folder, "lists", "PORTFOLIO", "Tech.txt"), "AAA US Equity\nBBB US Equity\n");
             Environment.SetEnvironmentVariable("TALROTRO_DATA_DIR", _folder);
 
             RegisterProviders(_container);
@@ -243,7 +243,6 @@ namespace SectorRotationApp.Tests
             Assert.True(portfolios.TryTake(out var portfolio, 5000));
             Assert.Equal("Tech", portfolio.PortfolioName);
             Assert.Equal(new[] { "AAA US Equity", "BBB US Equity" }, portfolio.Tickers);
-            Assert.Equal(new[] { 10d, 0d }, portfolio.Positions);
         }
     }
 }

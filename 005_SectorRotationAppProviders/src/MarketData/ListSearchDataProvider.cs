@@ -21,7 +21,6 @@ namespace SectorRotationApp.Providers.MarketData
         private static readonly Name TITLE = new Name("title");
         private static readonly Name COUNT = new Name("count");
         private static readonly Name SECURITY = new Name("security");
-        private static readonly Name POSITION = new Name("position");
         private static readonly Name RESULTS = new Name("results");
         private static readonly Name RESPONSE_ERROR = new Name("responseError");
         private static readonly Name MESSAGE = new Name("message");
@@ -61,7 +60,7 @@ namespace SectorRotationApp.Providers.MarketData
         }
 
         /// <summary>
-        /// Raises UpdateListData with the list's securities and positions.
+        /// Raises UpdateListData with the list's securities.
         /// </summary>
         public void SearchCatalogResult(string ListId, string listName)
         {
@@ -138,7 +137,6 @@ namespace SectorRotationApp.Providers.MarketData
             {
                 var member = results.GetValueAsElement(i);
                 result.Tickers.Add(member.GetElementAsString(SECURITY));
-                result.Positions.Add(member.GetElementAsFloat64(POSITION));
             }
             UpdateListData?.Invoke(result);
         }
@@ -149,7 +147,6 @@ namespace SectorRotationApp.Providers.MarketData
         private bool Failed(Message msg, PortfolioRequestResult result)
         {
             result.Tickers = new List<string>();
-            result.Positions = new List<double>();
             if (!msg.HasElement(RESPONSE_ERROR))
             {
                 return false;
