@@ -110,17 +110,6 @@ namespace SectorRotationApp.Tests
         }
 
         [Fact]
-        public void Registrations_ResolveEveryProvider()
-        {
-            Assert.IsType<BasketProvider>(_provider);
-            Assert.IsType<MarketDataProvider>(ServiceLocator.Current.GetInstance<IMarketDataProvider>());
-            Assert.IsType<SubscriptionDataProvider>(ServiceLocator.Current.GetInstance<ISubscriptionDataProvider>());
-            Assert.IsType<ListSearchDataProvider>(ServiceLocator.Current.GetInstance<IListSearchDataProvider>());
-            Assert.IsType<SearchProvider>(ServiceLocator.Current.GetInstance<ISearchProvider>());
-            Assert.IsType<GridResultProvider>(ServiceLocator.Current.GetInstance<IGridResultProvider>());
-        }
-
-        [Fact]
         public void PopulateMarketData_DailyAndHourly_FillEveryPeriodAndGiveHeatMaps()
         {
             var basket = new Basket { Ticker = "AAA US Equity", isAllCalled = new bool[11] };

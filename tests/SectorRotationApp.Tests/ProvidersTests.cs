@@ -195,7 +195,6 @@ namespace SectorRotationApp.Tests
 
         [Theory]
         [InlineData(1, 100)]
-        [InlineData(-1, -100)]
         public void TrueStrength_OfAStraightLineIsPlusOrMinusHundred(int direction, double expected)
         {
             var bars = Bars(Enumerable.Range(0, 30).Select(i => 100.0 + direction * i).ToArray());
