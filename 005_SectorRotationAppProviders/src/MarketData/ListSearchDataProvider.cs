@@ -142,7 +142,8 @@ namespace SectorRotationApp.Providers.MarketData
         }
 
         /// <summary>
-        /// An unknown source or list is passed on with no tickers.
+        /// An unknown source or list is only logged: passed on, it would read as a list with no
+        /// tickers and empty the portfolio that updates from it.
         /// </summary>
         private bool Failed(Message msg, PortfolioRequestResult result)
         {
@@ -152,7 +153,6 @@ namespace SectorRotationApp.Providers.MarketData
                 return false;
             }
             Trace.WriteLine(string.Format("List {0}: {1}", result.PortfolioId, msg.GetElement(RESPONSE_ERROR).GetElementAsString(MESSAGE)), "WARN");
-            UpdateListData?.Invoke(result);
             return true;
         }
 
