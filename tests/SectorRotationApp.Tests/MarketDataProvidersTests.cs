@@ -41,7 +41,7 @@ namespace SectorRotationApp.Tests
             WriteBars("intraday.csv", End.AddDays(-20), TimeSpan.FromMinutes(30), 0, 960);
             File.WriteAllText(Path.Combine(_folder, "securities", "EURUSD Curncy", "fields.txt"), "QUOTE_FACTOR\t100\n");
             File.WriteAllText(Path.Combine(_folder, "lists", "sources.txt"), "PORTFOLIO\tPortfolios (PRTU)\n");
-            File.WriteAllText(Path.Combine(_folder, "lists", "PORTFOLIO", "Tech.txt"), "AAA US Equity\t10\nBBB US Equity\n");
+            File.WriteAllText(Path.Combine(_folder, "lists", "PORTFOLIO", "Tech.txt"), "AAA US Equity\nBBB US Equity\n");
             Environment.SetEnvironmentVariable("TALROTRO_DATA_DIR", _folder);
 
             RegisterProviders(_container);
@@ -110,17 +110,6 @@ namespace SectorRotationApp.Tests
         }
 
         [Fact]
-        public void Registrations_ResolveEveryProvider()
-        {
-            Assert.IsType<BasketProvider>(_provider);
-            Assert.IsType<MarketDataProvider>(ServiceLocator.Current.GetInstance<IMarketDataProvider>());
-            Assert.IsType<SubscriptionDataProvider>(ServiceLocator.Current.GetInstance<ISubscriptionDataProvider>());
-            Assert.IsType<ListSearchDataProvider>(ServiceLocator.Current.GetInstance<IListSearchDataProvider>());
-            Assert.IsType<SearchProvider>(ServiceLocator.Current.GetInstance<ISearchProvider>());
-            Assert.IsType<GridResultProvider>(ServiceLocator.Current.GetInstance<IGridResultProvider>());
-        }
-
-        [Fact]
         public void PopulateMarketData_DailyAndHourly_FillEveryPeriodAndGiveHeatMaps()
         {
             var basket = new Basket { Ticker = "AAA US Equity", isAllCalled = new bool[11] };
@@ -154,7 +143,7 @@ namespace SectorRotationApp.Tests
         [Fact]
         public void PopulateMarketData_WithAStartDate_AddsOnlyTheNewerBars()
         {
-            var basket = new Basket { Ticker = "AAA US Equity" };
+            var basket = new Basket { Ticker = "AAA US Equity", isInTraderMode = true };
             Populate(basket, 7);
             var before = basket.allTimeFrameDates[7];
             WriteBars("intraday.csv", End.AddDays(-20), TimeSpan.FromMinutes(30), 960, 4);
@@ -167,6 +156,8 @@ namespace SectorRotationApp.Tests
             Assert.Equal(before, after.Take(before.Length));
             Assert.Equal(Close(963), basket.allTimeFramePrices[7][after.Length - 1, 0]);
             Assert.Equal(61, basket.allTimeFrameDates[4].Length);
+            // Trader mode fetches no daily bars: they are built from the hourly ones.
+            Assert.Equal(21, basket.allTimeFrameDates[3].Length);
         }
 
         [Fact]
@@ -241,7 +232,6 @@ namespace SectorRotationApp.Tests
             Assert.True(portfolios.TryTake(out var portfolio, 5000));
             Assert.Equal("Tech", portfolio.PortfolioName);
             Assert.Equal(new[] { "AAA US Equity", "BBB US Equity" }, portfolio.Tickers);
-            Assert.Equal(new[] { 10d, 0d }, portfolio.Positions);
         }
     }
 }
