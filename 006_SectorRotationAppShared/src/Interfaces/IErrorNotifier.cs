@@ -1,6 +1,10 @@
+using System;
+using SectorRotationApp.Shared.Models;
+
 namespace SectorRotationApp.Interfaces
 {
     public interface IErrorNotifier
     {
+        event EventHandler<ErrorEventArgs> ErrorOccurred;
     }
 }

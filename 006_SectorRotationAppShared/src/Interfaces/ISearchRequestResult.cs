@@ -5,5 +5,6 @@ namespace SectorRotationApp.Interfaces
     public interface ISearchRequestResult
     {
         IList<IDataField> DataFields { get; }
+        List<string> Tickers { get; set; }
     }
 }
