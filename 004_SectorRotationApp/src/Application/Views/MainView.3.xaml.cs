@@ -406,6 +406,8 @@ namespace SectorRotationApp.Application.Views {
             FrameworkElement.LanguageProperty.OverrideMetadata(typeof(FrameworkElement), new FrameworkPropertyMetadata(XmlLanguage.GetLanguage(CultureInfo.CurrentCulture.IetfLanguageTag)));
             // The view model and its handlers are wired before InitializeComponent, so any
             // property change raised while the XAML loads already reaches this view.
+            // The view model's constructor reads the saved setups, so their provider comes first.
+            SettingsProviderLocator.RegisterProvider(new SetupSettingsProvider());
             _viewModel = InitializeViewModel();
             _viewModel.PropertyChanged += ViewModel_PropertyChanged;
             _viewModel.Initialize();
@@ -441,7 +443,6 @@ namespace SectorRotationApp.Application.Views {
             LateRender += MainView_LateRender;
             SettingsProviderLocator.RegisterProvider(new WindowSettingsProvider());
             SettingsProviderLocator.RegisterProvider(new SectorRotationAppSettingsProvider());
-            SettingsProviderLocator.RegisterProvider(new SetupSettingsProvider());
             _viewModel.IsLeftGrid = true;
             errorlock = new Object();
             _viewModel.IsTickerFirst = false;

@@ -125,14 +125,7 @@ namespace SectorRotationApp.Application.Views
             List<HeatMapTestElement> setups = null;
             if (!reset)
             {
-                // The view registers the provider after it builds the view model, so the first
-                // call registers it.
                 var provider = SettingsProviderLocator.GetProvider<SetupSettings>();
-                if (provider == null)
-                {
-                    provider = new SetupSettingsProvider();
-                    SettingsProviderLocator.RegisterProvider(provider);
-                }
                 setups = SetupSettings.DeSerializeTestStage(provider.Get(TimeSpan.FromSeconds(20)).setupData);
             }
             if (setups == null || setups.Count == 0)
