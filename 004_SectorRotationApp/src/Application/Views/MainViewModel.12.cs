@@ -4,6 +4,7 @@ using SectorRotationApp.DynamicDataDisplay.DataSources;
 using SectorRotationApp.Interfaces;
 using SectorRotationApp.Providers;
 using SectorRotationApp.Providers.Data;
+using SectorRotationApp.Shared.Code;
 using SectorRotationApp.Shared.Models;
 using System;
 using System.Collections.Concurrent;
@@ -399,15 +400,11 @@ namespace SectorRotationApp.Application.Views
         }
 
         /// <summary>
-        /// Waits until done holds or the import times out.
+        /// Waits until done holds or the import times out (WaitCode polls every 10 ms).
         /// </summary>
         private void WaitForImportedLists(Func<bool> done)
         {
-            var started = Stopwatch.StartNew();
-            while (started.ElapsedMilliseconds < IMPORT_TIMEOUT_MS && !done())
-            {
-                Thread.Sleep(100);
-            }
+            new WaitCode().WaitForVariableAsync(() => !done(), IMPORT_TIMEOUT_MS / 10).Wait();
         }
 
         /// <summary>
