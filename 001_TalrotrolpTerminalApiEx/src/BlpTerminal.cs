@@ -997,13 +997,9 @@ namespace Talrotrolp.TerminalApiEx
                     ? _groupEvent.GetInvocationList().Length
                     : 0;
 
-                // Adding null leaves the delegate unchanged, and the check below then starts
-                // nothing.
-                _groupEvent += value;
-
                 // Later listeners share the subscription already made, so the native subscribe is
-                // requested only once per active period.
-                if (oldListeners == 0 && _groupEvent != null && _groupEvent.GetInvocationList().Length > 0)
+                // requested only once per active period. Adding null starts nothing.
+                if (oldListeners == 0 && value != null)
                 {
                     // The subscribe request is issued while the lock is held, so a concurrent
                     // remove cannot unsubscribe before it is sent.
@@ -1025,6 +1021,10 @@ namespace Talrotrolp.TerminalApiEx
                             }
                         }, null);
                 }
+
+                // Added after the request, still under the lock the success event waits on. An add
+                // before BlpApi.Register throws there and leaves the list as it was.
+                _groupEvent += value;
             }
         }
         remove

@@ -163,12 +163,19 @@ namespace SectorRotationApp.Tests
             Assert.InRange(last.BackColour, 0, 60);
         }
 
-        [Fact]
-        public void RowPerformance_GetResults_GivesLongStatisticsOfTheBlueSetup()
+        [Theory]
+        [InlineData(1)]
+        // A relative series: at this price the notional cash buys more shares than an int holds.
+        [InlineData(0.0001)]
+        public void RowPerformance_GetResults_GivesLongStatisticsOfTheBlueSetup(double scale)
         {
             // Up and down in turns of twenty days: the second rise is one closed, winning trade,
             // and the last rise is held to the end.
-            var result = Calculate(DailyBasket("WAVE Equity", i => (i / 20) % 2 == 0 ? 1 : -1, 100), out _);
+            var basket = DailyBasket("WAVE Equity", i => (i / 20) % 2 == 0 ? 1 : -1, 100);
+            for (int i = 0; i < 100; i++)
+                for (int j = 0; j < 4; j++)
+                    basket.allTimeFramePrices[3][i, j] *= scale;
+            var result = Calculate(basket, out _);
             var latest = new Dictionary<TickerTimeFrame, HeatMapElement>
             {
                 { new TickerTimeFrame("WAVE Equity", "", 3, ""), result.GridCalcResults.Last() }
@@ -259,6 +266,7 @@ namespace SectorRotationApp.Tests
             var portfolios = DefaultPortfolioGenerator.CreatePortfolios();
 
             Assert.Equal(16, portfolios.Count);
+            Assert.Equal(16, portfolios.Select(p => p.Id).Distinct().Count());
             Assert.Equal("Macro Futures", portfolios[0].Name);
             Assert.All(portfolios, p => Assert.NotEmpty(p.Tickers));
         }

@@ -82,6 +82,8 @@ namespace SectorRotationApp.Tests
         // Weekly bars run Sunday to Saturday: a Wednesday and the Sunday before share a bar.
         [InlineData(2, "2024-03-06", "2024-03-03", false, true)]
         [InlineData(2, "2024-03-09", "2024-03-10", true, false)]
+        // A week across New Year is one bar.
+        [InlineData(2, "2025-01-01", "2024-12-29", false, true)]
         public void GetDateComparer_BucketsByTheTimeFramesBar(int timeFrame, string d1, string d2, bool isGreaterThanOrEqual, bool expected)
         {
             var comparer = Helpers.GetDateComparer(timeFrame, isGreaterThanOrEqual);

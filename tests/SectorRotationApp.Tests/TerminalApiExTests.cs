@@ -9,7 +9,8 @@ using Xunit;
 
 namespace SectorRotationApp.Tests
 {
-    // Registration is process-wide, so one fixture makes a call before registering, then registers
+    // Registration is process-wide, so one fixture makes a call before registering (a group event
+    // handler, refused, which must not keep later handlers from subscribing), then registers
     // this signed assembly with the terminal stand-in, whose function log goes to a temp folder.
     // BlpApi's own error log lands under the temp path, so that is pointed at the folder too.
     public class TerminalApiExFixture : IDisposable
@@ -25,7 +26,7 @@ namespace SectorRotationApp.Tests
             Environment.SetEnvironmentVariable("TALROTRO_TERMINAL_LOG", LogPath);
             try
             {
-                BlpTerminal.GetAllGroups();
+                BlpTerminal.GroupEvent += (s, e) => { };
             }
             catch (Exception e)
             {

@@ -1147,8 +1147,9 @@ namespace SectorRotationApp.Providers.Calculation
                             sharesAffordable = (long)(earlierDatum.TotalValue / element.TradePrice);
                         }
 
+                        var previousHolding = holdingForPeriod;
                         holdingForPeriod = (long)(sharesAffordable * element.PositionSize);
-                        cashBalance -= (holdingForPeriod - earlierDatum.Holding) * element.TradePrice;
+                        cashBalance -= (holdingForPeriod - previousHolding) * element.TradePrice;
                     }
 
                     element.Cash = cashBalance;

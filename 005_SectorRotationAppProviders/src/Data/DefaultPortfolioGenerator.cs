@@ -1477,14 +1477,13 @@ namespace SectorRotationApp.Providers.Data
 
             #region Europe
 
-            // This portfolio has the same Name and Id as the sector Europe portfolio built
-            // earlier. The two differ only in Group, Benchmark and tickers. Any lookup by Id alone
-            // will match both, so anything that has to tell them apart must also check Group.
+            // This portfolio has the same Name as the sector Europe portfolio built earlier, but
+            // its own Id. The two also differ in Group, Benchmark and tickers.
             portfolio = new Portfolio
             {
                 Name = "Europe",
                 Group = "World Equity",
-                Id = "Europe1",
+                Id = "Europe2",
                 Benchmark = "MXWD Index",
                 BaseCurrency = string.Empty
             };
