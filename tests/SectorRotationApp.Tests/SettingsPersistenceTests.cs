@@ -2,7 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Data.SQLite;
 using System.IO;
+using System.Linq;
+using System.Runtime.CompilerServices;
 using SectorRotationApp.Application.Settings;
+using SectorRotationApp.Application.Views;
 using SectorRotationApp.Shared.Models;
 using Xunit;
 
@@ -168,6 +171,40 @@ namespace SectorRotationApp.Tests
                 new[] { "True", "False", "False", "True", "False", "False", "False" },
                 new[] { settings.IsShowMtfRow, settings.IsShowMomentum, settings.IsShowCurrentPriceLine, settings.IsLowTfOneMin,
                         settings.IsIndividualInstrumentCalculation, settings.ShowRestorePortfolioButton, settings.IsDiagnosticLoggingEnabled });
+        }
+
+        /// <summary>
+        /// The view model is made without its WPF constructor, as MainViewModelTests makes it.
+        /// </summary>
+        [Fact]
+        public void OneMinTraderMode_RaisesItsPropertyName()
+        {
+            var viewModel = (MainViewModel)RuntimeHelpers.GetUninitializedObject(typeof(MainViewModel));
+            var names = new List<string>();
+            viewModel.PropertyChanged += (sender, e) => names.Add(e.PropertyName);
+
+            viewModel.OneMinTraderMode = true;
+
+            Assert.Equal(new[] { "OneMinTraderMode" }, names);
+        }
+
+        [Fact]
+        public void AddedAndDeletedPortfolios_ReachTheTabsAndTheList_AndTheLeftPortfolioStays()
+        {
+            var viewModel = (MainViewModel)RuntimeHelpers.GetUninitializedObject(typeof(MainViewModel));
+            var kept = new Portfolio { Id = "A", Group = "Tab 1" };
+            var deleted = new Portfolio { Id = "B", Group = "Tab 2" };
+            viewModel.AddPortfolio(kept);
+            viewModel.AddPortfolio(deleted);
+            Assert.Equal(new[] { "Tab 1", "Tab 2" }, viewModel.Groups);
+
+            viewModel.TabSource = viewModel.Portfolios.ToList();
+            viewModel.LeftPortfolio = kept;
+            viewModel.RemovePortfolio(deleted);
+            viewModel.LeftPortfolio = null;
+
+            Assert.Equal(new[] { kept }, viewModel.TabSource);
+            Assert.Same(kept, viewModel.LeftPortfolio);
         }
     }
 }

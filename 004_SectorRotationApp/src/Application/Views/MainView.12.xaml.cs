@@ -290,7 +290,7 @@ namespace SectorRotationApp.Application.Views
         private void btnChat_Click(object sender, RoutedEventArgs e)
         {
 
-            BlpTerminal.RunFunction("IB", "1", ">12345678");
+            ExecuteApiCall(() => BlpTerminal.RunFunction("IB", "1", ">12345678"));
 
         }
 

@@ -536,10 +536,15 @@ namespace SectorRotationApp.Application.Views
                     _viewModel.DefaultPortfolioId = defaults.DefaultPortfolioId;
                 }
 
-                // The period is always 3, whatever is stored.
                 _viewModel.DefaultPeriod = 3;
 
                 int intVal;
+
+                if (int.TryParse(defaults.DefaultPeriod, out intVal))
+                {
+                    // A stored period that parses replaces the 3 above.
+                    _viewModel.DefaultPeriod = intVal;
+                }
 
                 if (int.TryParse(defaults.UserId, out intVal))
                 {

@@ -449,6 +449,9 @@ namespace SectorRotationApp.Application.Views
                         }
 
                         _viewModel.SelectedGroup = _viewModel.LeftPortfolio.Group;  // default all 
+                        // tabPortfolio_SelectionChanged skips selections until the view is initialized,
+                        // so the open tab's list is filled here.
+                        _viewModel.TabSource = _viewModel.Portfolios.Where(port => port.Group == _viewModel.LeftPortfolio.Group).ToList();
                     }
                     else
                     {
@@ -852,6 +855,13 @@ namespace SectorRotationApp.Application.Views
             IsBreadth = true;
             _viewModel.CalcBreadth();
             MakeGraph();
+            // The bottom chart then shows the breadth: per date a blue, a red and a pale bar, the
+            // up, down and grey row counts, each drawn from its count (Open) down to 0 (Close).
+            _viewModel.SelectedElements = _viewModel.BreadthList.SelectMany(k => new[] { new HeatMapElement { ElementDate = k.Date, Open = k.Bullish, IsGain = true },
+                new HeatMapElement { ElementDate = k.Date, Open = k.Bearish }, new HeatMapElement { ElementDate = k.Date, Open = k.Grey, IsGrey = true, BackColour = 245 } }).ToList();
+            myBottomChart.AlgoSettingsCurrent = null;
+            grdBottomChart.Visibility = Visibility.Visible;
+            myBottomChart.BindChart("Breadth");
             // Uses the short name of the portfolio's period; a period with no match in PeriodEnum
             // throws here.
             var pd = MainViewModel.PeriodEnum.Where(k => k.periodNumber == _viewModel.LeftPortfolio.TimePeriod).FirstOrDefault().periodShortName;

@@ -164,7 +164,7 @@ namespace SectorRotationApp.Application.Views
             Hyperlink h = (Hyperlink)sender;
             if (!String.IsNullOrEmpty(h.CommandParameter.ToString()))
             {
-                BlpTerminal.RunFunction("FIFW VOD", "1", h.CommandParameter.ToString());
+                ExecuteApiCall(() => BlpTerminal.RunFunction("FIFW VOD", "1", h.CommandParameter.ToString()));
             }
         }
         public void docLnk_Click(object sender, RoutedEventArgs e)
@@ -172,7 +172,7 @@ namespace SectorRotationApp.Application.Views
             Hyperlink h = (Hyperlink)sender;
             if (!String.IsNullOrEmpty(h.CommandParameter.ToString()))
             {
-                BlpTerminal.RunFunction("FIFW IDOC", "1", h.CommandParameter.ToString());
+                ExecuteApiCall(() => BlpTerminal.RunFunction("FIFW IDOC", "1", h.CommandParameter.ToString()));
             }
         }
         private void StartCharting(string Source)

@@ -592,7 +592,8 @@ namespace SectorRotationApp.Application.Views
         public void BackgroundSaveWindowSettings()
         {
             var bw = new System.ComponentModel.BackgroundWorker();
-            bw.DoWork += bw_DoWindowSettingsSavingWork;
+            // The check reads the grid and starts a DispatcherTimer, so it runs on the dispatcher.
+            bw.DoWork += (s, e) => Dispatcher.BeginInvoke(new Action(() => bw_DoWindowSettingsSavingWork(s, e)));
             bw.RunWorkerAsync();
         }
 

@@ -175,6 +175,7 @@ namespace SectorRotationApp.Application.Views
             portfolio.PropertyChanged -= Portfolio_Changed;
             portfolio.PropertyChanged += Portfolio_Changed;
             portfolios.Add(portfolio);
+            Groups = portfolios.Where(grps => !string.IsNullOrWhiteSpace(grps.Group)).Select(grps => grps.Group).Distinct().ToList();
         }
 
         public void RemovePortfolio(Portfolio portfolio)
@@ -185,6 +186,7 @@ namespace SectorRotationApp.Application.Views
             }
             portfolio.PropertyChanged -= Portfolio_Changed;
             portfolios.Remove(portfolio);
+            tabSource.Remove(portfolio);
         }
 
         /// <summary>
@@ -477,6 +479,8 @@ namespace SectorRotationApp.Application.Views
             get { return leftPortfolio; }
             set
             {
+                // The null the portfolio list writes when its source changes keeps the left one.
+                if (value == null) return;
                 leftPortfolio = value;
                 OnPropertyChanged("LeftPortfolio");
             }

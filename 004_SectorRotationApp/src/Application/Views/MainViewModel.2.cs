@@ -960,9 +960,7 @@ namespace SectorRotationApp.Application.Views
             set
             {
                 oneMinTraderMode = value;
-                // The name raised is "oneMinTraderMode" and not the property name, so bindings on
-                // OneMinTraderMode get no notice.
-                OnPropertyChanged("oneMinTraderMode");
+                OnPropertyChanged("OneMinTraderMode");
             }
         }
 
