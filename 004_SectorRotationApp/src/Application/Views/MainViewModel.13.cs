@@ -836,7 +836,7 @@ namespace SectorRotationApp.Application.Views
             {
                 cells = visibleHeatMapElements.Where(k => k != null).ToList();
             }
-            BreadthList = cells.GroupBy(k => k.ElementDate).OrderBy(k => k.Key).Select(k => new BreadthResult
+            BreadthList = cells.GroupBy(k => k.UtcElementDate).OrderBy(k => k.Key).Select(k => new BreadthResult
             {
                 Date = k.Key,
                 Bullish = k.Count(HeatMapElement.IsBullish),
