@@ -303,6 +303,18 @@ namespace SectorRotationApp.Providers
             TalrotroDataUpdate?.Invoke(subscription);
         }
 
+        /// <summary>
+        /// Subscribes the baskets that hold bars to the live fields again, as their fill did; a
+        /// basket still subscribed is left as it is.
+        /// </summary>
+        public void Subscribe(IEnumerable<Basket> baskets)
+        {
+            foreach (var basket in baskets.Where(b => b != null && b.allTimeFrameDates != null && b.allTimeFrameDates.Any(d => d != null)))
+            {
+                _subscriptionDataProvider.Subscribe(basket, liveFields);
+            }
+        }
+
         public void UnSubscribe()
         {
             _subscriptionDataProvider.UnSubscribe();

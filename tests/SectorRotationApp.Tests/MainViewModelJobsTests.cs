@@ -12,6 +12,7 @@ using SectorRotationApp.Application.Views;
 using SectorRotationApp.BelreLiaCalcType;
 using SectorRotationApp.Interfaces;
 using SectorRotationApp.Shared;
+using SectorRotationApp.Shared.Code;
 using SectorRotationApp.Shared.Models;
 using Unity;
 using Xunit;
@@ -230,6 +231,135 @@ namespace SectorRotationApp.Tests
 
             Assert.True(SpinWait.SpinUntil(() => element.PX_LAST_RELATIVE != 0, 10000));
             Assert.Equal(50 / (benchmark.PX_LAST / 2), element.PX_LAST_RELATIVE, 9);
+        }
+
+        private static FieldInfo Counter(string name)
+        {
+            return typeof(MainViewModel).GetField(name, BindingFlags.NonPublic | BindingFlags.Static);
+        }
+
+        /// <summary>
+        /// A basket taken out of the run lowers the target only: with one of the other two
+        /// results in, the grid is not finalised (FinaliseGrid cannot run here).
+        /// </summary>
+        [Fact]
+        public void ExcludedBasket_LeavesTheRunWaitingForTheOthers()
+        {
+            var viewModel = NewViewModel();
+            viewModel.LeftPortfolio = viewModel.CalculationPortfolio = new Portfolio { Id = "P", TimePeriod = 3 };
+            var baskets = new[] { "AAA US Equity", "BBB US Equity", "CCC US Equity" }.Select(t => new Basket { Ticker = t, RpBasketType = BasketType.portfolio }).ToList();
+            viewModel.baskets = baskets;
+            Call(viewModel, "ResetBasketCount");
+            Counter("_completionCount").SetValue(null, 0);
+            Counter("_outstandingCalcCalls").SetValue(null, 0);
+            Field("isAllRequested").SetValue(viewModel, true);
+
+            Call(viewModel, "ExcludeBasketFromPortfolioRun", baskets[2], "Thin");
+            Counter("_completionCount").SetValue(null, MainViewModel.completionCount + 1);
+            Call(viewModel, "TryCompleteGridIfReady", "Test");
+
+            Assert.False((bool)Field("started").GetValue(viewModel));
+            Assert.Equal(2, MainViewModel.basketCount);
+        }
+
+        /// <summary>
+        /// A refresh calculates each period once, after its own fetches of the hourly and 5-minute
+        /// bars are in (trader mode, which calculates both), and not on the bars of the load.
+        /// </summary>
+        [Fact]
+        public void Refresh_CalculatesOnItsOwnFetches()
+        {
+            DateTime start = DateTime.UtcNow.AddHours(-3);
+            DateTime hour = start.Date.AddHours(start.Hour);
+            string intraday = Path.Combine(_folder, "securities", "AAA US Equity", "intraday.csv");
+            Func<int, string> bar = i =>
+            {
+                double close = 100 + 5 * Math.Sin(i / 7.0);
+                return string.Format(CultureInfo.InvariantCulture, "{0:yyyy-MM-ddTHH:mm},{1},{2},{3},{4},1000", hour.AddHours(i), close - 0.5, close + 1, close - 1, close);
+            };
+            File.WriteAllLines(intraday, Enumerable.Range(-239, 240).Select(bar));
+            var viewModel = NewViewModel();
+            Field("isInTraderMode").SetValue(viewModel, true);
+            viewModel.LeftPortfolio = viewModel.CalculationPortfolio = new Portfolio { Id = "P", TimePeriod = 7 };
+            var aaa = new Basket { Ticker = "AAA US Equity", RpBasketType = BasketType.portfolio };
+            viewModel.baskets = new List<Basket> { aaa };
+            var provider = ServiceLocator.Current.GetInstance<IBasketProvider>();
+            using (var filled = new CountdownEvent(2))
+            {
+                provider.PopulateMarketData(aaa, 7, b => filled.Signal());
+                provider.PopulateMarketData(aaa, 10, b => filled.Signal());
+                Assert.True(filled.Wait(10000));
+            }
+            File.AppendAllLines(intraday, new[] { bar(1), bar(2) });
+            var results = new ConcurrentQueue<IGridRequestResult>();
+            var grid = ServiceLocator.Current.GetInstance<IGridResultProvider>();
+            grid.GridResultDataUpdate += results.Enqueue;
+            grid.ScrubbedResultCall += (s, e) => { };
+
+            Call(viewModel, "GetTalrotroDataLatest");
+
+            Assert.True(SpinWait.SpinUntil(() => new[] { 7, 10 }.All(p => results.Any(r => r.TimePeriod == p && r.GridCalcResults.Last().ElementDate == hour.AddHours(2))), 30000));
+            Assert.True(SpinWait.SpinUntil(() => MainViewModel.outstandingRequests == 0 && !(bool)Field("_isProcessingQueue").GetValue(viewModel), 10000));
+            Assert.Equal(results.Count, results.Select(r => r.TimePeriod).Distinct().Count());
+            Assert.All(results.Where(r => r.TimePeriod >= 7), r => Assert.Equal(hour.AddHours(2), r.GridCalcResults.Last().ElementDate));
+        }
+
+        /// <summary>
+        /// The refresh merge's append (Resultprovider_GridResultDataUpdate cannot run here): the
+        /// changed last bar replaces the stored bar of its date, new bars go on top, and every
+        /// older bar stays, also one newer than a replaced bar.
+        /// </summary>
+        [Fact]
+        public void RefreshMerge_ReplacesOnlyTheBarsOfTheCandidatesDates()
+        {
+            var viewModel = NewViewModel();
+            var stored = Enumerable.Range(0, 10).Select(i => { var k = Element("AAA US Equity", true, 30, 0); k.ElementDate = End.AddHours(i); return k; }).ToList();
+            Func<int, HeatMapElement> bar = i => { var k = stored[0].ShallowCopy(); k.ElementDate = End.AddHours(i); return k; };
+            var comparers = new object[] { Helpers.GetDateComparer(7, true), Helpers.GetDateComparer(7, false) };
+
+            var stack = new ConcurrentStack<HeatMapElement>(stored);
+            var candidates = new List<HeatMapElement> { bar(9), bar(10), bar(11), bar(12) };
+            Call(viewModel, "PushAppendCandidates", new object[] { stack, candidates }.Concat(comparers).ToArray());
+            Assert.Equal<object>(stored.Take(9).Concat(candidates), stack.Reverse(), ReferenceEqualityComparer.Instance);
+
+            stack = new ConcurrentStack<HeatMapElement>(stored);
+            candidates = new List<HeatMapElement> { bar(8), bar(10) };
+            Call(viewModel, "PushAppendCandidates", new object[] { stack, candidates }.Concat(comparers).ToArray());
+            Assert.Equal<object>(stored.Take(8).Concat(new[] { candidates[0], stored[9], candidates[1] }), stack.Reverse(), ReferenceEqualityComparer.Instance);
+        }
+
+        /// <summary>
+        /// The end of a load subscribes the shown baskets again after a switch unsubscribed them,
+        /// and the row quoted in pence gets the rate of its cross: its newest Close is the live
+        /// price converted.
+        /// </summary>
+        [Fact]
+        public void EndOfLoad_GivesAConvertedRowItsLivePriceAtTheCrossRate()
+        {
+            var viewModel = NewViewModel();
+            Field("SubscribeLock").SetValue(viewModel, new object());
+            viewModel.LeftPortfolio = viewModel.CalculationPortfolio = new Portfolio { BaseCurrency = "USD" };
+            viewModel.timerStarted = true;
+            var aaa = new Basket { Ticker = "AAA US Equity", RpBasketType = BasketType.portfolio };
+            viewModel.baskets = new List<Basket> { aaa };
+            var cross = new Basket { Ticker = "USDGBP CURNCY" };
+            cross.PX_LAST = 0.8;
+            viewModel.CurrencyBaskets = new[] { cross };
+            var element = new HeatMapElement { Ticker = aaa.Ticker, Pair = "", Curncy = "GBp", CalculationMethod = CalcType.ABSOLUTE_CURRENCY };
+            viewModel.AllRealtimeHeatMapElements[new TickerTimeFrame(aaa.Ticker, "", 3)] = element;
+            var provider = ServiceLocator.Current.GetInstance<IBasketProvider>();
+            using (var filled = new ManualResetEventSlim())
+            {
+                provider.PopulateMarketData(aaa, 3, b => filled.Set());
+                Assert.True(filled.Wait(10000));
+            }
+            Assert.True(SpinWait.SpinUntil(() => aaa.PX_LAST != 0, 10000));
+            provider.UnSubscribe();
+
+            viewModel.SubscribeForCurrentUpdates();
+
+            Assert.True(SpinWait.SpinUntil(() => element.Close != 0, 10000));
+            Assert.Equal(aaa.PX_LAST / 100 / 0.8, element.Close, 9);
         }
 
         [Fact]

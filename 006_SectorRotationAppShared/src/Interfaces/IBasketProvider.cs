@@ -15,6 +15,7 @@ namespace SectorRotationApp.Interfaces
         void PopulateReferenceData(IEnumerable<Basket> baskets, List<string> fields);
         void StartTimer(DateTime startTime, int periodInMinutes, bool isLeftGrid);
         void StopTimer();
+        void Subscribe(IEnumerable<Basket> baskets);
         void UnSubscribe();
     }
 }

@@ -498,12 +498,20 @@ namespace SectorRotationApp.Application.Views
                 {
                     ccyBasket.PropertyChanged -= ccyBasketPropertyChanged;
                     ccyBasket.PropertyChanged += ccyBasketPropertyChanged;
+                    // The rows shown now take the rate the cross already has.
+                    if (ccyBasket.PX_LAST != 0)
+                    {
+                        ccyBasketPropertyChanged(ccyBasket, new PropertyChangedEventArgs("PX_LAST"));
+                    }
                 }
                 if (benchCcyBasket != null)
                 {
                     benchCcyBasket.PropertyChanged -= benchCcyBasketPropertyChanged;
                     benchCcyBasket.PropertyChanged += benchCcyBasketPropertyChanged;
                 }
+                // A switch of mode or time frame unsubscribed them: the shown baskets get live
+                // prices again.
+                provider.Subscribe(baskets.Concat(CurrencyBaskets ?? Enumerable.Empty<Basket>()).Concat(new[] { BenchmarkBasket, benchCcyBasket }));
                 if (!timerStarted)
                 {
                     int minutes = GetIntraMinutes();

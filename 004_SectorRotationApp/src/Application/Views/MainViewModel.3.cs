@@ -24,10 +24,10 @@ namespace SectorRotationApp.Application.Views
                     RealTimeHeatMapElementsMultiPeriod.Count() > 0)
                 {
                     // Only currency baskets whose isLeft is null update the cells. Cells are
-                    // matched by their ticker containing the base currency.
+                    // matched by their currency: the cross is the base currency then theirs.
                     if (ccyBasket.isLeft == null && !String.IsNullOrEmpty(LeftPortfolio.BaseCurrency))
                     {
-                        foreach (HeatMapElement hme in RealTimeHeatMapElementsMultiPeriod.Where(k => k.Ticker != null && !string.IsNullOrEmpty(LeftPortfolio.BaseCurrency) && k.Ticker.Contains(LeftPortfolio.BaseCurrency)).ToList())
+                        foreach (HeatMapElement hme in RealTimeHeatMapElementsMultiPeriod.Where(k => k.Ticker != null && !string.IsNullOrEmpty(LeftPortfolio.BaseCurrency) && (LeftPortfolio.BaseCurrency + k.CurncyUpper + " CURNCY").ToUpper() == ccyBasket.Ticker.ToUpper()).ToList())
                         {
                             // A zero price or factor never overwrites a cell here, so the last
                             // good value is kept.
@@ -46,7 +46,7 @@ namespace SectorRotationApp.Application.Views
                     AllRealtimeHeatMapElements.Count > 0 && !String.IsNullOrEmpty(LeftPortfolio.BaseCurrency))
                 {
                     int displayTimeFrame = LeftPortfolio.TimePeriod;
-                    foreach (var kvp in AllRealtimeHeatMapElements.Where(k => k.Value.Ticker != null && !string.IsNullOrEmpty(LeftPortfolio.BaseCurrency) && k.Value.Ticker.Contains(LeftPortfolio.BaseCurrency)).Select(l => l.Value).ToList())
+                    foreach (var kvp in AllRealtimeHeatMapElements.Where(k => k.Value.Ticker != null && !string.IsNullOrEmpty(LeftPortfolio.BaseCurrency) && (LeftPortfolio.BaseCurrency + k.Value.CurncyUpper + " CURNCY").ToUpper() == ccyBasket.Ticker.ToUpper()).Select(l => l.Value).ToList())
                     {
                         // Unlike the grid cells above, the cells in the full set also take zero
                         // values.

@@ -238,16 +238,8 @@ namespace SectorRotationApp.Application.Views
                                 }
                                 else
                                 {
-                                    // PURE APPEND path: replace as many heads as there are candidates
-                                    if (ar.Count >= appendCandidates.Count)
-                                    {
-                                        // As many heads are popped as candidates arrive, so the
-                                        // stack keeps its length. With fewer stored elements than
-                                        // candidates nothing is popped and the stack grows.
-                                        for (int i = 0; i < appendCandidates.Count; i++) ar.TryPop(out var _);
-                                    }
-                                    // The last candidate ends on top of the stack.
-                                    ar.PushRange(appendCandidates.ToArray());
+                                    // PURE APPEND path: only the heads the candidates replace go
+                                    PushAppendCandidates(ar, appendCandidates, dateComparerFunc, bucketEquals);
                                     lastInserted = appendCandidates.LastOrDefault(k => k != null);
                                 }
 
@@ -337,6 +329,22 @@ namespace SectorRotationApp.Application.Views
             // outstanding when readiness is tested.
             Interlocked.Decrement(ref _outstandingCalcCalls);
             TryCompleteGridIfReady("CalculationsFinished");
+        }
+
+        /// <summary>
+        /// The stored heads from the oldest candidate's bar on are lifted: those a candidate
+        /// replaces (same bar date) go, the others go back with the candidates in date order, so
+        /// the newest bar ends on top of the stack.
+        /// </summary>
+        private void PushAppendCandidates(ConcurrentStack<HeatMapElement> ar, List<HeatMapElement> appendCandidates, Func<DateTime, DateTime, bool> dateComparerFunc, Func<DateTime, DateTime, bool> bucketEquals)
+        {
+            var oldestCandidate = appendCandidates.Min(k => k.ElementDate);
+            var liftedHeads = new List<HeatMapElement>();
+            while (ar.TryPeek(out var head) && head != null && dateComparerFunc(head.ElementDate, oldestCandidate) && ar.TryPop(out head))
+            {
+                liftedHeads.Add(head);
+            }
+            ar.PushRange(liftedHeads.Where(h => !appendCandidates.Any(c => bucketEquals(c.ElementDate, h.ElementDate))).Concat(appendCandidates).OrderBy(k => k.ElementDate).ToArray());
         }
 
         /// <summary>

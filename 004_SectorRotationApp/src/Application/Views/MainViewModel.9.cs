@@ -263,6 +263,7 @@ namespace SectorRotationApp.Application.Views
                     new WaitCode().WaitForVariableAsync(() => outstandingRequests > 120, 2).Wait();
                     BenchmarkBasket.isCalled = false;
                     BenchmarkBasket._callsCompleted = 0;
+                    BenchmarkBasket.CallCompletedCount = 0;
                     BenchmarkBasket.isInTraderMode = isInTraderMode;
 
                     // BackgroundWork object and variables for each date type field. 
@@ -299,6 +300,11 @@ namespace SectorRotationApp.Application.Views
                         Interlocked.Increment(ref _outstandingRequests);
                         ThreadPool.QueueUserWorkItem(bGwork.DoBackgroundWork, bgTokenSource.Token);
                     }
+                    else
+                    {
+                        // Hourly bars still current: the fetch not made counts as in.
+                        lock (BenchmarkBasket) { BenchmarkBasket.CallCompletedCount++; }
+                    }
 
                 }
 
@@ -316,6 +322,7 @@ namespace SectorRotationApp.Application.Views
                     new WaitCode().WaitForVariableAsync(() => outstandingRequests > 120, 2).Wait();
                     currBasket.isCalled = false;
                     currBasket._callsCompleted = 0;
+                    currBasket.CallCompletedCount = 0;
                     currBasket.IsCountedShort = false;
                     currBasket.IsCounted = false;
 
@@ -358,6 +365,11 @@ namespace SectorRotationApp.Application.Views
                             basketBGwork.asyncCallBack = OnBasketDataPopulated;                       
                             Interlocked.Increment(ref _outstandingRequests);
                             ThreadPool.QueueUserWorkItem(basketBGwork.DoBackgroundWork, bgTokenSource.Token);
+                        }
+                        else
+                        {
+                            // Hourly bars still current: the fetch not made counts as in.
+                            lock (currBasket) { currBasket.CallCompletedCount++; }
                         }
                     }
                     else

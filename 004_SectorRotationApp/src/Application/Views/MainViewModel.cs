@@ -433,7 +433,6 @@ namespace SectorRotationApp.Application.Views
 
                 basket.isCalculated = true;
                 basket.isCalled = true;
-                Interlocked.Increment(ref _completionCount);
                 Interlocked.Decrement(ref _basketCount);
                 TraceRunSummary(string.Format(
                     "Excluded basket [{0}] {1} {2} completionCount {3} basketCount {4} expectedTarget {5}",
