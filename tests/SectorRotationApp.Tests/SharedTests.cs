@@ -84,6 +84,7 @@ namespace SectorRotationApp.Tests
         [InlineData(2, "2024-03-09", "2024-03-10", true, false)]
         // A week across New Year is one bar.
         [InlineData(2, "2025-01-01", "2024-12-29", false, true)]
+        [InlineData(2, "2024-12-31", "2025-01-02", true, true)]
         public void GetDateComparer_BucketsByTheTimeFramesBar(int timeFrame, string d1, string d2, bool isGreaterThanOrEqual, bool expected)
         {
             var comparer = Helpers.GetDateComparer(timeFrame, isGreaterThanOrEqual);

@@ -78,8 +78,7 @@ namespace SectorRotationApp.Shared.Code
                     // give the same number.
                     if (isGreaterThanOrEqual)
                         return (d1, d2) => (
-                                    (d1.Year > d2.Year) || 
-                                    (d1.Year == d2.Year && ((d1.Ticks - ((long)d1.DayOfWeek) * TimeSpan.TicksPerDay) / TimeSpan.TicksPerDay) >= ((d2.Ticks - ((long)d2.DayOfWeek) * TimeSpan.TicksPerDay) / TimeSpan.TicksPerDay))
+                                    ((d1.Ticks - ((long)d1.DayOfWeek) * TimeSpan.TicksPerDay) / TimeSpan.TicksPerDay) >= ((d2.Ticks - ((long)d2.DayOfWeek) * TimeSpan.TicksPerDay) / TimeSpan.TicksPerDay)
                                 );
                     return (d1, d2) => (
                         ((d1.Ticks - ((long)d1.DayOfWeek) * TimeSpan.TicksPerDay) / TimeSpan.TicksPerDay) == ((d2.Ticks - ((long)d2.DayOfWeek) * TimeSpan.TicksPerDay) / TimeSpan.TicksPerDay)
