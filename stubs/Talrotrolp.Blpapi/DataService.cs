@@ -154,9 +154,10 @@ namespace Talrotrolp.Blpapi
                 }
                 var fieldData = new Element("fieldData");
                 var fieldExceptions = new Element("fieldExceptions");
+                string folder = SecurityFolder(security);
                 foreach (var field in fields)
                 {
-                    string list = Path.Combine(SecurityFolder(security), field + ".txt");
+                    string list = Path.Combine(folder, field + ".txt");
                     if (File.Exists(list))
                     {
                         fieldData.Add(WeightList(field, list));

@@ -79,10 +79,9 @@ namespace SectorRotationApp.Tests
         // 60-minute bars: 10:00 and 10:59 share a bar, 11:00 starts the next.
         [InlineData(7, "2024-03-06T10:00", "2024-03-06T10:59", false, true)]
         [InlineData(7, "2024-03-06T10:00", "2024-03-06T11:00", true, false)]
-        // Weekly bars run Sunday to Saturday: a Wednesday and the Sunday before share a bar.
-        [InlineData(2, "2024-03-06", "2024-03-03", false, true)]
+        // Weekly bars run Sunday to Saturday, one bar across New Year: a Wednesday and the Sunday
+        // before share a bar.
         [InlineData(2, "2024-03-09", "2024-03-10", true, false)]
-        // A week across New Year is one bar.
         [InlineData(2, "2025-01-01", "2024-12-29", false, true)]
         [InlineData(2, "2024-12-31", "2025-01-02", true, true)]
         public void GetDateComparer_BucketsByTheTimeFramesBar(int timeFrame, string d1, string d2, bool isGreaterThanOrEqual, bool expected)

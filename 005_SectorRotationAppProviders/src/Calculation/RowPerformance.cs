@@ -880,7 +880,6 @@ namespace SectorRotationApp.Providers.Calculation
             var earlierDatum = new HeatMapElement();
             var startPoint = new HeatMapElement();
             earlierDatum.PositionSize = 0;
-            var initialHolding = holdingForPeriod;
 
             endDateTime = EnoughDataToCalculate.LastOrDefault();
 

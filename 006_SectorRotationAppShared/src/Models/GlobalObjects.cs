@@ -489,7 +489,7 @@ namespace SectorRotationApp.Shared.Models
 
         private bool IsReversalCandle()
         {
-            return PreviousBarExists && !IsGrey && (PreviousBarIsGrey ? PreviousBarIsGreyGain : PreviousBarIsGain) != IsGain;
+            return PreviousBarExists && !IsGrey && Code.Helpers.GetTrendDirection(PreviousBarIsGain, PreviousBarIsGrey, PreviousBarIsGreyGain) != IsGain;
         }
 
         /// <summary>
@@ -533,7 +533,7 @@ namespace SectorRotationApp.Shared.Models
         /// <summary>
         /// Direction up, a grey bar taking its grey direction; IsGreyRed is direction down.
         /// </summary>
-        public static bool IsGreyGreen(HeatMapElement he) => he.IsGrey ? he.IsGreyGain : he.IsGain;
+        public static bool IsGreyGreen(HeatMapElement he) => Code.Helpers.GetTrendDirection(he.IsGain, he.IsGrey, he.IsGreyGain);
 
         public static bool IsGreyRed(HeatMapElement he) => !IsGreyGreen(he);
 

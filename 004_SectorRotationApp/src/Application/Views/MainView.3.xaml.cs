@@ -484,9 +484,6 @@ namespace SectorRotationApp.Application.Views {
                 Trace.WriteLine($"Error Loading  Size and location from XML {e.Message}", "ERROR");
             }
             gridHeatMap.GridBindingFinished += GridHeatMap_GridBindingFinished;
-            // The group tabs' headers are made from a template, so TabEdited is taken on each header,
-            // where its source is still the header control.
-            EventManager.RegisterClassHandler(typeof(Code.EditableTabHeaderControl), Code.EditableTabHeaderControl.TabEditedEvent, new RoutedEventHandler(EditableTabHeaderControl_TabEdited));
             Trace.WriteLine("Version Main App 1.0.1.1", "INFO");
             // Loading is true only while the constructor runs, so handlers can tell startup
             // changes from user changes.

@@ -591,10 +591,8 @@ namespace SectorRotationApp.Application.Views
 
         public void BackgroundSaveWindowSettings()
         {
-            var bw = new System.ComponentModel.BackgroundWorker();
             // The check reads the grid and starts a DispatcherTimer, so it runs on the dispatcher.
-            bw.DoWork += (s, e) => Dispatcher.BeginInvoke(new Action(() => bw_DoWindowSettingsSavingWork(s, e)));
-            bw.RunWorkerAsync();
+            Dispatcher.BeginInvoke(new Action(() => bw_DoWindowSettingsSavingWork(null, null)));
         }
 
         private void bw_DoWindowSettingsSavingWork(object sender, System.ComponentModel.DoWorkEventArgs e)

@@ -417,7 +417,6 @@ namespace SectorRotationApp.Application.Views
         {
             _dispatcher.BeginInvoke(new Action(() =>
             {
-                Groups = portfolios?.Where(k => !string.IsNullOrWhiteSpace(k.Group)).Select(k => k.Group).Distinct().ToList();
                 PortfolioDownloadEnded?.Invoke("Import", EventArgs.Empty);
                 SavePortfoliosNow?.Invoke("Import", EventArgs.Empty);
             }));

@@ -85,7 +85,6 @@ namespace SectorRotationApp.Application.Views
         /// </summary>
         private void OnBasketDataPopulated(Basket basket)
         {
-            basket.isLocalAllCalled = new bool[11];
             OnDataPopulated("BasketData");
         }
 
@@ -311,7 +310,8 @@ namespace SectorRotationApp.Application.Views
             {
                 foreach (var key in tempHeatMapElements.Select(k => k.Key).ToList())
                 {
-                    var basket = baskets.FirstOrDefault(k => k.RpBasketType == BasketType.Numerator && GetTickerPairKey(k) == GetTickerPairKey(key.Ticker, key.Pair));
+                    var pairKey = GetTickerPairKey(key.Ticker, key.Pair);
+                    var basket = baskets.FirstOrDefault(k => k.RpBasketType == BasketType.Numerator && GetTickerPairKey(k) == pairKey);
                     if (basket != null)
                     {
                         ProcessWorkItems(basket, key);
@@ -461,9 +461,10 @@ namespace SectorRotationApp.Application.Views
             {
                 return;
             }
+            var basketKey = GetTickerPairKey(basket);
             foreach (var element in AllRealtimeHeatMapElements.Select(k => k.Value).Where(k => k != null))
             {
-                if (GetTickerPairKey(element.Ticker, element.Pair) == GetTickerPairKey(basket))
+                if (GetTickerPairKey(element.Ticker, element.Pair) == basketKey)
                 {
                     element.Volume = basket.Volume;
                     element.PX_LAST = basket.PX_LAST;
