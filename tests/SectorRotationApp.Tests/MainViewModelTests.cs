@@ -19,29 +19,17 @@ namespace SectorRotationApp.Tests
     /// </summary>
     public class MainViewModelTests : IDisposable
     {
-        private static readonly string[] Variables = { "HOME", "XDG_CONFIG_HOME", "XDG_DATA_HOME", "TALROTRO_DATA_DIR" };
-
-        private readonly string _root = Path.Combine(Path.GetTempPath(), "torriza-viewmodel-" + Guid.NewGuid().ToString("N"));
-        private readonly Dictionary<string, string> _old = new Dictionary<string, string>();
+        private readonly TempVariables _temp = new TempVariables("HOME", "XDG_CONFIG_HOME", "XDG_DATA_HOME", "TALROTRO_DATA_DIR");
 
         public MainViewModelTests()
         {
-            foreach (string variable in Variables)
-            {
-                _old[variable] = Environment.GetEnvironmentVariable(variable);
-                Environment.SetEnvironmentVariable(variable, Directory.CreateDirectory(Path.Combine(_root, variable)).FullName);
-            }
-            File.WriteAllText(Path.Combine(_root, "TALROTRO_DATA_DIR", "securities.txt"), "SPX Index\tS&P 500 Index\n");
-            Assert.StartsWith(_root, Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData));
+            File.WriteAllText(Path.Combine(_temp.Root, "TALROTRO_DATA_DIR", "securities.txt"), "SPX Index\tS&P 500 Index\n");
+            Assert.StartsWith(_temp.Root, Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData));
         }
 
         public void Dispose()
         {
-            foreach (string variable in Variables)
-            {
-                Environment.SetEnvironmentVariable(variable, _old[variable]);
-            }
-            Directory.Delete(_root, true);
+            _temp.Dispose();
         }
 
         /// <summary>

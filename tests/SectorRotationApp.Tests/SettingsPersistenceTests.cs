@@ -18,10 +18,7 @@ namespace SectorRotationApp.Tests
     public class SettingsPersistenceTests : IDisposable
     {
         private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(1);
-        private static readonly string[] Variables = { "HOME", "XDG_CONFIG_HOME", "XDG_DATA_HOME" };
-
-        private readonly string _root = Path.Combine(Path.GetTempPath(), "torriza-settings-" + Guid.NewGuid().ToString("N"));
-        private readonly Dictionary<string, string> _old = new Dictionary<string, string>();
+        private readonly TempVariables _temp = new TempVariables("HOME", "XDG_CONFIG_HOME", "XDG_DATA_HOME");
 
         static SettingsPersistenceTests()
         {
@@ -33,29 +30,15 @@ namespace SectorRotationApp.Tests
 
         public SettingsPersistenceTests()
         {
-            foreach (string variable in Variables)
-            {
-                _old[variable] = Environment.GetEnvironmentVariable(variable);
-                Environment.SetEnvironmentVariable(variable, Directory.CreateDirectory(Path.Combine(_root, variable)).FullName);
-            }
-
             // Never touch the user's real settings (these variables move them only on Linux).
-            Assert.StartsWith(_root, Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData));
-            Assert.StartsWith(_root, Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData));
-            Assert.StartsWith(_root, Environment.GetFolderPath(Environment.SpecialFolder.UserProfile));
+            Assert.StartsWith(_temp.Root, Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData));
+            Assert.StartsWith(_temp.Root, Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData));
+            Assert.StartsWith(_temp.Root, Environment.GetFolderPath(Environment.SpecialFolder.UserProfile));
         }
 
         public void Dispose()
         {
-            foreach (string variable in Variables)
-            {
-                Environment.SetEnvironmentVariable(variable, _old[variable]);
-            }
-
-            if (Directory.Exists(_root))
-            {
-                Directory.Delete(_root, true);
-            }
+            _temp.Dispose();
         }
 
         private const string Portfolios =
