@@ -860,7 +860,9 @@ namespace SectorRotationApp.Application.Views
             _viewModel.SelectedElements = _viewModel.BreadthList.SelectMany(k => new[] { new HeatMapElement { ElementDate = k.Date, Open = k.Bullish, IsGain = true },
                 new HeatMapElement { ElementDate = k.Date, Open = k.Bearish }, new HeatMapElement { ElementDate = k.Date, Open = k.Grey, IsGrey = true, BackColour = 245 } }).ToList();
             myBottomChart.AlgoSettingsCurrent = null;
-            grdBottomChart.Visibility = Visibility.Visible;
+            // Brings the bottom chart and its title in front of the multi-timeframe panel, whichever
+            // grid was hovered last.
+            SetZindexHighest(brdBottomChart.Name);
             myBottomChart.BindChart("Breadth");
             // Uses the short name of the portfolio's period; a period with no match in PeriodEnum
             // throws here.
