@@ -30,6 +30,13 @@ namespace SectorRotationApp.Application.Desktop
 
                 if (OwnerWindow != null)
                     _popupWindow.Owner = OwnerWindow;
+
+                Window created = _popupWindow;
+                created.Closed += (s, e) =>
+                {
+                    if (_popupWindow == created)
+                        _popupWindow = null;
+                };
             }
 
             _popupWindow.Content = content;
