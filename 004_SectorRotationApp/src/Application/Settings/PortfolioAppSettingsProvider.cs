@@ -590,9 +590,9 @@ namespace SectorRotationApp.Application.Settings
                         command.Parameters.AddWithValue("@objectId", objectId);
 
                         object value = command.ExecuteScalar();
-                        // A non-string column value such as a BLOB is converted with ToString;
-                        // DBNull gives an empty string and so counts as a miss.
-                        payload = value as string ?? value?.ToString();
+                        // A BLOB column value is decoded as UTF-8; other non-string values are
+                        // converted with ToString. DBNull gives an empty string and so counts as a miss.
+                        payload = value as string ?? (value is byte[] blob ? Encoding.UTF8.GetString(blob) : value?.ToString());
                     }
                 }
 
