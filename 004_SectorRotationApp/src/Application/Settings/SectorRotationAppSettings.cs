@@ -124,6 +124,8 @@ namespace SectorRotationApp.Application.Settings
           settings.DefaultSort = ReadSettingPartValue(part);
         if (part.StartsWith("DefaultLabels:"))
           settings.DefaultLabels = ReadSettingPartValue(part);
+        if (part.StartsWith("DefaultCurrency:"))
+          settings.DefaultCurrency = ReadSettingPartValue(part);
         if (part.StartsWith("DefaultCharts:"))
           settings.DefaultCharts = ReadSettingPartValue(part);
         if (part.StartsWith("DefaultLiquidity:"))
