@@ -14,13 +14,16 @@ namespace SectorRotationApp.Application.Settings
 
     public override string ToString()
     {
-      // The stored text gets a "SetupData:" prefix, while FromString keeps the whole string as
-      // setupData.
+      // The stored text gets a "SetupData:" prefix, which FromString removes again when present.
       return string.Format("SetupData:{0}" , setupData);
     }
 
     public static SetupSettings FromString(string data)
     {
+      if (data != null && data.StartsWith("SetupData:"))
+      {
+        data = data.Substring(10);
+      }
       return new SetupSettings { setupData = data };
     }
 
@@ -209,10 +212,10 @@ namespace SectorRotationApp.Application.Settings
         str.Append(item.MaxNumCandles);
         str.Append("^");
         str.Append("MinTrendPowerVelocity~");
-        str.Append(item.MinTrendPowerVelocity);
+        str.Append(Convert.ToString(item.MinTrendPowerVelocity, CultureInfo.InvariantCulture));
         str.Append("^");
         str.Append("MaxTrendPowerVelocity~");
-        str.Append(item.MaxTrendPowerVelocity);
+        str.Append(Convert.ToString(item.MaxTrendPowerVelocity, CultureInfo.InvariantCulture));
         str.Append("^");
         str.Append("NumCandles~");
         str.Append(item.NumCandles);
@@ -233,7 +236,7 @@ namespace SectorRotationApp.Application.Settings
         str.Append(item.TrueTillTrendChange);
         str.Append("^");
         str.Append("MaxDistanceToReversal~");
-        str.Append(item.MaxDistanceToReversal);
+        str.Append(Convert.ToString(item.MaxDistanceToReversal, CultureInfo.InvariantCulture));
       }
 
       return str.ToString();
