@@ -504,14 +504,16 @@ namespace SectorRotationApp.Application.Views
                     // The settings provider write runs on its own thread, so the dispatcher is not
                     // held while settings are stored. Size, location and grid strings are read on
                     // the UI thread before it starts.
+                    var windowWidth = SectorTorriZa.ActualWidth;
+                    var windowHeight = SectorTorriZa.ActualHeight;
                     var setter = new Thread(() =>
                     {
                         var oParameters = new WindowSettings
                         {
                             Top = location.Y,
                             Left = location.X,
-                            Width = SectorTorriZa.ActualWidth,
-                            Height = SectorTorriZa.ActualHeight,
+                            Width = windowWidth,
+                            Height = windowHeight,
                             FirstShow = this.firstShow,
                             GridHeights = _gridHeights,
                             Visibilities = visibilities
