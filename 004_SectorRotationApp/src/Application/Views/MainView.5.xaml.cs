@@ -49,88 +49,95 @@ namespace SectorRotationApp.Application.Views
             {
                 var t = new Thread(() =>
                 {
-                    SettingsProvider<SectorRotationAppSettings> service;
-                    service = SettingsProviderLocator.GetProvider<SectorRotationAppSettings>();
-
-                    // Zero, null or empty values count as unset here, so each field is given a
-                    // default before the payload is built and no setting is saved blank by
-                    // accident.
-                    if (_viewModel.DefaultUserId == 0) {
-                        _viewModel.DefaultUserId = 11632486;
-                    }
-                    if (string.IsNullOrEmpty(_viewModel.DefaultPortfolioId)) {
-                        _viewModel.DefaultPortfolioId = "1";
-                    }
-                    if (_viewModel.DefaultPeriod == 0) {
-                        _viewModel.DefaultPeriod = 3;
-                    }
-                    // A null currency is stored as an empty string, which matches the code of the
-                    // LOCAL CURRENCY entry added when views load.
-                    if (_viewModel.DefaultCurrency == null) {
-                        _viewModel.DefaultCurrency = string.Empty;
-                    }
-                    if (_viewModel.DefaultSort == 0) {
-                        _viewModel.DefaultSort = 1;
-                    }
-
-                    string DefaultCharts = string.Empty;
-                    if ((_viewModel.TalrotroFunctions != null) && (_viewModel.TalrotroFunctions.Any()))
+                    try
                     {
-                        for (int i = 0; i < _viewModel.TalrotroFunctions.Count(); i++)
-                        {
-                            // Joins the configured functions with '|', so ["GPC","DES3"] becomes
-                            // "GPC|DES3|" before the trailing separator is cut.
-                            DefaultCharts = DefaultCharts + _viewModel.TalrotroFunctions[i] + "|";
+                        SettingsProvider<SectorRotationAppSettings> service;
+                        service = SettingsProviderLocator.GetProvider<SectorRotationAppSettings>();
+
+                        // Zero, null or empty values count as unset here, so each field is given a
+                        // default before the payload is built and no setting is saved blank by
+                        // accident.
+                        if (_viewModel.DefaultUserId == 0) {
+                            _viewModel.DefaultUserId = 11632486;
                         }
-                        // Runs only when at least one function exists, so the string always has a
-                        // trailing '|' to cut here.
-                        DefaultCharts = DefaultCharts.Substring(0, DefaultCharts.Length - 1);   // remove trailing |
-                    }
-                    else
-                    {
-                        DefaultCharts = "PICKLIST1 +|PICKLIST2 +|PICKLIST3 +|PICKLIST4 +|GPC|DES3|ANR|EEO";
-                        // Splits the default string back into the array so the context menu offers
-                        // the same functions that are saved.
-                        _viewModel.TalrotroFunctions = DefaultCharts.Split('|');
-                    }
-                    // Sizes from 4 to 30 inclusive are kept; anything outside that range,
-                    // including an unset 0, is reset to 11.
-                    if (_viewModel.DefaultMomentumFontSize < 4 || _viewModel.DefaultMomentumFontSize > 30)
-                    {
-                        _viewModel.DefaultMomentumFontSize = 11;
-                    }
+                        if (string.IsNullOrEmpty(_viewModel.DefaultPortfolioId)) {
+                            _viewModel.DefaultPortfolioId = "1";
+                        }
+                        if (_viewModel.DefaultPeriod == 0) {
+                            _viewModel.DefaultPeriod = 3;
+                        }
+                        // A null currency is stored as an empty string, which matches the code of the
+                        // LOCAL CURRENCY entry added when views load.
+                        if (_viewModel.DefaultCurrency == null) {
+                            _viewModel.DefaultCurrency = string.Empty;
+                        }
+                        if (_viewModel.DefaultSort == 0) {
+                            _viewModel.DefaultSort = 1;
+                        }
 
-                    // Every value is saved as text; the settings class holds strings only.
-                    var mySection = new SectorRotationAppSettings()
+                        string DefaultCharts = string.Empty;
+                        if ((_viewModel.TalrotroFunctions != null) && (_viewModel.TalrotroFunctions.Any()))
+                        {
+                            for (int i = 0; i < _viewModel.TalrotroFunctions.Count(); i++)
+                            {
+                                // Joins the configured functions with '|', so ["GPC","DES3"] becomes
+                                // "GPC|DES3|" before the trailing separator is cut.
+                                DefaultCharts = DefaultCharts + _viewModel.TalrotroFunctions[i] + "|";
+                            }
+                            // Runs only when at least one function exists, so the string always has a
+                            // trailing '|' to cut here.
+                            DefaultCharts = DefaultCharts.Substring(0, DefaultCharts.Length - 1);   // remove trailing |
+                        }
+                        else
+                        {
+                            DefaultCharts = "PICKLIST1 +|PICKLIST2 +|PICKLIST3 +|PICKLIST4 +|GPC|DES3|ANR|EEO";
+                            // Splits the default string back into the array so the context menu offers
+                            // the same functions that are saved.
+                            _viewModel.TalrotroFunctions = DefaultCharts.Split('|');
+                        }
+                        // Sizes from 4 to 30 inclusive are kept; anything outside that range,
+                        // including an unset 0, is reset to 11.
+                        if (_viewModel.DefaultMomentumFontSize < 4 || _viewModel.DefaultMomentumFontSize > 30)
+                        {
+                            _viewModel.DefaultMomentumFontSize = 11;
+                        }
+
+                        // Every value is saved as text; the settings class holds strings only.
+                        var mySection = new SectorRotationAppSettings()
+                        {
+                            UserId = _viewModel.DefaultUserId.ToString(),
+                            DefaultPortfolioId = _viewModel.DefaultPortfolioId,
+                            DefaultPeriod = _viewModel.DefaultPeriod.ToString(),
+                            DefaultLabels = _viewModel.DefaultLabels.ToString(),
+                            DefaultSort = _viewModel.DefaultSort.ToString(),
+                            DefaultCurrency = _viewModel.DefaultCurrency,
+                            DefaultCharts = DefaultCharts,
+                            DefaultLiquidity = _viewModel.DefaultLiquidity.ToString(),
+                            DefaultNumbers = _viewModel.DefaultNumbers.ToString(),
+                            DefaultMode = _viewModel.IsInTraderMode.ToString(),
+                            DefaultShowLevels = _viewModel.DefaultViewLevels.ToString(),
+                            DefaultSortTopCount = _viewModel.DefaultSortTopCount.ToString(),
+                            MomentumFontSize = _viewModel.DefaultMomentumFontSize.ToString(),
+                            DefaultTradeStyle = _viewModel.DefaultTradeStyle.ToString(),
+                            IsShowMtfRow = _viewModel.IsShowMtfRow.ToString(),
+                            IsShowMomentum = _viewModel.IsShowMomentum.ToString(),
+                            IsShowCurrentPriceLine = _viewModel.IsShowCurrentPriceLine.ToString(),
+                            IsLowTfOneMin = _viewModel.OneMinTraderMode.ToString(),
+                            IsIndividualInstrumentCalculation = _viewModel.IsIndividualInstrumentCalculation.ToString(),
+                            ShowRestorePortfolioButton = _viewModel.ShowRestorePortfolioButton.ToString(),
+                            IsDiagnosticLoggingEnabled = _viewModel.IsDiagnosticLoggingEnabled.ToString()
+                        };
+
+                        Trace.WriteLine($"SETTINGS_MTF Save viewModel={_viewModel.IsShowMtfRow} payloadIsShowMtfRow='{mySection.IsShowMtfRow}'", "INFO");
+
+                        // Runs on the worker thread, after all defaults above have been applied to the
+                        // view model.
+                        service.Set(mySection);
+                    }
+                    catch (Exception ex)
                     {
-                        UserId = _viewModel.DefaultUserId.ToString(),
-                        DefaultPortfolioId = _viewModel.DefaultPortfolioId,
-                        DefaultPeriod = _viewModel.DefaultPeriod.ToString(),
-                        DefaultLabels = _viewModel.DefaultLabels.ToString(),
-                        DefaultSort = _viewModel.DefaultSort.ToString(),
-                        DefaultCurrency = _viewModel.DefaultCurrency,
-                        DefaultCharts = DefaultCharts,
-                        DefaultLiquidity = _viewModel.DefaultLiquidity.ToString(),
-                        DefaultNumbers = _viewModel.DefaultNumbers.ToString(),
-                        DefaultMode = _viewModel.IsInTraderMode.ToString(),
-                        DefaultShowLevels = _viewModel.DefaultViewLevels.ToString(),
-                        DefaultSortTopCount = _viewModel.DefaultSortTopCount.ToString(),
-                        MomentumFontSize = _viewModel.DefaultMomentumFontSize.ToString(),
-                        DefaultTradeStyle = _viewModel.DefaultTradeStyle.ToString(),
-                        IsShowMtfRow = _viewModel.IsShowMtfRow.ToString(),
-                        IsShowMomentum = _viewModel.IsShowMomentum.ToString(),
-                        IsShowCurrentPriceLine = _viewModel.IsShowCurrentPriceLine.ToString(),
-                        IsLowTfOneMin = _viewModel.OneMinTraderMode.ToString(),
-                        IsIndividualInstrumentCalculation = _viewModel.IsIndividualInstrumentCalculation.ToString(),
-                        ShowRestorePortfolioButton = _viewModel.ShowRestorePortfolioButton.ToString(),
-                        IsDiagnosticLoggingEnabled = _viewModel.IsDiagnosticLoggingEnabled.ToString()
-                    };
-
-                    Trace.WriteLine($"SETTINGS_MTF Save viewModel={_viewModel.IsShowMtfRow} payloadIsShowMtfRow='{mySection.IsShowMtfRow}'", "INFO");
-
-                    // Runs on the worker thread, after all defaults above have been applied to the
-                    // view model.
-                    service.Set(mySection);
+                        Trace.WriteLine(string.Format("App Settings bw_DoDefaultSavingWork Persistence Error {0}", ex.Message), "ERROR");
+                    }
 
                 });
                 t.Start();
@@ -426,9 +433,10 @@ namespace SectorRotationApp.Application.Views
                     cmbDefaultCurrency.Items.Refresh();
 
                     _viewModel.IsWorking = false;
-                    _viewModel.SelectedGroup = _viewModel.LeftPortfolio.Group;  // default all 
+                    if (_viewModel.LeftPortfolio != null)
+                        _viewModel.SelectedGroup = _viewModel.LeftPortfolio.Group;  // default all 
 
-                    if (_viewModel.Portfolios != null)
+                    if (_viewModel.Portfolios != null && _viewModel.LeftPortfolio != null)
                     {
                         // The map is loaded only when the left portfolio has tickers; otherwise
                         // the status shows "No Tickers..." and the progress animation is hidden.
@@ -824,6 +832,8 @@ namespace SectorRotationApp.Application.Views
 
         private void Drill_Click(object sender, RoutedEventArgs e)
         {
+            if (_viewModel.SelectedBasket == null)
+                return;
             isManualLpadCall = true;
             mi = (MenuItem)sender;
 
