@@ -73,7 +73,10 @@ namespace SectorRotationApp.Application.Views
                             myElement = _viewModel.AllRealtimeHeatMapElements.Where(k => k.Key.TimeFrame == _viewModel.LeftPortfolio.TimePeriod).Select(k => k.Value)
                             .FirstOrDefault();
 
-                            _viewModel.SelectedBasket = _viewModel.baskets.Where(k => k.Ticker == myElement.Ticker && k.Pair == myElement.Pair).FirstOrDefault();
+                            if (myElement != null)
+                            {
+                                _viewModel.SelectedBasket = _viewModel.baskets.Where(k => k.Ticker == myElement.Ticker && k.Pair == myElement.Pair).FirstOrDefault();
+                            }
                         }
                     };
                     bw.RunWorkerAsync();
@@ -127,7 +130,7 @@ namespace SectorRotationApp.Application.Views
                 else
                 {
                     myTopChart.Visibility = Visibility.Visible;
-                    myMultiElement = _viewModel.AllRealtimeHeatMapElements[myMultiTtf];
+                    _viewModel.AllRealtimeHeatMapElements.TryGetValue(myMultiTtf, out myMultiElement);
                     hoveredHeatMapElement = _viewModel.VisibleHeatMapElementsMultiPeriod.Where(_hoverPrice => _hoverPrice.timePeriod == _viewModel.SelectedTimeFrame).FirstOrDefault();
                 }
 
@@ -154,7 +157,7 @@ namespace SectorRotationApp.Application.Views
                     if (myMultiElement != null)
                     {
                         Trace.WriteLine($"MakeGraph Started Multi Ticker {myMultiElement.Ticker} TimeFrame {myMultiElement.timePeriod}  ", "INFO");
-                        myElement.isRelative = _viewModel.SelectedBasket.isRelative;
+                        myMultiElement.isRelative = _viewModel.SelectedBasket.isRelative;
                         if (myMultiElement.isRelative)
                         {
                             myMultiElement.GetRelative();
