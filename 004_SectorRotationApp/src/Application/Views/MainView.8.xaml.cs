@@ -402,11 +402,10 @@ namespace SectorRotationApp.Application.Views
                         if (scrollBackNoSquares > 2)
 
                             _viewModel.NumberOfCandlesBack = scrollBackNoSquares;
-                        if (scv.HorizontalOffset == scv.ScrollableWidth && _viewModel.NumberOfCandlesBack == 0)
-                        {
-                            NumberOfCandlesBackDate = DateTime.MinValue;
-                            return;
-                        }
+                    }
+                    if (scv.HorizontalOffset == scv.ScrollableWidth && _viewModel.NumberOfCandlesBack == 0)
+                    {
+                        NumberOfCandlesBackDate = DateTime.MinValue;
                     }
                 }
                 if (e.VerticalChange != 0)
