@@ -215,7 +215,7 @@ namespace SectorRotationApp.Application.Views
 								    // calendarDaysBack is added to the current date; the start
 								    // date lies in the past only if that value is negative. The
 								    // extra 2 days widen the window by two days.
-								    xRateBasket.startDate = DateTime.UtcNow.AddDays(time.calendarDaysBack + 2);
+								    xRateBasket.startDate = DateTime.UtcNow.AddDays(time.calendarDaysBack - 2);
 									// Only periods above 3 take the basket's end date; the rest
 									// keep the default end.
 									if (xRateBasket.timePeriod > 3)
