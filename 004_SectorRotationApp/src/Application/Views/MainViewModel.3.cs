@@ -76,8 +76,8 @@ namespace SectorRotationApp.Application.Views
                     {
                         if (hme.PX_LAST_BENCH_CCY != benchCcyBasket.PX_LAST && benchCcyBasket.PX_LAST != 0)
                             hme.PX_LAST_BENCH_CCY = benchCcyBasket.PX_LAST;
-                        if (hme.BENCH_CCY_MULT_FACTOR != benchCcyBasket.BENCH_CCY_MULT_FACTOR &&
-                            benchCcyBasket.BENCH_CCY_MULT_FACTOR != 0)
+                        if (hme.BENCH_CCY_MULT_FACTOR != benchCcyBasket.BSKT_MULT_FACTOR &&
+                            benchCcyBasket.BSKT_MULT_FACTOR != 0)
                             hme.BENCH_CCY_MULT_FACTOR = benchCcyBasket.BSKT_MULT_FACTOR;
                     }
                 }
@@ -311,6 +311,7 @@ namespace SectorRotationApp.Application.Views
 
                     isWorking = false;
                     int fullDatedTf = 0;
+                    int fullDatedCount = 0;
                     if (selectedBasket != null && selectedBasket.allTimeFrameDates != null)
                     {
                         var maxTf = 11;
@@ -321,8 +322,11 @@ namespace SectorRotationApp.Application.Views
                         for (int tf = 1; tf < maxTf; tf++)
                         {
                             var ttFrame = AllRealtimeHeatMapElements.Where(k => k.Key.TimeFrame == tf);
-                            if ((ttFrame != null) && (ttFrame.Count() > fullDatedTf))
+                            if ((ttFrame != null) && (ttFrame.Count() > fullDatedCount))
+                            {
                                 fullDatedTf = tf;
+                                fullDatedCount = ttFrame.Count();
+                            }
                         }
                         IsWorking = false;
                         timeChangeFinished = false;
