@@ -446,9 +446,9 @@ namespace SectorRotationApp.Application.Views
                         // With a full 100 cells, difference is -1, so no blanks are added and Gap
                         // stays 0.
                         var difference = BlankElementAlgoSize - elecount;
-                        // At least one grid element must match the row here. FirstOrDefault
-                        // returns null on an empty list, and reading timePeriod from it throws.
-                        var firsttimeperiod = MyElms.FirstOrDefault().timePeriod;
+                        // When no grid element matches the row, the realtime row's own timeframe
+                        // is used for the blank cells.
+                        var firsttimeperiod = MyElms.Count > 0 ? MyElms[0].timePeriod : hme.timePeriod;
                         for (var i = 0; i < BlankElementAlgoSize; i++)
                         {
                             if (i > difference)
