@@ -219,7 +219,7 @@ namespace SectorRotationApp.Application.Views
                         if (basket == null)
                         {
 
-                            Basket b = new Basket() { Ticker = myTicker.Ticker, isRelative = LeftPortfolio.IsRelative, RpBasketType = BasketType.portfolio, Pair = myTicker.Pair };
+                            Basket b = new Basket() { Ticker = myTicker.Ticker, isRelative = LeftPortfolio.IsRelative, RpBasketType = BasketType.portfolio, Pair = myTicker.Pair, Curncy = myTicker.Currency };
 
 
                             // A ticker with a pair is always relative, and its pair gets its own
