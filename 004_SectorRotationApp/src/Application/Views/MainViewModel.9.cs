@@ -224,12 +224,12 @@ namespace SectorRotationApp.Application.Views
                     DateTime currStartDate = DateTime.MinValue;
                     if (benchCcyBasket.allTimeFrameDates[10] != null  
                         &&  benchCcyBasket.allTimeFrameDates[10].Any())  
-                        currStartDate = benchCcyBasket.allTimeFrameDates[10].Where(k => k != DateTime.MinValue).Last();
+                        currStartDate = benchCcyBasket.allTimeFrameDates[10].Where(k => k != DateTime.MinValue).LastOrDefault();
                     cBGworkRt.Data = benchCcyBasket;
                     cBGworkRt.Period = 10;
                     // Starts one bar earlier than the last stored bar so the latest, possibly
                     // partial bar is fetched again.
-                    cBGworkRt.StartDate = currStartDate.AddMinutes(-rtMinutes); //accounting for different bar type length
+                    cBGworkRt.StartDate = currStartDate == DateTime.MinValue ? DateTime.MinValue : currStartDate.AddMinutes(-rtMinutes); //accounting for different bar type length
                     cBGworkRt.asyncCallBack = OnBenchCcyBasketDataPopulated;
                     // Counted before queueing so the throttle and completion check never see the
                     // request as done before it starts.
@@ -273,12 +273,11 @@ namespace SectorRotationApp.Application.Views
                     DateTime benchStartDate = DateTime.MinValue;
                     if (BenchmarkBasket.allTimeFrameDates[10] != null  
                         &&  BenchmarkBasket.allTimeFrameDates[10].Any())  
-                        benchStartDate = BenchmarkBasket.allTimeFrameDates[10].Where(k => k != DateTime.MinValue).Last();
+                        benchStartDate = BenchmarkBasket.allTimeFrameDates[10].Where(k => k != DateTime.MinValue).LastOrDefault();
 
-                    // Unlike the other branches, this takes the last raw entry, which may be
-                    // MinValue; AddMinutes with a negative value then throws.
+                    // Uses the last stored date that is not MinValue; with none, MinValue is kept.
                     if (BenchmarkBasket.allTimeFrameDates[10] != null)
-                        bGworkRt.StartDate = BenchmarkBasket.allTimeFrameDates[10].Last().AddMinutes(-rtMinutes); //accounting for different bar type length
+                        bGworkRt.StartDate = benchStartDate == DateTime.MinValue ? DateTime.MinValue : benchStartDate.AddMinutes(-rtMinutes); //accounting for different bar type length
                     else
                         bGworkRt.StartDate = DateTime.MinValue;
                     bGworkRt.Data = BenchmarkBasket;
@@ -337,10 +336,10 @@ namespace SectorRotationApp.Application.Views
 
                     if (currBasket.allTimeFrameDates[10] != null  
                         &&  currBasket.allTimeFrameDates[10].Any())  
-                        basketStartDate = currBasket.allTimeFrameDates[10].Where(k => k != DateTime.MinValue).Last();
+                        basketStartDate = currBasket.allTimeFrameDates[10].Where(k => k != DateTime.MinValue).LastOrDefault();
 
                     if (currBasket.allTimeFrameDates != null && currBasket.allTimeFrameDates[10] != null)
-                        basketBGworkRt.StartDate = basketStartDate.AddMinutes(-rtMinutes); //accounting for different bar type length
+                        basketBGworkRt.StartDate = basketStartDate == DateTime.MinValue ? DateTime.MinValue : basketStartDate.AddMinutes(-rtMinutes); //accounting for different bar type length
                     else
                         basketBGworkRt.StartDate = DateTime.MinValue;
 
@@ -353,7 +352,7 @@ namespace SectorRotationApp.Application.Views
 
                     //historical variables
                     var basketBGwork = new BackgroundWork();
-                    if (currBasket.allTimeFrameDates[7] != null)
+                    if (currBasket.allTimeFrameDates[7] != null && currBasket.allTimeFrameDates[7].Any(k => k != DateTime.MinValue))
                     {
                         basketStartDate = currBasket.allTimeFrameDates[7].Where(k => k != DateTime.MinValue).Last();
                         currBasket.startDate = basketStartDate.AddMinutes(-oneMinute); //accounting for different bar type length
