@@ -187,7 +187,10 @@ namespace SectorRotationApp.Application.Views
                 else
                 {
                     ShowResults("Toggle1And2 !portfolioHasChanged");
-                    _viewModel.LeftPortfolio.IsSorting = false;
+                    if (_viewModel.LeftPortfolio != null)
+                    {
+                        _viewModel.LeftPortfolio.IsSorting = false;
+                    }
                 }
 
 
