@@ -130,16 +130,6 @@ namespace SectorRotationApp.Application.Views
                     result = ModalDialog.Instance.ShowDialog(new NoDeletionWhileActiveGrid());
                 }
             }
-            else
-            {
-                ModalDialog.Instance.ClearMaxHeight();
-                ModalDialog.Instance.ClearMaxWidth();
-                ModalDialog.Instance.ClearMinHeight();
-                ModalDialog.Instance.ClearMinWidth();
-
-                ModalDialog.Instance.Title = "Can't Delete " + curItem.Name;
-                result = ModalDialog.Instance.ShowDialog(new NoDeletionWhileActiveGrid());
-            }
 
         }
 
