@@ -24,20 +24,20 @@ namespace SectorRotationApp.Application.Views
         }
 
         /// <summary>
-        /// Looks only at x: returns -1 when x is the mean row and 1 otherwise, so y never matters
-        /// and two ordinary rows are never equal. Throws if x is not PerformanceStatistics.
+        /// Ranks x and y: the mean row first, then ordinary rows (equal to each other), then nulls.
+        /// Throws if a non-null argument is not PerformanceStatistics.
         /// </summary>
         public int Compare(object x, object y)
         {
-            int kk = 1;
+            int kk = 2;
 
-            // A null x falls through with the default of 1, placing it after y.
+            // A null x falls through with the default of 2, placing it after every row.
             if (x != null)
             {
                 if ((x as PerformanceStatistics).Ticker == "MEAN PERFORMANCE")
                 {
 
-                    kk = -1;
+                    kk = 0;
                 }
                 else
                 {
@@ -46,7 +46,8 @@ namespace SectorRotationApp.Application.Views
                 }
             }
 
-            return kk;
+            int ky = y == null ? 2 : ((y as PerformanceStatistics).Ticker == "MEAN PERFORMANCE" ? 0 : 1);
+            return kk.CompareTo(ky);
         }
     }
 
