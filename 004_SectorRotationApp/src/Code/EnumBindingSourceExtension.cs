@@ -30,8 +30,10 @@ namespace SectorRotationApp.Code
         public override object ProvideValue(IServiceProvider serviceProvider)
         {
 
-            // The list always comes from BbgAssetClass whatever EnumType is set to; the names are
-            // returned as an array for binding.
+            // The names come from EnumType when it is an enum, otherwise from BbgAssetClass; they
+            // are returned as an array for binding.
+            if (this._enumType != null && this._enumType.IsEnum)
+                return Enum.GetNames(this._enumType);
             return Enumeration.GetAll<BbgAssetClass>().Select(K => K.Name).ToArray(); ;
         }
     }
