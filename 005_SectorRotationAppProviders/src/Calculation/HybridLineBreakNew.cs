@@ -178,7 +178,7 @@ namespace SectorRotationApp.Providers.Calculation
                                     // Index 0 of the split result is the original bar and keeps
                                     // its own reversal price. Only the slices get the recomputed
                                     // one.
-                                    for (var sx = 1; sx < split.Count(); sx++)
+                                    for (var sx = 0; sx < split.Count() - 1; sx++)
                                     {
                                         pbBars[barCount - (1 + sx)].ReversalPrice = maxMin;
                                     }
@@ -487,7 +487,7 @@ namespace SectorRotationApp.Providers.Calculation
                                 pbBars.AddRange(split);
                                 barCount = pbBars.Count();
                                 maxMin = GetReversalPrice(pbBars, barCount, NumberOfLinesToBreak, false);
-                                for (var sx = 1; sx < split.Count(); sx++)
+                                for (var sx = 0; sx < split.Count() - 1; sx++)
                                 {
                                     pbBars[barCount - (1 + sx)].ReversalPrice = maxMin;
                                 }
@@ -619,7 +619,7 @@ namespace SectorRotationApp.Providers.Calculation
                                 // The level for the slices is the high of the bar
                                 // NumberOfLinesToBreak back from the newest one.
                                 maxMin = pbBars[barCount - NumberOfLinesToBreak].BarHigh;
-                                for (var sx = 1; sx < split.Count(); sx++)
+                                for (var sx = 0; sx < split.Count() - 1; sx++)
                                 {
                                     pbBars[barCount - (1 + sx)].ReversalPrice = maxMin;
                                 }
@@ -835,7 +835,7 @@ namespace SectorRotationApp.Providers.Calculation
                         if (candleToTest.IsGain)
                             s.ReversalPrice = rowHits[rowHits.Count() - numberOfLinesToBreak].BarLow;
                         else
-                            s.ReversalPrice = rowHits[numberOfLinesToBreak - 1].BarHigh;
+                            s.ReversalPrice = rowHits[rowHits.Count() - numberOfLinesToBreak].BarHigh;
                         s.PbCounter = candleToTest.PbCounter+ i;
                         i++;
                     }
