@@ -42,11 +42,12 @@ namespace SectorRotationApp.Providers.Calculation
 
         public Ohlc[] XOHLC4
         {
-            // Resets the bar count but not bInit, so a second assignment keeps the averages built
-            // from the first bars.
+            // Resets the bar count and bInit, so a second assignment rebuilds the averages from
+            // the new bars.
             set {
                 xOHLC4 = value;
                 numberOfPrices = value.GetLength(0);
+                bInit = false;
             }
         }
 
@@ -147,7 +148,7 @@ namespace SectorRotationApp.Providers.Calculation
             // Just in case there is an outlier, limit the 
             // number to the max allowed (150). This only
             // needs to be done on the Ff.
-            if (price > 150 || tp > 150 || TpAbs > 150 || _vj > 150)
+            if (result.Ff > 150)
             {
                 if (TpAbs != 0)
                     result.Ff = 150;
