@@ -127,18 +127,19 @@ namespace SectorRotationApp.Providers.MarketData
             var request = _instrumentService.CreateRequest(d_requestType.ToString());
             // A new result object per call doubles as the correlation key, so a response for an
             // earlier search cannot complete this one.
-            SearchResult = new SearchRequestResult(searchFields);
+            var searchResult = new SearchRequestResult(searchFields);
+            SearchResult = searchResult;
 
             request.Set(QUERY_ELEMENT, SearchString);
             request.Set(MAX_RESULTS_ELEMENT, d_maxResults);
 
-            var correlationId = new CorrelationID(SearchResult);
+            var correlationId = new CorrelationID(searchResult);
             var isCompleted = false;
 
             // The handler runs on the session's event thread; it sets the completion flag only
             // after the results have been copied in.
             Action<Message> responseHandler = (msg) => {
-                if (msg.CorrelationID.Object == SearchResult)
+                if (msg.CorrelationID.Object == searchResult)
                 {
                     ProcessSearchResponse(msg);
                     isCompleted = true;
@@ -170,7 +171,7 @@ namespace SectorRotationApp.Providers.MarketData
                 _sessionManager.UnsubscribeFromEvent("InstrumentListResponse", responseHandler);
             }
 
-            return SearchResult;
+            return searchResult;
         }
         #endregion
 
@@ -206,13 +207,12 @@ namespace SectorRotationApp.Providers.MarketData
         }
 
         /// <summary>
-        /// Initialization is judged by whether the session is active right now, overwriting the
-        /// flag the ready callback set.
+        /// Initialization requires both the flag the ready callback set and a session that is
+        /// active right now.
         /// </summary>
         private void EnsureInitialized()
         {
-            _isInitialized = _sessionManager.IsSessionActive;
-            if (!_isInitialized)
+            if (!_isInitialized || !_sessionManager.IsSessionActive)
             {
                 throw new InvalidOperationException(
                     "InstrumentSearchDataProvider is not initialized. Please wait for initialization to complete.");
