@@ -89,9 +89,12 @@ namespace SectorRotationApp.Providers.MarketData
         /// </summary>
         internal void Completed()
         {
-            IsCompleted = true;
-            if (_asyncWaitHandler != null) 
-                _asyncWaitHandler.Set();
+            lock (this)
+            {
+                IsCompleted = true;
+                if (_asyncWaitHandler != null)
+                    _asyncWaitHandler.Set();
+            }
             AsyncCallback?.Invoke(this);
         }
         #endregion
