@@ -82,7 +82,7 @@ namespace SectorRotationApp.Shared.Converters
             }
 
             return double.TryParse(
-                value.ToString(),
+                System.Convert.ToString(value, CultureInfo.InvariantCulture),
                 System.Globalization.NumberStyles.Any,
                 CultureInfo.InvariantCulture.NumberFormat,
                 out parsed);
