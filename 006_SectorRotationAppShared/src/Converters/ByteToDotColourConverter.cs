@@ -21,7 +21,7 @@ namespace SectorRotationApp.Shared.Converters
                 double trendQuantPrior = 0;
                 double pivotQuant= (double)values[2];
                 
-                double.TryParse(values[2].ToString(), out trendQuantPrior);
+                double.TryParse(values[1]?.ToString(), out trendQuantPrior);
                 
                 byte alpha = 80;
                 
