@@ -90,7 +90,7 @@ namespace SectorRotationApp.Shared.Converters
                 return false;
 
             return double.TryParse(
-                value.ToString(),
+                global::System.Convert.ToString(value, CultureInfo.InvariantCulture),
                 NumberStyles.Any,
                 CultureInfo.InvariantCulture.NumberFormat,
                 out parsed);
