@@ -76,7 +76,7 @@ namespace SectorRotationApp.Shared.Converters
             parsed = 0d;
             if (value == null || value == System.Windows.DependencyProperty.UnsetValue) return false;
             // Invariant culture so line values parse with a dot separator whatever the UI culture.
-            return double.TryParse(value.ToString(), NumberStyles.Any, CultureInfo.InvariantCulture, out parsed);
+            return double.TryParse(System.Convert.ToString(value, CultureInfo.InvariantCulture), NumberStyles.Any, CultureInfo.InvariantCulture, out parsed);
         }
 
         private System.Windows.Media.Brush GetColourFromPivotNumber(bool isGain, bool isGrey, bool isReversingToBlue)
