@@ -120,8 +120,6 @@ namespace SectorRotationApp.Shared.Models
             }
             set
             {
-                _setupTypeString = value;
-                OnPropertyChanged("setupTypeString");
                 _positionSizeString = value;
                 OnPropertyChanged("positionSizeString");
 
