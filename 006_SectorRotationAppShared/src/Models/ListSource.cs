@@ -7,7 +7,7 @@ namespace SectorRotationApp.Shared.Models
 	/// One source of ticker lists. Every setter raises PropertyChanged with the property's name,
 	/// even when the new value equals the old one.
 	/// </summary>
-	public class ListSource
+	public class ListSource : INotifyPropertyChanged
 	{
 
 		private string _SourceId;
