@@ -7,7 +7,7 @@ namespace SectorRotationApp.Shared.Models
 	/// Result for one ticker over one date range. Only PctChange raises PropertyChanged; the other
 	/// properties change without notifying.
 	/// </summary>
-	public class MonthlyStatistics
+	public class MonthlyStatistics : INotifyPropertyChanged
 	{
 		public MonthlyStatistics()
 		{
