@@ -36,11 +36,11 @@ namespace SectorRotationApp.Shared
 
             int weekNum = weekOfYear;
             // The first Thursday always falls in week 1 under FirstFourDayWeek, so week 1 maps to
-            // weekNum 0 and the result is firstThursday - 6 days.
+            // weekNum 0 and the result is firstThursday - 3 days.
             if (cal == 1)
                 weekNum -= 1;
 
-            return firstThursday.AddDays(weekNum * 7).AddDays(-6);
+            return firstThursday.AddDays(weekNum * 7).AddDays(-3);
         }
     }
 }

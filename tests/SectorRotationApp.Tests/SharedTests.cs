@@ -188,10 +188,10 @@ namespace SectorRotationApp.Tests
         }
 
         [Theory]
-        // Jan 1 2019 is a Tuesday: the first Thursday is Jan 3 and week 1 gives Jan 3 - 6 days.
-        [InlineData(2019, 1, "2018-12-28")]
+        // Jan 1 2019 is a Tuesday: the first Thursday is Jan 3 and week 1 gives Jan 3 - 3 days.
+        [InlineData(2019, 1, "2018-12-31")]
         // Jan 1 2021 is a Friday: its Thursday, Dec 31, lies in the year before's last week.
-        [InlineData(2021, 1, "2021-01-01")]
+        [InlineData(2021, 1, "2021-01-04")]
         public void FirstDateOfWeekISO8601_StepsWholeWeeksFromTheFirstThursday(int year, int week, string expected)
         {
             Assert.Equal(DateTime.Parse(expected), MyCalendar.FirstDateOfWeekISO8601(year, week));
