@@ -26,6 +26,8 @@ namespace SectorRotationApp.Application.Views
 	{
         private void DrillStock_Click(object sender, RoutedEventArgs e)
         {
+            if (_viewModel.SelectedBasket == null)
+                return;
             // The direct cast throws for a sender that is not a MenuItem, so the null check covers
             // only a null sender.
             mi = (MenuItem)sender;
@@ -102,6 +104,8 @@ namespace SectorRotationApp.Application.Views
         }
         void AddToList(string listName)
         {
+            if (_viewModel.SelectedBasket == null)
+                return;
             isManualLpadCall = true;
             NamedValuePair pair;
             // Stripping "+" makes "+Tech" and "Tech" resolve to the same watch list.
