@@ -256,11 +256,7 @@ namespace SectorRotationApp.Application.Views
 						{
 							_viewModel.LeftPortfolio.TimePeriod = _viewModel.DefaultPeriod;
 						}
-						if (_viewModel.LeftPortfolio == null && _viewModel.IsLeftGrid)
-						{
-							_viewModel.LeftPortfolio.IsSorting = false;
-						}
-						else if (_viewModel.LeftPortfolio != null)
+						if (_viewModel.LeftPortfolio != null)
 						{
 							_viewModel.LeftPortfolio.IsSorting = false;
 							txtTopChart.Visibility = Visibility.Collapsed;
