@@ -323,7 +323,7 @@ namespace SectorRotationApp.Application.Views
 				var timePer = ccyBskt.timePeriod;
 				// On a timer refresh, fetching restarts from the last real timestamp, moved back
 				// by one bar of intraMinutes, so the newest bar is fetched again and not skipped.
-				if ((this.timerStarted) && (ccyBskt.allTimeFrameDates[timePer] != null && ccyBskt.allTimeFrameDates[timePer].Count() > 0))
+				if ((this.timerStarted) && (ccyBskt.allTimeFrameDates[timePer] != null && ccyBskt.allTimeFrameDates[timePer].Any(k => k != DateTime.MinValue)))
 				{
                     var intraM = pBase.Where(k => k != null && k.periodNumber == ccyBskt.timePeriod).FirstOrDefault().intraMinutes;
                     ccyBskt.startDate = ccyBskt.allTimeFrameDates[timePer].Where(k => k != DateTime.MinValue).Last().AddMinutes(-intraM);

@@ -239,16 +239,26 @@ namespace SectorRotationApp.Application.Views
 
                     // historical variables
                     var cBGwork = new BackgroundWork();
-                    // Last() throws if every stored period-7 date is MinValue.
-                    currStartDate = benchCcyBasket.allTimeFrameDates[7].Where(k => k != DateTime.MinValue).Last();
-                    benchCcyBasket.startDate = currStartDate.AddMinutes(-oneMinute);
-                    // History is requested only when the last stored minute bar is more than one
-                    // bar length old.
-                    if (DateTime.UtcNow - currStartDate > TimeSpan.FromMinutes(oneMinute))
+                    if (benchCcyBasket.allTimeFrameDates[7] != null && benchCcyBasket.allTimeFrameDates[7].Any(k => k != DateTime.MinValue))
+                    {
+                        currStartDate = benchCcyBasket.allTimeFrameDates[7].Where(k => k != DateTime.MinValue).Last();
+                        benchCcyBasket.startDate = currStartDate.AddMinutes(-oneMinute);
+                        // History is requested only when the last stored minute bar is more than one
+                        // bar length old.
+                        if (DateTime.UtcNow - currStartDate > TimeSpan.FromMinutes(oneMinute))
+                        {
+                            cBGwork.Data = benchCcyBasket;
+                            cBGwork.Period = 7;
+                            cBGwork.StartDate = currStartDate.AddMinutes(-oneMinute); //accounting for different bar type length
+                            cBGwork.asyncCallBack = OnBenchCcyBasketDataPopulated;
+                            Interlocked.Increment(ref _outstandingRequests);
+                            ThreadPool.QueueUserWorkItem(cBGwork.DoBackgroundWork, bgTokenSource.Token);
+                        }
+                    }
+                    else
                     {
                         cBGwork.Data = benchCcyBasket;
                         cBGwork.Period = 7;
-                        cBGwork.StartDate = currStartDate.AddMinutes(-oneMinute); //accounting for different bar type length
                         cBGwork.asyncCallBack = OnBenchCcyBasketDataPopulated;
                         Interlocked.Increment(ref _outstandingRequests);
                         ThreadPool.QueueUserWorkItem(cBGwork.DoBackgroundWork, bgTokenSource.Token);
@@ -288,21 +298,32 @@ namespace SectorRotationApp.Application.Views
 
                     //historical variables
                     var bGwork = new BackgroundWork();
-                    benchStartDate = BenchmarkBasket.allTimeFrameDates[7].Where(k => k != DateTime.MinValue).Last();
-                    BenchmarkBasket.startDate = benchStartDate.AddMinutes(-oneMinute);
-                    if (DateTime.UtcNow - benchStartDate > TimeSpan.FromMinutes(oneMinute))
+                    if (BenchmarkBasket.allTimeFrameDates[7] != null && BenchmarkBasket.allTimeFrameDates[7].Any(k => k != DateTime.MinValue))
                     {
-                        bGwork.Data = BenchmarkBasket;
-                        bGwork.Period = 7;
-                        bGwork.StartDate = benchStartDate.AddMinutes(-oneMinute); //accounting for different bar type length
-                        bGwork.asyncCallBack = OnBenchmarkDataPopulated;
-                        Interlocked.Increment(ref _outstandingRequests);
-                        ThreadPool.QueueUserWorkItem(bGwork.DoBackgroundWork, bgTokenSource.Token);
+                        benchStartDate = BenchmarkBasket.allTimeFrameDates[7].Where(k => k != DateTime.MinValue).Last();
+                        BenchmarkBasket.startDate = benchStartDate.AddMinutes(-oneMinute);
+                        if (DateTime.UtcNow - benchStartDate > TimeSpan.FromMinutes(oneMinute))
+                        {
+                            bGwork.Data = BenchmarkBasket;
+                            bGwork.Period = 7;
+                            bGwork.StartDate = benchStartDate.AddMinutes(-oneMinute); //accounting for different bar type length
+                            bGwork.asyncCallBack = OnBenchmarkDataPopulated;
+                            Interlocked.Increment(ref _outstandingRequests);
+                            ThreadPool.QueueUserWorkItem(bGwork.DoBackgroundWork, bgTokenSource.Token);
+                        }
+                        else
+                        {
+                            // Hourly bars still current: the fetch not made counts as in.
+                            lock (BenchmarkBasket) { BenchmarkBasket.CallCompletedCount++; }
+                        }
                     }
                     else
                     {
-                        // Hourly bars still current: the fetch not made counts as in.
-                        lock (BenchmarkBasket) { BenchmarkBasket.CallCompletedCount++; }
+                        bGwork.Data = BenchmarkBasket;
+                        bGwork.Period = 7;
+                        bGwork.asyncCallBack = OnBenchmarkDataPopulated;
+                        Interlocked.Increment(ref _outstandingRequests);
+                        ThreadPool.QueueUserWorkItem(bGwork.DoBackgroundWork, bgTokenSource.Token);
                     }
 
                 }
