@@ -266,6 +266,25 @@ namespace SectorRotationApp.Tests
         /// A refresh calculates each period once, after its own fetches of the hourly and 5-minute
         /// bars are in (trader mode, which calculates both), and not on the bars of the load.
         /// </summary>
+        /// <summary>
+        /// A trader-mode view model over one basket whose hourly and minute bars are fetched.
+        /// </summary>
+        private MainViewModel IntradayFetched(Basket basket)
+        {
+            var viewModel = NewViewModel();
+            Field("isInTraderMode").SetValue(viewModel, true);
+            viewModel.LeftPortfolio = viewModel.CalculationPortfolio = new Portfolio { Id = "P", TimePeriod = 7 };
+            viewModel.baskets = new List<Basket> { basket };
+            var provider = ServiceLocator.Current.GetInstance<IBasketProvider>();
+            using (var filled = new CountdownEvent(2))
+            {
+                provider.PopulateMarketData(basket, 7, b => filled.Signal());
+                provider.PopulateMarketData(basket, 10, b => filled.Signal());
+                Assert.True(filled.Wait(10000));
+            }
+            return viewModel;
+        }
+
         [Fact]
         public void Refresh_CalculatesOnItsOwnFetches()
         {
@@ -278,18 +297,7 @@ namespace SectorRotationApp.Tests
                 return string.Format(CultureInfo.InvariantCulture, "{0:yyyy-MM-ddTHH:mm},{1},{2},{3},{4},1000", hour.AddHours(i), close - 0.5, close + 1, close - 1, close);
             };
             File.WriteAllLines(intraday, Enumerable.Range(-239, 240).Select(bar));
-            var viewModel = NewViewModel();
-            Field("isInTraderMode").SetValue(viewModel, true);
-            viewModel.LeftPortfolio = viewModel.CalculationPortfolio = new Portfolio { Id = "P", TimePeriod = 7 };
-            var aaa = new Basket { Ticker = "AAA US Equity", RpBasketType = BasketType.portfolio };
-            viewModel.baskets = new List<Basket> { aaa };
-            var provider = ServiceLocator.Current.GetInstance<IBasketProvider>();
-            using (var filled = new CountdownEvent(2))
-            {
-                provider.PopulateMarketData(aaa, 7, b => filled.Signal());
-                provider.PopulateMarketData(aaa, 10, b => filled.Signal());
-                Assert.True(filled.Wait(10000));
-            }
+            var viewModel = IntradayFetched(new Basket { Ticker = "AAA US Equity", RpBasketType = BasketType.portfolio });
             File.AppendAllLines(intraday, new[] { bar(1), bar(2) });
             var results = new ConcurrentQueue<IGridRequestResult>();
             var grid = ServiceLocator.Current.GetInstance<IGridResultProvider>();
@@ -302,6 +310,17 @@ namespace SectorRotationApp.Tests
             Assert.True(SpinWait.SpinUntil(() => MainViewModel.outstandingRequests == 0 && !(bool)Field("_isProcessingQueue").GetValue(viewModel), 10000));
             Assert.Equal(results.Count, results.Select(r => r.TimePeriod).Distinct().Count());
             Assert.All(results.Where(r => r.TimePeriod >= 7), r => Assert.Equal(hour.AddHours(2), r.GridCalcResults.Last().ElementDate));
+        }
+
+        [Fact]
+        public void Refresh_RequestsABasketThatHasNoIntradayBars()
+        {
+            var viewModel = IntradayFetched(new Basket { Ticker = "BBB US Equity", RpBasketType = BasketType.portfolio });
+
+            Call(viewModel, "GetTalrotroDataLatest");
+
+            Assert.True(SpinWait.SpinUntil(() => (bool)Field("isAllRequested").GetValue(viewModel), 10000));
+            Assert.True(SpinWait.SpinUntil(() => MainViewModel.outstandingRequests == 0, 10000));
         }
 
         /// <summary>

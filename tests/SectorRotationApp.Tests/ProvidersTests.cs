@@ -261,6 +261,16 @@ namespace SectorRotationApp.Tests
         }
 
         [Fact]
+        public void HybridLineBreak_SlicesOfASplitFallingBarTakeTheHighOfTheLastLines()
+        {
+            var rows = HybridLineBreakNew.GetHybridLineBreakReversal("T", Bars(100, 98, 94, 94, 96, 97, 96, 95, 99, 95, 96, 92, 90, 88, 92), 3, 1, 5, 2);
+
+            var slices = rows.SkipWhile(r => !r.TypeTag.Contains("SDt")).TakeWhile(r => r.TypeTag.Contains("SD")).ToList();
+            Assert.Equal(4, slices.Count);
+            Assert.All(slices, r => Assert.Equal(slices.Skip(1).Max(x => x.BarHigh), r.ReversalPrice));
+        }
+
+        [Fact]
         public void CreatePortfolios_GivesTheSixteenBuiltInPortfolios()
         {
             var portfolios = DefaultPortfolioGenerator.CreatePortfolios();

@@ -56,6 +56,7 @@ namespace SectorRotationApp.Tests
 
             var app = new SectorRotationAppSettingsProvider().Get(Timeout);
             app.DefaultPeriod = "7";
+            app.DefaultCurrency = "EUR";
             app.IsShowMtfRow = "False";
             app.IsDiagnosticLoggingEnabled = "True";
             SettingsProviderLocator.GetProvider<SectorRotationAppSettings>().Set(app);
