@@ -9,7 +9,7 @@ using Xunit;
 namespace SectorRotationApp.Tests
 {
     /// <summary>
-    /// The license gate (003) against the license server stand-in on a free loopback port, with
+    /// The license gate (TorriZa.Licensing) against the license server stand-in on a free loopback port, with
     /// local app data in a temporary folder.
     /// </summary>
     public class LicensingTests : IDisposable

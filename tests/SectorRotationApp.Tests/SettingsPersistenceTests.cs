@@ -12,7 +12,7 @@ using Xunit;
 namespace SectorRotationApp.Tests
 {
     /// <summary>
-    /// 004's settings providers as MainView registers them, with the user's application-data
+    /// SectorRotationApp's settings providers as MainView registers them, with the user's application-data
     /// folders (XDG_CONFIG_HOME, XDG_DATA_HOME, HOME) in a temporary folder.
     /// </summary>
     public class SettingsPersistenceTests : IDisposable
