@@ -32,12 +32,12 @@ namespace SectorRotationApp.Shared
             int daysOffset = DayOfWeek.Thursday - jan1.DayOfWeek;
 
             DateTime firstThursday = jan1.AddDays(daysOffset);
-            int cal = myCal.GetWeekOfYear(firstThursday, CalendarWeekRule.FirstFourDayWeek, DayOfWeek.Monday);
+            int firstWeek = myCal.GetWeekOfYear(firstThursday, CalendarWeekRule.FirstFourDayWeek, DayOfWeek.Monday);
 
             int weekNum = weekOfYear;
             // The first Thursday always falls in week 1 under FirstFourDayWeek, so week 1 maps to
             // weekNum 0 and the result is firstThursday - 3 days.
-            if (cal == 1)
+            if (firstWeek == 1)
                 weekNum -= 1;
 
             return firstThursday.AddDays(weekNum * 7).AddDays(-3);

@@ -23,7 +23,6 @@ namespace SectorRotationApp.Shared.Code
             String _r = String.Empty;
             if (!hme.IsGrey)
             {
-                var _t = hme.PivotScore;
                 // Bands are checked from the top down: 55 and above, then 30 to 54, then 0 to 29.
                 if (hme.PivotScore >= 55)
                 {

@@ -44,7 +44,7 @@ namespace SectorRotationApp.Shared.Converters
             double maxSizeBeforeSplit = values.Length > 9 ? ToDouble(values[9]) : 0;
             double algoSize = values.Length > 10 ? ToDouble(values[10]) : 0;
 
-            var ineligibility = new DotEligibilityInput
+            var eligibilityInput = new DotEligibilityInput
             {
                 StatusLabel = statusLabel,
                 IsGrey = isGrey,
@@ -58,7 +58,7 @@ namespace SectorRotationApp.Shared.Converters
                 AlgoSize = algoSize
             };
 
-            return DotEligibility.ShouldSuppressDots(ineligibility) ? Visibility.Collapsed : Visibility.Visible;
+            return DotEligibility.ShouldSuppressDots(eligibilityInput) ? Visibility.Collapsed : Visibility.Visible;
         }
 
         public object[] ConvertBack(object value, Type[] targetTypes, object parameter, CultureInfo culture)

@@ -78,8 +78,8 @@ namespace SectorRotationApp.Shared.Models
 
         public void UpdateGreyStatus(string positionSize, bool isRealTimeGrey, bool isGrey)
         {
-            // Writes the base field directly, so no property change is raised for the size string.
-            // The grey setters below do notify.
+            // The size string goes through the base property, which raises its property change, as
+            // the grey setters below do.
             base.positionSizeString = (positionSize);
             this.IsRealTimeGrey = (isRealTimeGrey);
             this.IsGrey = (isGrey);
@@ -92,9 +92,7 @@ namespace SectorRotationApp.Shared.Models
             // Despite the method name, this uses the FirstDay rule with Sunday as the first day,
             // which is not the ISO 8601 week rule. Dates around year boundaries can give different
             // numbers from an ISO week.
-            int weekNo = cal.GetWeekOfYear(time, CalendarWeekRule.FirstDay, DayOfWeek.Sunday);
-
-            return weekNo;
+            return cal.GetWeekOfYear(time, CalendarWeekRule.FirstDay, DayOfWeek.Sunday);
         }
 
         public DateTime ElementDate
@@ -127,13 +125,11 @@ namespace SectorRotationApp.Shared.Models
                     // Week numbers are encoded as year followed by a two digit week, for example
                     // year 2023 week 7 gives 202307, and week 7 advanced by one gives 202308. The
                     // encoded value can compare in order across years.
-                    var weekNo = int.Parse(year + (mapWeek + 1).ToString("00"));
-                    this.WeekNumber = weekNo;
+                    this.WeekNumber = int.Parse(year + (mapWeek + 1).ToString("00"));
                 }
                 else
                 {
-                    var weekNo = int.Parse(year + mapWeek.ToString("00"));
-                    this.WeekNumber = weekNo;
+                    this.WeekNumber = int.Parse(year + mapWeek.ToString("00"));
                 }
 
                 OnPropertyChanged(nameof(ElementDate));

@@ -79,7 +79,7 @@ namespace TorriZa.Core.Grids
                 return false;
 
             // A non-positive split size falls back to the absolute AlgoSize. If both are zero,
-            // line 81 treats the candle as not appreciable.
+            // the check below treats the candle as not appreciable.
             double maxSizeBeforeSplit = input.MaxSizeBeforeSplit <= 0
                 ? Math.Abs(input.AlgoSize)
                 : input.MaxSizeBeforeSplit;
