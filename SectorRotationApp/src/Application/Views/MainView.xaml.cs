@@ -89,7 +89,7 @@ namespace SectorRotationApp.Application.Views
                     // The current format separates each portfolio's ticker list with "|~|^|";
                     // without that marker the tickers are read as one flat comma list split by
                     // per-portfolio counts.
-                    if (tickers.Contains("|~|^|"))
+                    if (tickers.Contains(PORTFOLIO_SEPARATOR))
                     {
                         // New version 
                         var idsAry = ids.Split(',');
@@ -97,14 +97,14 @@ namespace SectorRotationApp.Application.Views
                         var benchmarksAry = benchmarks.Split(',');
                         var groupsAry = group.Split(',');
                         var defaultsAry = isDefaultIds.Split(',');
-                        var tickerListAry = tickers.Split(new string[] { "|~|^|" }, StringSplitOptions.None);
-                        var tickerNamesAry = tickerNames.Split(new string[] { "|~|^|" }, StringSplitOptions.None);
+                        var tickerListAry = tickers.Split(new string[] { PORTFOLIO_SEPARATOR }, StringSplitOptions.None);
+                        var tickerNamesAry = tickerNames.Split(new string[] { PORTFOLIO_SEPARATOR }, StringSplitOptions.None);
                         var currenciesAry = currencies.Split(',');
                         var dailiesAry = isDailies.Split(',');
                         var relativesAry = isRelatives.Split(',');
                         var sortsAry = sorts.Split(',');
                         var updatesAry = isAutoUpdateables.Split(',');
-                        var pairsAry = tickerPairs.Split(new string[] { "|~|^|" }, StringSplitOptions.None);
+                        var pairsAry = tickerPairs.Split(new string[] { PORTFOLIO_SEPARATOR }, StringSplitOptions.None);
 
                         Portfolios = new System.Collections.ObjectModel.ObservableCollection<Portfolio>();
 

@@ -323,8 +323,7 @@ namespace SectorRotationApp.Application.Views {
                 elapsedTime += 100;
             }
             if (ModalDialog.Instance == null) {
-                var exceptionMessage = "ModalDialog.Instance was not initialized within the timeout period.";
-                throw new InvalidOperationException(exceptionMessage);
+                throw new InvalidOperationException("ModalDialog.Instance was not initialized within the timeout period.");
             }
         }
 
@@ -341,8 +340,7 @@ namespace SectorRotationApp.Application.Views {
                 elapsedTime += 100;
             }
             if (ModalDialog.Instance == null) {
-                var exceptionMessage = "ModalDialog.Instance was not initialized within the timeout period.";
-                throw new InvalidOperationException(exceptionMessage);
+                throw new InvalidOperationException("ModalDialog.Instance was not initialized within the timeout period.");
             }
         }
 

@@ -362,14 +362,14 @@ namespace SectorRotationApp.Application.Views
             _viewModel.Portfolios = _viewModel.Portfolios;
             // The default-flagged portfolio is preferred, else the first one. The grid only
             // switches to the left side when some portfolio exists.
-            var nextBasket = _viewModel.Portfolios.Where(ports => ports.IsDefaultId).FirstOrDefault();
+            var defaultPortfolio = _viewModel.Portfolios.Where(ports => ports.IsDefaultId).FirstOrDefault();
 
-            if (nextBasket == null)
+            if (defaultPortfolio == null)
             {
-                nextBasket = _viewModel.Portfolios.FirstOrDefault();
+                defaultPortfolio = _viewModel.Portfolios.FirstOrDefault();
             }
 
-            if (nextBasket != null)
+            if (defaultPortfolio != null)
             {
                 _viewModel.IsLeftGrid = true;
 

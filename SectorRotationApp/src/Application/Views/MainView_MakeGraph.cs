@@ -332,8 +332,8 @@ namespace SectorRotationApp.Application.Views
                 // history starts.
                 if (_viewModel.SelectedBasket.Ticker != "Price History Has Not Started At This Date".ToUpper() && _viewModel.SelectedElements != null && _viewModel.SelectedElements.Any())
                 {
-                    var isReal = false;
-                    isReal = _viewModel.SelectedBasket.isRelative;
+                    var isRelative = false;
+                    isRelative = _viewModel.SelectedBasket.isRelative;
 
                     // Returns before binding when the asset class is missing, so the settings
                     // lookups below can read assetClass.Id.
@@ -344,7 +344,7 @@ namespace SectorRotationApp.Application.Views
                     }
                     if (gridName == "Left")
                     {
-                        SettingsClass mySettings = SettingsSelector.SelectCorrectSettings(_viewModel.SelectedBasket.assetClass?.Id, _viewModel.SelectedBasket.timePeriod, isReal);
+                        SettingsClass mySettings = SettingsSelector.SelectCorrectSettings(_viewModel.SelectedBasket.assetClass?.Id, _viewModel.SelectedBasket.timePeriod, isRelative);
 
                         // The Left chart is given the settings even when they are null and goes on
                         // to bind. The other branch returns instead.
@@ -357,7 +357,7 @@ namespace SectorRotationApp.Application.Views
                     }
                     else
                     {
-                        SettingsClass mySettings = SettingsSelector.SelectCorrectSettings(_viewModel.SelectedBasket.assetClass?.Id, _viewModel.SelectedBasket.timePeriod, isReal);
+                        SettingsClass mySettings = SettingsSelector.SelectCorrectSettings(_viewModel.SelectedBasket.assetClass?.Id, _viewModel.SelectedBasket.timePeriod, isRelative);
                         if (mySettings == null)
                         {
                             Trace.WriteLine($"Missing Setting Period {_viewModel.SelectedBasket.timePeriod} Asset Class {_viewModel.SelectedBasket.assetClass.Id} IsRelative  ", "ERROR");

@@ -415,19 +415,16 @@ namespace SectorRotationApp.Application.Views
 		/// </summary>
 		private static int TimeFrameMaths(int timeframe, int addend, bool isCurrency)
 		{
-			int tile = timeframe;
-			int i = addend;
-
-			int retVal = tile + i;
+			int retVal = timeframe + addend;
 
 			if (!isCurrency)
 			{
 				// A positive addend counts up, a zero or negative addend takes the decrementing
-				// branch, so addend 0 from tile 4 gives 3.
-				if (retVal > tile)
+				// branch, so addend 0 from timeframe 4 gives 3.
+				if (retVal > timeframe)
 				{
 					//test for 3 month to 6 month
-					if ((tile <= 4) && (retVal >= 4))
+					if ((timeframe <= 4) && (retVal >= 4))
 					{
 						retVal = retVal + 1;
 					}
@@ -435,7 +432,7 @@ namespace SectorRotationApp.Application.Views
 				else
 				{
 					//the time counter is decrementing
-					if ((tile >= 4) && (retVal <= 4))
+					if ((timeframe >= 4) && (retVal <= 4))
 					{
 						retVal = retVal - 1;
 					}
