@@ -340,7 +340,7 @@ namespace SectorRotationApp.Application.Views
             int rtFetched = rtList.Count;
             var gridTickerPairs = new HashSet<string>(gridList.Select(k =>
                 MtfTickerPairKey(k.Ticker, k.Pair)), StringComparer.OrdinalIgnoreCase);
-            int rtDistinct = gridTickerPairs.Count;
+            int visibleDistinctPairs = gridTickerPairs.Count;
             var distinctRtPairs = rtList.Select(k =>
                 MtfTickerPairKey(k.Ticker, k.Pair)).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
             int rtDistinctFetched = distinctRtPairs.Count;
@@ -365,7 +365,7 @@ namespace SectorRotationApp.Application.Views
                 rtFetched,
                 rtDistinctFetched,
                 rtDeltaSinceFetch.HasValue ? rtDeltaSinceFetch.Value.ToString() : "-",
-                rtDistinct,
+                visibleDistinctPairs,
                 rtDistinctMissingFromGrid,
                 portfolioTickers,
                 numerators,

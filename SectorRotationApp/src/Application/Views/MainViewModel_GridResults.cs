@@ -282,13 +282,13 @@ namespace SectorRotationApp.Application.Views
                     if (benchmarkBasket.allTimeFrameDates[10] != null)
                         NumElementsFound = benchmarkBasket.allTimeFrameDates[10].Count();
 
-                    int ctrMonthlyDates = 0;
+                    int portfolioTfDateCount = 0;
                     if (benchmarkBasket.allTimeFrameDates[LeftPortfolio.TimePeriod] != null)
-                        ctrMonthlyDates = benchmarkBasket.allTimeFrameDates[LeftPortfolio.TimePeriod].Count();
+                        portfolioTfDateCount = benchmarkBasket.allTimeFrameDates[LeftPortfolio.TimePeriod].Count();
 
                     // Integer average of the time-frame-10 date count and the portfolio time-frame
                     // date count, e.g. 40 and 21 give 30.
-                    NumElementsFound = ((ctrMonthlyDates) + NumElementsFound) / 2;
+                    NumElementsFound = ((portfolioTfDateCount) + NumElementsFound) / 2;
                 }
             }
             else

@@ -281,10 +281,10 @@ namespace SectorRotationApp.Application.Views
                 MtfSnapshot sn;
                 if (!snap.TryGetValue(MtfKey(ticker, pair, tfn), out sn) || sn.IsGrey) continue;
                 bool sd = GetDirection(sn.IsGain, sn.IsGrey, sn.IsGreyGain);
-                bool isLongerTf = tfn > tf0;
+                bool isShorterTf = tfn > tf0;
                 // Distances here are only 1 or 2, so the primary-window flag never reaches the
                 // zero-weight branch.
-                double w = TimeframeDistanceWeight(Math.Abs(k), true, isLongerTf);
+                double w = TimeframeDistanceWeight(Math.Abs(k), true, isShorterTf);
                 s += sd ? w : -w;
             }
             // Weights on each side can cancel exactly, for example one aligned and one opposed row
@@ -350,9 +350,9 @@ namespace SectorRotationApp.Application.Views
                 if (!snap.TryGetValue(MtfKey(ticker, pair, t.TimeFrame), out sn)) continue;
                 bool sd = GetDirection(sn.IsGain, sn.IsGrey, sn.IsGreyGain);
                 bool isAligned = (sd == dir0);
-                bool isLongerTf = t.TimeFrame > tf0;
+                bool isShorterTf = t.TimeFrame > tf0;
 
-                double tfDistWeight = TimeframeDistanceWeight(t.Distance, t.IsPrimaryWindow, isLongerTf);
+                double tfDistWeight = TimeframeDistanceWeight(t.Distance, t.IsPrimaryWindow, isShorterTf);
                 if (tfDistWeight <= 0) continue;                  // skip in-primary extra (d>2 gated)
                 bool isCurrentTf = (t.Distance == 0);
                 double colourWeight = ColourConfidenceWeight(sn.IsGrey, isCurrentTf, t.IsPrimaryWindow);
@@ -362,7 +362,7 @@ namespace SectorRotationApp.Application.Views
                     if (sn.IsGrey) primaryGrey++; else primarySolid++;
                 }
 
-                double momF = MomentumFactor(sn.MomentumScore, isLongerTf);
+                double momF = MomentumFactor(sn.MomentumScore, isShorterTf);
 
                 double sign = isAligned ? +1.0 : -1.0;
                 double contribution = sign * tfDistWeight * colourWeight;

@@ -378,18 +378,15 @@ namespace SectorRotationApp.Application.Views
 
             // The bounds computed above are overwritten here: trader mode passes domin 7 and domax
             // 10, otherwise domin 1 and domax 7, whatever the basket data said.
-            int max = 7;
-            int min = 10;
-            int min2 = 1;
             if (IsInTraderMode)
             {
-                domax = min;
-                domin = max;
+                domax = 10;
+                domin = 7;
             }
             else
             {
-                domax = max;
-                domin = min2;
+                domax = 7;
+                domin = 1;
             }
             var localRealtimeLookup = AllRealtimeHeatMapElements
     .Where(k => k.Key.Ticker == obj.Ticker && k.Key.Pair == obj.Pair)

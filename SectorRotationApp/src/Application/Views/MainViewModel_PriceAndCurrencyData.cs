@@ -95,19 +95,19 @@ namespace SectorRotationApp.Application.Views
 						{
 							basket.hasSufficientBenchData[p.periodNumber] = false;
 						}
-						var calcPortfolioBaseCurrency = string.IsNullOrEmpty(this.calculationPortfolio.BaseCurrency);
-						bool benchCurrencyBaseCurrency = true;
+						var baseCurrencyEmpty = string.IsNullOrEmpty(this.calculationPortfolio.BaseCurrency);
+						bool benchmarkCurrencyEmpty = true;
 						bool benchIsInBaseCurrency = true;
 						if(this.benchmarkBasket != null)
 						{
-							benchCurrencyBaseCurrency = string.IsNullOrEmpty(this.benchmarkBasket.CurncyUpper);
+							benchmarkCurrencyEmpty = string.IsNullOrEmpty(this.benchmarkBasket.CurncyUpper);
 							benchIsInBaseCurrency = (this.benchmarkBasket.CurncyUpper == this.calculationPortfolio.BaseCurrency);
 						}
-						var basketIsInUSD = string.IsNullOrEmpty(basket.CurncyUpper);
+						var basketCurrencyEmpty = string.IsNullOrEmpty(basket.CurncyUpper);
 						// Benchmark-currency data is only awaited for a relative basket whose
 						// benchmark is in another currency than the base, and only when both a
 						// base currency and a basket currency are set.
-						basket.hasSufficientBenchCcyData[p.periodNumber] = !basket.isRelative || calcPortfolioBaseCurrency || basketIsInUSD || benchCurrencyBaseCurrency || benchIsInBaseCurrency;
+						basket.hasSufficientBenchCcyData[p.periodNumber] = !basket.isRelative || baseCurrencyEmpty || basketCurrencyEmpty || benchmarkCurrencyEmpty || benchIsInBaseCurrency;
 					}
 				}
 

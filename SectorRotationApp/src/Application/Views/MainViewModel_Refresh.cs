@@ -121,7 +121,7 @@ namespace SectorRotationApp.Application.Views
                 // Both lookups throw a NullReferenceException if pBase has no entry for period 10
                 // or 7.
                 int rtMinutes = pBase.Where(k => k != null && k.periodNumber == 10).FirstOrDefault().intraMinutes;
-                int oneMinute = pBase.Where(k => k != null && k.periodNumber == 7).FirstOrDefault().intraMinutes;
+                int historyMinutes = pBase.Where(k => k != null && k.periodNumber == 7).FirstOrDefault().intraMinutes;
 
 
                 // Baskets without a currency are processed first, then by currency code, so
@@ -156,7 +156,7 @@ namespace SectorRotationApp.Application.Views
 
                 if (CalculationPortfolio.Currencies != null && CalculationPortfolio.Currencies.Count() > 0)
                 {
-                    ThreadPool.QueueUserWorkItem(PopulateCurrencyData, bgTokenSource.Token);//version31
+                    ThreadPool.QueueUserWorkItem(PopulateCurrencyData, bgTokenSource.Token);
                 }
                 foreach (var currBasket in baskets.Where(k => !string.IsNullOrEmpty(k.Ticker)).OrderByDescending(k => string.IsNullOrEmpty(k.CurncyUpper)).ThenBy(k => k.CurncyUpper))
                 {
@@ -206,7 +206,7 @@ namespace SectorRotationApp.Application.Views
                 }
 
 
-                bool IsLeftPortRegular = leftPortfolio.IsRelative;
+                bool isLeftPortfolioRelative = leftPortfolio.IsRelative;
 
                 if (BenchmarkBasket != null && LeftPortfolio.IsRelative
                     && !string.IsNullOrEmpty(BenchmarkBasket.CurncyUpper)
@@ -242,14 +242,14 @@ namespace SectorRotationApp.Application.Views
                     if (benchCcyBasket.allTimeFrameDates[7] != null && benchCcyBasket.allTimeFrameDates[7].Any(k => k != DateTime.MinValue))
                     {
                         currStartDate = benchCcyBasket.allTimeFrameDates[7].Where(k => k != DateTime.MinValue).Last();
-                        benchCcyBasket.startDate = currStartDate.AddMinutes(-oneMinute);
+                        benchCcyBasket.startDate = currStartDate.AddMinutes(-historyMinutes);
                         // History is requested only when the last stored minute bar is more than one
                         // bar length old.
-                        if (DateTime.UtcNow - currStartDate > TimeSpan.FromMinutes(oneMinute))
+                        if (DateTime.UtcNow - currStartDate > TimeSpan.FromMinutes(historyMinutes))
                         {
                             cBGwork.Data = benchCcyBasket;
                             cBGwork.Period = 7;
-                            cBGwork.StartDate = currStartDate.AddMinutes(-oneMinute); //accounting for different bar type length
+                            cBGwork.StartDate = currStartDate.AddMinutes(-historyMinutes); //accounting for different bar type length
                             cBGwork.asyncCallBack = OnBenchCcyBasketDataPopulated;
                             Interlocked.Increment(ref _outstandingRequests);
                             ThreadPool.QueueUserWorkItem(cBGwork.DoBackgroundWork, bgTokenSource.Token);
@@ -294,19 +294,19 @@ namespace SectorRotationApp.Application.Views
                     bGworkRt.Period = 10;
                     bGworkRt.asyncCallBack = OnBenchmarkDataPopulated;
                     Interlocked.Increment(ref _outstandingRequests);
-                    ThreadPool.QueueUserWorkItem(bGworkRt.DoBackgroundWork, bgTokenSource.Token);//version31
+                    ThreadPool.QueueUserWorkItem(bGworkRt.DoBackgroundWork, bgTokenSource.Token);
 
                     //historical variables
                     var bGwork = new BackgroundWork();
                     if (BenchmarkBasket.allTimeFrameDates[7] != null && BenchmarkBasket.allTimeFrameDates[7].Any(k => k != DateTime.MinValue))
                     {
                         benchStartDate = BenchmarkBasket.allTimeFrameDates[7].Where(k => k != DateTime.MinValue).Last();
-                        BenchmarkBasket.startDate = benchStartDate.AddMinutes(-oneMinute);
-                        if (DateTime.UtcNow - benchStartDate > TimeSpan.FromMinutes(oneMinute))
+                        BenchmarkBasket.startDate = benchStartDate.AddMinutes(-historyMinutes);
+                        if (DateTime.UtcNow - benchStartDate > TimeSpan.FromMinutes(historyMinutes))
                         {
                             bGwork.Data = BenchmarkBasket;
                             bGwork.Period = 7;
-                            bGwork.StartDate = benchStartDate.AddMinutes(-oneMinute); //accounting for different bar type length
+                            bGwork.StartDate = benchStartDate.AddMinutes(-historyMinutes); //accounting for different bar type length
                             bGwork.asyncCallBack = OnBenchmarkDataPopulated;
                             Interlocked.Increment(ref _outstandingRequests);
                             ThreadPool.QueueUserWorkItem(bGwork.DoBackgroundWork, bgTokenSource.Token);
@@ -333,7 +333,7 @@ namespace SectorRotationApp.Application.Views
                 
                 // The benchmark currency basket is dropped when no currency conversions are
                 // configured.
-                if ((IsLeftPortRegular && CalculationPortfolio.Currencies == null) 
+                if ((isLeftPortfolioRelative && CalculationPortfolio.Currencies == null) 
                         || (CalculationPortfolio.Currencies != null && CalculationPortfolio.Currencies.Count() == 0))
                     benchCcyBasket = null;
 
@@ -376,12 +376,12 @@ namespace SectorRotationApp.Application.Views
                     if (currBasket.allTimeFrameDates[7] != null && currBasket.allTimeFrameDates[7].Any(k => k != DateTime.MinValue))
                     {
                         basketStartDate = currBasket.allTimeFrameDates[7].Where(k => k != DateTime.MinValue).Last();
-                        currBasket.startDate = basketStartDate.AddMinutes(-oneMinute); //accounting for different bar type length
-                        if (DateTime.UtcNow - basketStartDate > TimeSpan.FromMinutes(oneMinute))
+                        currBasket.startDate = basketStartDate.AddMinutes(-historyMinutes); //accounting for different bar type length
+                        if (DateTime.UtcNow - basketStartDate > TimeSpan.FromMinutes(historyMinutes))
                         {
                             basketBGwork.Data = currBasket;
                             basketBGwork.Period = 7;
-                            basketBGwork.StartDate = basketStartDate.AddMinutes(-oneMinute); //accounting for different bar type length
+                            basketBGwork.StartDate = basketStartDate.AddMinutes(-historyMinutes); //accounting for different bar type length
                             basketBGwork.asyncCallBack = OnBasketDataPopulated;                       
                             Interlocked.Increment(ref _outstandingRequests);
                             ThreadPool.QueueUserWorkItem(basketBGwork.DoBackgroundWork, bgTokenSource.Token);

@@ -1148,10 +1148,10 @@ namespace SectorRotationApp.Application.Views
                 {
                     value = 5;
                 }
-                // The upper bound is GC_FREQUENCY and the lower bound is 5.
-                if (value > GC_FREQUENCY)
+                // The upper bound is 20 and the lower bound is 5.
+                if (value > 20)
                 {
-                    value = GC_FREQUENCY;
+                    value = 20;
                 }
                 _DefaultMomentumFontSize = value;
                 OnPropertyChanged("DefaultMomentumFontSize");

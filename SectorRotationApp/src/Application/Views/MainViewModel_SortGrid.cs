@@ -104,7 +104,6 @@ namespace SectorRotationApp.Application.Views
                         // Cross-timeframe agreement is scored using the realtime elements of every timeframe.
                         {
                             var mtfInput = (RealTimeElements != null ? RealTimeElements.ToList() : null) ?? new List<HeatMapElement>();
-                            var mtfRows = mtfInput;
 
                             var debugMtfTickers = new HashSet<string>(
                                 sortParams != null && sortParams.DebugMtfTickers != null
@@ -147,12 +146,12 @@ namespace SectorRotationApp.Application.Views
                             // The snapshot trace runs whenever a debugger is attached, even if
                             // DebugMtfSort is off.
                             if (mtfSortDebugOutput)
-                                TraceMtfSnapshotSummary(mtfRows, realtimePairs, mtfSnapshotByTfKey);
+                                TraceMtfSnapshotSummary(mtfInput, realtimePairs, mtfSnapshotByTfKey);
 
                             // Build a scored DTO list so ordering uses TF+Ticker safely without requiring
                             // the UI element object to carry TimeFrame.
-                            var scoredList = new List<MtfScoredElement>(mtfRows.Count);
-                            foreach (var ele in mtfRows)
+                            var scoredList = new List<MtfScoredElement>(mtfInput.Count);
+                            foreach (var ele in mtfInput)
                             {
                                 if (ele == null) continue;
                                 var pi = ele.timePeriod;
@@ -219,7 +218,7 @@ namespace SectorRotationApp.Application.Views
                         // rounded up. For example, 7 rows gives Math.Ceiling(3.5) = 4.
                         if (TopCount == 0)
                         {
-                            Length = (int)Math.Ceiling((double)(RealTimeElements.Count() / 2d));
+                            Length = (int)Math.Ceiling(RealTimeElements.Count() / 2d);
                         }
                         else
                         {
@@ -421,7 +420,7 @@ namespace SectorRotationApp.Application.Views
             else
             {
                 // Every RowColumn row is padded to exactly this many columns.
-                int BlankElementAlgoSize = 100;
+                int columnCount = 100;
                 int Gap = 0;
                 foreach (var hme in RealTimeElements)
                 {
@@ -436,7 +435,7 @@ namespace SectorRotationApp.Application.Views
                         rtElements.Add(hme);
 
                         // Expand sector elements into full grid rows using the full elements list.
-                        var MyElms = gridElementList.Where(e => (e.Pair == hme.Pair && e.Ticker == hme.Ticker)).OrderByDescending(e => e.Date).Take(BlankElementAlgoSize).OrderBy(e => e.Date).ToList();
+                        var MyElms = gridElementList.Where(e => (e.Pair == hme.Pair && e.Ticker == hme.Ticker)).OrderByDescending(e => e.Date).Take(columnCount).OrderBy(e => e.Date).ToList();
                         Gap = 0;
                         // The +1 makes the blank count come out right. For example, 60 history
                         // cells gives elecount 61 and difference 39. Columns 0 to 39 become 40
@@ -445,11 +444,11 @@ namespace SectorRotationApp.Application.Views
                         var elecount = (MyElms.Count() + 1);
                         // With a full 100 cells, difference is -1, so no blanks are added and Gap
                         // stays 0.
-                        var difference = BlankElementAlgoSize - elecount;
+                        var difference = columnCount - elecount;
                         // When no grid element matches the row, the realtime row's own timeframe
                         // is used for the blank cells.
                         var firsttimeperiod = MyElms.Count > 0 ? MyElms[0].timePeriod : hme.timePeriod;
-                        for (var i = 0; i < BlankElementAlgoSize; i++)
+                        for (var i = 0; i < columnCount; i++)
                         {
                             if (i > difference)
                             {
