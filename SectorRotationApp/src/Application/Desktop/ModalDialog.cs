@@ -14,10 +14,9 @@ namespace SectorRotationApp.Application.Desktop
         public static ModalDialog Instance { get { return _instance; } }
 
         /// <summary>
-        /// The instance is created in the static constructor; the extra read of Instance has no
-        /// effect.
+        /// The instance is created in the static constructor.
         /// </summary>
-        static ModalDialog() { _instance = new ModalDialog(); var k = Instance; }
+        static ModalDialog() { _instance = new ModalDialog(); }
 
         Window _dialogWindow;
 

@@ -242,7 +242,7 @@ namespace SectorRotationApp.Application.Settings
       // still written to the Cache folder by Set.
       if (estimatedPayloadBytes > MaxRemotePayloadBytes)
       {
-        Trace.WriteLine(string.Format("Skipping remote save for key {0}. Estimated payload {1} bytes exceeds max {2} bytes.", (object)objectId, (object)estimatedPayloadBytes, (object)MaxRemotePayloadBytes), "WARN");
+        Trace.WriteLine(string.Format("Skipping remote save for key {0}. Estimated payload {1} bytes exceeds max {2} bytes.", objectId, estimatedPayloadBytes, MaxRemotePayloadBytes), "WARN");
         return;
       }
 
@@ -296,7 +296,7 @@ namespace SectorRotationApp.Application.Settings
       TypeConverter converter = TypeDescriptor.GetConverter(typeof(T));
       if (converter != null && converter.CanConvertTo(typeof(string)))
       {
-        return (string)converter.ConvertToString(null, CultureInfo.InvariantCulture, data);
+        return converter.ConvertToString(null, CultureInfo.InvariantCulture, data);
       }
 
       return data.ToString();

@@ -57,7 +57,7 @@ namespace SectorRotationApp.Application.Settings
               }
               if (item.StartsWith("SetupStage~"))
               {
-                ((HeatMapElement)heatMapTestElement).SetupStage = (double)int.Parse(item.Substring(11), CultureInfo.InvariantCulture.NumberFormat);
+                heatMapTestElement.SetupStage = (double)int.Parse(item.Substring(11), CultureInfo.InvariantCulture.NumberFormat);
               }
               // Nullable flags are serialized as an empty value when null, for example "IsGain~"
               // with a length of 7, and are read back as null.
@@ -191,7 +191,7 @@ namespace SectorRotationApp.Application.Settings
         str.Append(item.SetupName);
         str.Append("^");
         str.Append("SetupStage~");
-        str.Append(((HeatMapElement)item).SetupStage);
+        str.Append(item.SetupStage);
         str.Append("^");
         str.Append("IsGain~");
         str.Append(item.IsGain.ToString());

@@ -37,29 +37,29 @@ namespace SectorRotationApp.Application.Settings
     /// </summary>
     public static WindowSettings FromString(string data)
     {
-      WindowSettings orderSettings = new WindowSettings();
+      WindowSettings windowSettings = new WindowSettings();
 
       string[] results = data.Split(new char[] { ';' });
       foreach (string part in results)
       {
         if (part.StartsWith("Top:"))
-          orderSettings.Top = double.Parse(part.Substring(4), CultureInfo.InvariantCulture.NumberFormat);
+          windowSettings.Top = double.Parse(part.Substring(4), CultureInfo.InvariantCulture.NumberFormat);
         if (part.StartsWith("Left:"))
-          orderSettings.Left = double.Parse(part.Substring(5), CultureInfo.InvariantCulture.NumberFormat);
+          windowSettings.Left = double.Parse(part.Substring(5), CultureInfo.InvariantCulture.NumberFormat);
         if (part.StartsWith("Width:"))
-          orderSettings.Width = double.Parse(part.Substring(6), CultureInfo.InvariantCulture.NumberFormat);
+          windowSettings.Width = double.Parse(part.Substring(6), CultureInfo.InvariantCulture.NumberFormat);
         if (part.StartsWith("Height:"))
-          orderSettings.Height = double.Parse(part.Substring(7), CultureInfo.InvariantCulture.NumberFormat);
+          windowSettings.Height = double.Parse(part.Substring(7), CultureInfo.InvariantCulture.NumberFormat);
         if (part.StartsWith("FirstShow:"))
-          orderSettings.FirstShow = bool.Parse(part.Substring(10));
+          windowSettings.FirstShow = bool.Parse(part.Substring(10));
         // GridHeights and Visibilities are taken verbatim, so they must not contain ';'.
         if (part.StartsWith("GridHeights:"))
-          orderSettings.GridHeights = part.Substring(12);
+          windowSettings.GridHeights = part.Substring(12);
         if (part.StartsWith("Visibilities:"))
-          orderSettings.Visibilities = part.Substring(13);
+          windowSettings.Visibilities = part.Substring(13);
       }
 
-      return orderSettings;
+      return windowSettings;
     }
   }
 

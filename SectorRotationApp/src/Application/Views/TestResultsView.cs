@@ -200,9 +200,8 @@ namespace SectorRotationApp.Application.Views
                 // then.
                 if (selectedIndex >= 0)
                 {
-                    var r = x.Trades;
                     // Assumes Trades is indexable in the same order the inner grid shows it.
-                    var k = r[selectedIndex];
+                    var k = x.Trades[selectedIndex];
 
                     if (TradeSelected != null)
                     {
