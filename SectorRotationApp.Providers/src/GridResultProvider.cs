@@ -556,7 +556,7 @@ namespace SectorRotationApp.Providers
                             int basketTempIndex = 0;
                             bool somethingStrange = false;
                             candleCount = basketPrices.GetLength(0);
-                            bool isIceberg = ShouldTraceFeedDiag(basket);
+                            bool traceFeedDiag = ShouldTraceFeedDiag(basket);
                             int missingDateCount = 0;
                             int zeroPriceCount = 0;
                             int benchDenominatorMissingCount = 0;
@@ -723,7 +723,7 @@ namespace SectorRotationApp.Providers
                                         somethingStrange = true;
                                         // The counters and first-missing dates are only gathered
                                         // for tickers in the diagnostic list.
-                                        if (isIceberg)
+                                        if (traceFeedDiag)
                                         {
                                             if (firstMissingDate == DateTime.MinValue)
                                             {
@@ -740,7 +740,7 @@ namespace SectorRotationApp.Providers
                                         continue;
                                     }
 
-                                    if (isIceberg && benchLength > 0 && benchMarkTempIndex != benchMatchIndex)
+                                    if (traceFeedDiag && benchLength > 0 && benchMarkTempIndex != benchMatchIndex)
                                     {
                                         benchIndexClampCount++;
                                     }
@@ -847,7 +847,7 @@ namespace SectorRotationApp.Providers
                                 else
                                 {
                                     somethingStrange = true;
-                                    if (isIceberg)
+                                    if (traceFeedDiag)
                                     {
                                         if (firstMissingDate == DateTime.MinValue)
                                         {
@@ -870,7 +870,7 @@ namespace SectorRotationApp.Providers
                                 }
                             }
 
-                            if (isIceberg)
+                            if (traceFeedDiag)
                             {
                                 int benchReturnedCount = benchmarkBasketDates?.Length ?? 0;
                                 DateTime firstBenchReturned = benchReturnedCount > 0
@@ -1271,7 +1271,7 @@ namespace SectorRotationApp.Providers
                             // day, so the series becomes relative activity rather than raw size.
                             // For hour 10 with volumes 100 and then 300, the first ratio is
                             // 100/100 = 1 and the second is 300/((100+300)/2) = 1.5.
-                            double vol = basketPrices[i, 4] / (volPrice[tempPosition, 0] / (double)volPrice[tempPosition, 1]);
+                            double vol = basketPrices[i, 4] / (volPrice[tempPosition, 0] / volPrice[tempPosition, 1]);
                             basketPrices[i, 0] = vol;
                             basketPrices[i, 1] = vol;
                             basketPrices[i, 2] = vol;
@@ -1399,7 +1399,7 @@ namespace SectorRotationApp.Providers
                     bool isThereAnOpenCloseDown = false;
                     double gapPxToBreak = 0;
                     double gapOcPxToBreak = 0;
-                    double currentPivotScore = 0;
+                    double currentPbCount = 0;
                     double breakAtClose = 0;
                     double breakoutMuteLevel = 0;
                     double breakoutMuteColour = 0;
@@ -1460,10 +1460,10 @@ namespace SectorRotationApp.Providers
                             // stays put until a new pivot appears.
                             if (lineResult.PbCounter > 0)
                             {
-                                currentPivotScore = lineResult.PbCounter;
+                                currentPbCount = lineResult.PbCounter;
                             }
 
-                            tempElement.PbCount = (int)currentPivotScore;
+                            tempElement.PbCount = (int)currentPbCount;
 
                             if (lineResult.TradePrice != 0)
                             {
@@ -2386,8 +2386,8 @@ namespace SectorRotationApp.Providers
                 #region Publish Results
 
                 HeatMapElement latestBreakLine = null;
-                int r1T1Count = stockElements?.Count() ?? 0;
-                if (stockElements != null && r1T1Count > 0)
+                int stockElementCount = stockElements?.Count() ?? 0;
+                if (stockElements != null && stockElementCount > 0)
                 {
                     // The newest element carries the latest close and the basket's multipliers. A
                     // multiplier of 0 never overwrites the element's value.

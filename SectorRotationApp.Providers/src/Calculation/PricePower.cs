@@ -163,7 +163,7 @@ namespace SectorRotationApp.Providers.Calculation
         /// </summary>
         private double[] Calc_VTS(int LengthFast, int LengthSlow)
         {
-            double[] shortItem2 = new double[numberOfPrices];
+            double[] vtsValues = new double[numberOfPrices];
             
             for (int barCounter = 0; barCounter < numberOfPrices; barCounter++)
             {
@@ -204,11 +204,11 @@ namespace SectorRotationApp.Providers.Calculation
                     }
                     // Written on every pass but only the final value, after both levels are set,
                     // is kept.
-                    shortItem2[barCounter] = _VTS_level4 - xVTS_level3;
+                    vtsValues[barCounter] = _VTS_level4 - xVTS_level3;
                 }
             }
 
-            return shortItem2;
+            return vtsValues;
         }
     }
 }

@@ -309,7 +309,7 @@ namespace SectorRotationApp.Providers.Calculation
                         BuyHoldCagr = (Math.Pow((ender.Close) / (starter.Close), (1 / numberOfYears)) - 1) * 100,
                         AdjustedTimeInMarket = yearElements.Sum(k => k.PositionSize) / candleCount * 100,
                         TimeInMarket = (yearElements.Count(k => k.PositionSize != 0) / candleCount) * 100,
-                        TradeFrequency = (double)candleCount / numberDiffTrades,
+                        TradeFrequency = candleCount / numberDiffTrades,
                         StartDate = starter.ElementDate,
                         EndDate = ender.ElementDate,
 
@@ -341,7 +341,7 @@ namespace SectorRotationApp.Providers.Calculation
                     stratPerf.BuyHoldCagr = (Math.Pow((ender.Close) / (starter.Close), (1 / numberOfYears)) - 1) * 100;
                     stratPerf.AdjustedTimeInMarket = yearElements.Sum(k => k.PositionSize) / candleCount * 100;
                     stratPerf.TimeInMarket = (yearElements.Count(k => k.PositionSize != 0) / candleCount) * 100;
-                    stratPerf.TradeFrequency = (double)candleCount / numberDiffTrades;
+                    stratPerf.TradeFrequency = candleCount / numberDiffTrades;
                     stratPerf.StartDate = starter.ElementDate;
                     stratPerf.EndDate = ender.ElementDate;
 
@@ -724,7 +724,7 @@ namespace SectorRotationApp.Providers.Calculation
                 var wasOversoldOrOverbought = previousFocusElement.PivotScore > OVERSOLD_WATCH_MIN_PIVOT_SCORE;
                 // Compares against the bar before the focus bar. For example, 62 falling to 59 is
                 // a drop of 3 and qualifies.
-                var hasStronglyNegativeMomentum = (previousFocusElement.PivotScore - focusElement.PivotScore) >= 2.0;
+                var hasStronglyNegativeMomentum = (previousFocusElement.PivotScore - focusElement.PivotScore) >= WATCH_EXTREME_PIVOT_DROP_THRESHOLD;
 
                 if (hasSameDirection &&
                     wasOversoldOrOverbought &&
@@ -2223,10 +2223,10 @@ namespace SectorRotationApp.Providers.Calculation
         {
             // TimeSpan.Compare returns 1 only when the day is strictly longer than PERFORM_DELAY
             // hours. A day of exactly 16 hours still takes the skip path.
-            bool baseTimeframe = TimeSpan.Compare(LengthOfTradingDay, new TimeSpan(PERFORM_DELAY, 0, 0)) == 1;
+            bool isLongTradingDay = TimeSpan.Compare(LengthOfTradingDay, new TimeSpan(PERFORM_DELAY, 0, 0)) == 1;
             var newTimeframe = timeframe + addend;
 
-            if (!baseTimeframe && timeframe != 4)
+            if (!isLongTradingDay && timeframe != 4)
             {
                 if (newTimeframe > timeframe && timeframe <= 4 && newTimeframe >= 4)
                 {
