@@ -239,26 +239,21 @@ namespace SectorRotationApp.Application.Views
 
                     // historical variables
                     var cBGwork = new BackgroundWork();
-                    if (benchCcyBasket.allTimeFrameDates[7] != null && benchCcyBasket.allTimeFrameDates[7].Any(k => k != DateTime.MinValue))
+                    // With no stored hourly date, the full history is requested.
+                    bool hasHourlyDate = benchCcyBasket.allTimeFrameDates[7] != null && benchCcyBasket.allTimeFrameDates[7].Any(k => k != DateTime.MinValue);
+                    if (hasHourlyDate)
                     {
                         currStartDate = benchCcyBasket.allTimeFrameDates[7].Where(k => k != DateTime.MinValue).Last();
                         benchCcyBasket.startDate = currStartDate.AddMinutes(-historyMinutes);
-                        // History is requested only when the last stored minute bar is more than one
-                        // bar length old.
-                        if (DateTime.UtcNow - currStartDate > TimeSpan.FromMinutes(historyMinutes))
-                        {
-                            cBGwork.Data = benchCcyBasket;
-                            cBGwork.Period = 7;
-                            cBGwork.StartDate = currStartDate.AddMinutes(-historyMinutes); //accounting for different bar type length
-                            cBGwork.asyncCallBack = OnBenchCcyBasketDataPopulated;
-                            Interlocked.Increment(ref _outstandingRequests);
-                            ThreadPool.QueueUserWorkItem(cBGwork.DoBackgroundWork, bgTokenSource.Token);
-                        }
                     }
-                    else
+                    // History is requested only when the last stored minute bar is more than one
+                    // bar length old.
+                    if (!hasHourlyDate || DateTime.UtcNow - currStartDate > TimeSpan.FromMinutes(historyMinutes))
                     {
                         cBGwork.Data = benchCcyBasket;
                         cBGwork.Period = 7;
+                        if (hasHourlyDate)
+                            cBGwork.StartDate = currStartDate.AddMinutes(-historyMinutes); //accounting for different bar type length
                         cBGwork.asyncCallBack = OnBenchCcyBasketDataPopulated;
                         Interlocked.Increment(ref _outstandingRequests);
                         ThreadPool.QueueUserWorkItem(cBGwork.DoBackgroundWork, bgTokenSource.Token);
@@ -298,32 +293,27 @@ namespace SectorRotationApp.Application.Views
 
                     //historical variables
                     var bGwork = new BackgroundWork();
-                    if (BenchmarkBasket.allTimeFrameDates[7] != null && BenchmarkBasket.allTimeFrameDates[7].Any(k => k != DateTime.MinValue))
+                    // With no stored hourly date, the full history is requested.
+                    bool hasHourlyBenchDate = BenchmarkBasket.allTimeFrameDates[7] != null && BenchmarkBasket.allTimeFrameDates[7].Any(k => k != DateTime.MinValue);
+                    if (hasHourlyBenchDate)
                     {
                         benchStartDate = BenchmarkBasket.allTimeFrameDates[7].Where(k => k != DateTime.MinValue).Last();
                         BenchmarkBasket.startDate = benchStartDate.AddMinutes(-historyMinutes);
-                        if (DateTime.UtcNow - benchStartDate > TimeSpan.FromMinutes(historyMinutes))
-                        {
-                            bGwork.Data = BenchmarkBasket;
-                            bGwork.Period = 7;
-                            bGwork.StartDate = benchStartDate.AddMinutes(-historyMinutes); //accounting for different bar type length
-                            bGwork.asyncCallBack = OnBenchmarkDataPopulated;
-                            Interlocked.Increment(ref _outstandingRequests);
-                            ThreadPool.QueueUserWorkItem(bGwork.DoBackgroundWork, bgTokenSource.Token);
-                        }
-                        else
-                        {
-                            // Hourly bars still current: the fetch not made counts as in.
-                            lock (BenchmarkBasket) { BenchmarkBasket.CallCompletedCount++; }
-                        }
                     }
-                    else
+                    if (!hasHourlyBenchDate || DateTime.UtcNow - benchStartDate > TimeSpan.FromMinutes(historyMinutes))
                     {
                         bGwork.Data = BenchmarkBasket;
                         bGwork.Period = 7;
+                        if (hasHourlyBenchDate)
+                            bGwork.StartDate = benchStartDate.AddMinutes(-historyMinutes); //accounting for different bar type length
                         bGwork.asyncCallBack = OnBenchmarkDataPopulated;
                         Interlocked.Increment(ref _outstandingRequests);
                         ThreadPool.QueueUserWorkItem(bGwork.DoBackgroundWork, bgTokenSource.Token);
+                    }
+                    else
+                    {
+                        // Hourly bars still current: the fetch not made counts as in.
+                        lock (BenchmarkBasket) { BenchmarkBasket.CallCompletedCount++; }
                     }
 
                 }
