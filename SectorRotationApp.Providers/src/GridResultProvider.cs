@@ -231,8 +231,8 @@ namespace SectorRotationApp.Providers
             // G17 gives the round-trip text of the double, and trimming trailing zeros stops
             // padding from adding decimals. A whole number such as 100 has no '.' left, so it
             // counts as zero decimals.
-            string str1 = value1.ToString("G17").TrimEnd('0');
-            string str2 = value2.ToString("G17").TrimEnd('0');
+            string str1 = value1.ToString("G17", System.Globalization.CultureInfo.InvariantCulture).TrimEnd('0');
+            string str2 = value2.ToString("G17", System.Globalization.CultureInfo.InvariantCulture).TrimEnd('0');
 
             int decimals1 = str1.IndexOf('.') < 0 ? 0 : str1.Length - str1.IndexOf('.') - 1;
             int decimals2 = str2.IndexOf('.') < 0 ? 0 : str2.Length - str2.IndexOf('.') - 1;
@@ -1003,6 +1003,8 @@ namespace SectorRotationApp.Providers
                                         basketPrices[currentPos, hk] = basketPrices[i, hk];
                                     }
                                     basket.CalculationMethod = BelreLiaCalcType.CalcType.ABSOLUTE_NO_CURRENCY;
+                                    basketDates[currentPos] = basketDates[i];
+                                    currentPos++;
                                 }
                                 else
                                 {
@@ -1111,6 +1113,14 @@ namespace SectorRotationApp.Providers
                                     }
                                 }
                             }
+                        }
+
+                        // As on the relative path, the arrays are cut to the rows written.
+                        if (currentPos < candleCount)
+                        {
+                            basketPrices = ResizeArray(ref basketPrices, currentPos, 5);
+                            Array.Resize(ref basketDates, currentPos);
+                            candleCount = currentPos;
                         }
                     }
 
@@ -2039,7 +2049,7 @@ namespace SectorRotationApp.Providers
                                     {
                                         if ((tempElement.ReversalPrice - breakAtClose) > tempElement.MaxSizeBeforeSplit * 2)
                                         {
-                                            breakAtClose = tempElement.ReversalPrice + tempElement.MaxSizeBeforeSplit * 2;
+                                            breakAtClose = tempElement.ReversalPrice - tempElement.MaxSizeBeforeSplit * 2;
                                         }
 
                                         tempElement.GreyReversalPrice = breakAtClose;

@@ -139,7 +139,7 @@ namespace Talrotrolp.TerminalApiEx
                         finalAsyncResult.Complete(userState2);
                     }, state);
 
-            Native.GetTerminalState(machineName, bridgedAsyncResult.CompleteFuncPtr);
+            Native.GetUserState(machineName, bridgedAsyncResult.CompleteFuncPtr);
 
             return finalAsyncResult;
         }

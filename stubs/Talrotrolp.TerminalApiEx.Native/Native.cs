@@ -65,6 +65,11 @@ namespace Talrotrolp.TerminalApiEx.Interop
             Answer(complete, memory => new TerminalState { State = 1 });
         }
 
+        public static void GetUserState(string machineName, CompleteFunc complete)
+        {
+            Answer(complete, memory => new UserState { State = 1 });
+        }
+
         public static void RunFunction(IntPtr connection, string mnemonic, short panel, string tails,
             string[] securities, int securityCount, string directives, CompleteFunc complete)
         {

@@ -170,7 +170,7 @@ namespace SectorRotationApp.Tests
         public void RowPerformance_GetResults_GivesLongStatisticsOfTheBlueSetup(double scale)
         {
             // Up and down in turns of twenty days: the second rise is one closed, winning trade,
-            // and the last rise is held to the end.
+            // and the last rise is held to the end, where it closes at the newest close.
             var basket = DailyBasket("WAVE Equity", i => (i / 20) % 2 == 0 ? 1 : -1, 100);
             for (int i = 0; i < 100; i++)
                 for (int j = 0; j < 4; j++)
@@ -189,8 +189,9 @@ namespace SectorRotationApp.Tests
 
             var blue = Assert.Single(stats);
             Assert.Equal("~Blue", blue.SetupName);
-            Assert.Equal(1, blue.NumberOfTrades);
-            Assert.True(Assert.Single(blue.Trades).Cagr > 0);
+            Assert.Equal(2, blue.NumberOfTrades);
+            Assert.All(blue.Trades, t => Assert.True(t.Cagr > 0));
+            Assert.Equal(result.GridCalcResults.Last().Close, blue.Trades.Last().EndPrice);
             Assert.Equal(1, blue.WinLoseRatio);
             Assert.InRange(blue.PctChange, 10, 50);
         }

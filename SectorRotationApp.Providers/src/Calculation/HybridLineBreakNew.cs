@@ -616,9 +616,9 @@ namespace SectorRotationApp.Providers.Calculation
                             {
                                 pbBars.AddRange(split);
                                 barCount = pbBars.Count();
-                                // The level for the slices is the high of the bar
-                                // NumberOfLinesToBreak back from the newest one.
-                                maxMin = pbBars[barCount - NumberOfLinesToBreak].BarHigh;
+                                // The level for the slices is the highest high of the last
+                                // NumberOfLinesToBreak bars.
+                                maxMin = GetReversalPrice(pbBars, barCount, NumberOfLinesToBreak, true);
                                 for (var sx = 0; sx < split.Count() - 1; sx++)
                                 {
                                     pbBars[barCount - (1 + sx)].ReversalPrice = maxMin;

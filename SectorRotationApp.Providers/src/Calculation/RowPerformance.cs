@@ -1185,7 +1185,7 @@ namespace SectorRotationApp.Providers.Calculation
                 if (element.PositionSize != earlierDatum.PositionSize || (element.ElementDate == endDateTime.ElementDate && element.PositionSize != 0))
                 {
 
-                    if (element.PositionSize > 0)
+                    if (element.PositionSize > 0 && element.PositionSize != earlierDatum.PositionSize)
                     {
                         if (isFirstPass)
                         {
@@ -1207,7 +1207,9 @@ namespace SectorRotationApp.Providers.Calculation
                                 // when there was no entry price. For example, entry 100 and exit
                                 // 104 give 0.04. The sign is flipped below for shorts, so a
                                 // falling short scores positive.
-                                var diff = startPoint.TradePrice != 0 ? ((element.TradePrice - startPoint.TradePrice) / Math.Abs(startPoint.TradePrice)) : 0;
+                                // A newest candle with no fill exits at its Close.
+                                var exitPrice = element.TradePrice == 0 && element.ElementDate == lastElement.ElementDate ? element.Close : element.TradePrice;
+                                var diff = startPoint.TradePrice != 0 ? ((exitPrice - startPoint.TradePrice) / Math.Abs(startPoint.TradePrice)) : 0;
                                 if (CreatesPosition == null)
                                 {
                                     if (((!startPoint.IsGain && !startPoint.IsGrey) || (startPoint.IsGain && startPoint.IsGrey)))
@@ -1615,7 +1617,7 @@ namespace SectorRotationApp.Providers.Calculation
                             // Adds the near-reversal score when the shorter timeframe opposes the
                             // setup's position direction and its trigger distance, measured in
                             // AlgoSize units, is below the stage's limit.
-                            if (ScoreToReturn.OnePeriodForward.IsGain != statesForSetup[finalStage].CreatesLongPosition && currentTfMinus1.ToTriggerPct / currentTfMinus1.AlgoSize < statesForSetup[finalStage].MaxDistanceToReversal)
+                            if (ScoreToReturn.OnePeriodForward.IsGain != statesForSetup[finalStage].CreatesLongPosition && Math.Abs(currentTfMinus1.ToTriggerPct / currentTfMinus1.AlgoSize) < statesForSetup[finalStage].MaxDistanceToReversal)
                             {
                                 ScoreToReturn.ParameterScore += reversalConfirmFollowThroughScore;
                                 wasTfMinus1GainNearReversal = true;
@@ -2122,7 +2124,7 @@ namespace SectorRotationApp.Providers.Calculation
 
                 if (lastElement.IsGrey || currentElement.IsGrey)
                 {
-                    tradePrice = CalculateGreyTradePrice(lastElement, currentElement, lastElement.IsGreyGain);
+                    tradePrice = CalculateGreyTradePrice(lastElement, currentElement, isBuy);
                 }
                 else if (IsReversalTradeValid(lastElement, currentElement, isBuy))
                 {

@@ -117,8 +117,8 @@ namespace SectorRotationApp.Providers.MarketData
 
         #region Search Methods
         /// <summary>
-        /// Blocks the caller until a matching response arrives, polling every 100 ms with no
-        /// timeout.
+        /// Blocks the caller until a matching response arrives, polling every 100 ms for at most
+        /// 10 seconds; with no response by then it throws a TimeoutException.
         /// </summary>
         public ISearchRequestResult Search(string SearchString)
         {
@@ -155,7 +155,8 @@ namespace SectorRotationApp.Providers.MarketData
                 _sessionManager.GetSession().SendRequest(request, correlationId);
 
                 // Wait for response
-                while (!isCompleted)
+                var deadline = DateTime.UtcNow.AddSeconds(10);
+                while (!isCompleted && DateTime.UtcNow < deadline)
                 {
                     System.Threading.Thread.Sleep(100);
                 }
@@ -171,6 +172,8 @@ namespace SectorRotationApp.Providers.MarketData
                 _sessionManager.UnsubscribeFromEvent("InstrumentListResponse", responseHandler);
             }
 
+            if (!isCompleted)
+                throw new TimeoutException(string.Format("No response to the search for '{0}'.", SearchString));
             return searchResult;
         }
         #endregion

@@ -144,9 +144,11 @@ namespace SectorRotationApp.Shared.Code
                 return _comparer(x, y);
             }
 
+            // Equal dates may lie anywhere in one bar, so all share one hash code and Equals
+            // decides.
             public int GetHashCode(DateTime obj)
             {
-                return obj.Ticks.GetHashCode();
+                return 0;
             }
         }
 

@@ -87,10 +87,10 @@ namespace SectorRotationApp.Application.Views
             }
 
             //Increment grid count reference
-            Interlocked.Increment(ref _gridCountReference);
+            int gridRow = Interlocked.Increment(ref _gridCountReference);
             // The first result of a fresh (non-timer) load clears the visible and real-time lists;
             // later results during the same load must not clear them again.
-            if (gridCountReference == 1 && !timerStarted)
+            if (gridRow == 1 && !timerStarted)
             {
                 lock (gridLock)
                 {
@@ -111,7 +111,7 @@ namespace SectorRotationApp.Application.Views
                         // Row is the arrival order of this result, so during the initial load rows
                         // follow callback order, not basket order. Once the timer runs, existing
                         // positions are kept.
-                        heatmapElement.Row = gridCountReference;
+                        heatmapElement.Row = gridRow;
                         heatmapElement.Column = ctr;
                     }
                     if (ctr == 1)

@@ -307,7 +307,7 @@ namespace SectorRotationApp.Application.Views
             }
 
             // IsWorking guards against overlapping loads. It is set here and cleared by the
-            // empty-tickers path, MyMap_InsufficientData or OnWorkStarted.
+            // empty-tickers path, MyMap_InsufficientData or the end of the load.
             if (!_viewModel.IsWorking)
             {
                 _viewModel.IsWorking = true;
@@ -702,10 +702,9 @@ namespace SectorRotationApp.Application.Views
             }
             else
             {
-                // When a load is already running, the request is dropped, and IsWorking and
-                // IsSorting are both cleared.
+                // When a load is already running, the request is dropped and IsSorting is cleared.
+                // IsWorking stays set until that load ends, so no second load can start over it.
                 Trace.WriteLine(string.Format("Timer Delayed While IsWorking is true {0}", ""), "INFO");
-                _viewModel.IsWorking = false;
                 _viewModel.LeftPortfolio.IsSorting = false;
             }
         }
