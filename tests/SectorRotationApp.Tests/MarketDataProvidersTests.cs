@@ -138,6 +138,24 @@ namespace SectorRotationApp.Tests
             }
             Assert.Equal(new[] { 3, 6 }, results.Select(r => r.TimePeriod));
             Assert.All(results, r => Assert.NotEmpty(r.GridCalcResults));
+
+            // Relative to a benchmark a quarter below it, where decimals are written with a comma.
+            var bench = (double[,])basket.allTimeFramePrices[3].Clone();
+            for (int i = 0; i < 400; i++)
+                bench[i, 0] -= 0.25;
+            basket.isRelative = true;
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                grid.GetGridResultEvent(3, basket, null, null, bench, basket.allTimeFrameDates[3], null, null,
+                    SettingsSelector.SelectCorrectSettings(basket.assetClass.Id, 3, true), 1, 1, 1, false, false, true);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
+            Assert.Equal(Close(399) / (Close(399) - 0.25), basket.allTimeFramePricesRelative[3][399, 0], 9);
         }
 
         [Fact]

@@ -134,28 +134,41 @@ namespace SectorRotationApp.Tests
             return basket;
         }
 
-        private static IGridRequestResult Calculate(Basket basket, out int scrubbedCalls)
+        private static IGridRequestResult Calculate(Basket basket, out int scrubbedCalls, double[,] currency = null)
         {
             var provider = new GridResultProvider();
             IGridRequestResult result = null;
             int calls = 0;
             provider.GridResultDataUpdate += r => result = r;
             provider.ScrubbedResultCall += (s, e) => calls++;
-            provider.GetGridResultEvent(3, basket, null, null, null, null, null, null,
+            provider.GetGridResultEvent(3, basket, currency, currency == null ? null : basket.allTimeFrameDates[3], null, null, null, null,
                 SettingsSelector.SelectCorrectSettings(basket.assetClass.Id, 3, false), 1, 1, 1, false, false, true);
             scrubbedCalls = calls;
             return result;
         }
 
         [Theory]
-        [InlineData(1)]
-        [InlineData(-1)]
-        public void GetGridResultEvent_TrendPowerAndColourFollowTheBars(int direction)
+        [InlineData(1, 1)]
+        // Priced in a currency at 2 to the basket's, with a day that has no price.
+        [InlineData(-1, 2)]
+        public void GetGridResultEvent_TrendPowerAndColourFollowTheBars(int direction, double currencyRate)
         {
-            var result = Calculate(DailyBasket("TREND Equity", i => direction), out int scrubbedCalls);
+            var basket = DailyBasket("TREND Equity", i => direction);
+            double[,] currency = null;
+            if (currencyRate != 1)
+            {
+                currency = new double[80, 5];
+                for (int i = 0; i < 80; i++)
+                    for (int j = 0; j < 5; j++)
+                        currency[i, j] = currencyRate;
+                basket.allTimeFramePrices[3][60, 0] = 0;
+            }
+            double lastClose = basket.allTimeFramePrices[3][79, 0];
+            var result = Calculate(basket, out int scrubbedCalls, currency);
 
             Assert.Equal(1, scrubbedCalls);
             Assert.NotNull(result);
+            Assert.Equal(lastClose / basket.BSKT_MULT_FACTOR / currencyRate, result.GridCalcResults.Last().Close, 9);
             Assert.Equal(3, result.TimePeriod);
             var last = result.GridCalcResults.Last();
             Assert.Equal(direction > 0, last.IsGain);
@@ -269,6 +282,12 @@ namespace SectorRotationApp.Tests
             var slices = rows.SkipWhile(r => !r.TypeTag.Contains("SDt")).TakeWhile(r => r.TypeTag.Contains("SD")).ToList();
             Assert.Equal(4, slices.Count);
             Assert.All(slices, r => Assert.Equal(slices.Skip(1).Max(x => x.BarHigh), r.ReversalPrice));
+
+            // A falling bar split after a rising one: its slice takes the highest high of the last
+            // three bars, here that of the split bar itself.
+            rows = HybridLineBreakNew.GetHybridLineBreakReversal("T", Bars(95, 99, 93, 93, 89, 84, 85, 84, 81, 82, 87, 93, 93, 88, 86, 81, 75), 3, 1, 5, 2);
+            int slice = rows.FindIndex(r => r.TypeTag.StartsWith("RD2")) + 1;
+            Assert.Equal(rows.Skip(slice - 2).Take(3).Max(r => r.BarHigh), rows[slice].ReversalPrice);
         }
 
         [Fact]

@@ -89,6 +89,9 @@ namespace SectorRotationApp.Tests
             var comparer = Helpers.GetDateComparer(timeFrame, isGreaterThanOrEqual);
 
             Assert.Equal(expected, comparer(DateTime.Parse(d1), DateTime.Parse(d2)));
+            // As an equality comparer, dates of one bar make one entry of a set.
+            if (!isGreaterThanOrEqual)
+                Assert.Equal(expected ? 1 : 2, new HashSet<DateTime>(new[] { DateTime.Parse(d1), DateTime.Parse(d2) }, new Helpers.DateComparer(comparer)).Count);
         }
 
         [Fact]
