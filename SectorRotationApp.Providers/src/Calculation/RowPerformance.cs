@@ -1207,7 +1207,8 @@ namespace SectorRotationApp.Providers.Calculation
                                 // when there was no entry price. For example, entry 100 and exit
                                 // 104 give 0.04. The sign is flipped below for shorts, so a
                                 // falling short scores positive.
-                                // A newest candle with no fill exits at its Close.
+                                // A newest candle with no fill exits at its Close, and the trade
+                                // is marked there.
                                 var exitPrice = element.TradePrice == 0 && element.ElementDate == lastElement.ElementDate ? element.Close : element.TradePrice;
                                 var diff = startPoint.TradePrice != 0 ? ((exitPrice - startPoint.TradePrice) / Math.Abs(startPoint.TradePrice)) : 0;
                                 if (CreatesPosition == null)
@@ -1254,16 +1255,7 @@ namespace SectorRotationApp.Providers.Calculation
                                     newTradeWin.Cagr = diff;
 
                                     newTradeWin.StartPrice = startPoint.TradePrice;
-                                    // If the newest candle had no fill, the trade is marked at its
-                                    // Close.
-                                    if (element.TradePrice == 0 && element.ElementDate == lastElement.ElementDate)
-                                    {
-                                        newTradeWin.EndPrice = element.Close;
-                                    }
-                                    else
-                                    {
-                                        newTradeWin.EndPrice = element.TradePrice;
-                                    }
+                                    newTradeWin.EndPrice = exitPrice;
                                     newTradeWin.Setup = setupName;
                                     currentPeriodStats.Trades.Add(newTradeWin);
                                 }
@@ -1284,14 +1276,7 @@ namespace SectorRotationApp.Providers.Calculation
                                     newTradeLoss.Cagr = diff;
 
                                     newTradeLoss.StartPrice = startPoint.TradePrice;
-                                    if (element.TradePrice == 0 && element.ElementDate == lastElement.ElementDate)
-                                    {
-                                        newTradeLoss.EndPrice = element.Close;
-                                    }
-                                    else
-                                    {
-                                        newTradeLoss.EndPrice = element.TradePrice;
-                                    }
+                                    newTradeLoss.EndPrice = exitPrice;
 
                                     newTradeLoss.Setup = setupName;
 
